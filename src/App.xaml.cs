@@ -1,4 +1,3 @@
-using Rg.Plugins.Popup.Extensions;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 using ObroTia.Models;
@@ -13,6 +12,8 @@ namespace ObroTia
     public partial class App : Application
     {
         public static string WebAPIURL = "http://pet.example/api/";
+        // The collar vendor's device server (app/device/{IMEI}); the phone stand-in points it at this machine.
+        public static string DeviceServerURL = "http://203.0.113.10:8000/";
 
         public App()
         {

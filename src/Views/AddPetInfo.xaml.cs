@@ -66,7 +66,7 @@ namespace ObroTia.Views
         #region 添加设备
         private async void BtnAddDevice_Clicked(object sender, EventArgs e)
         {
-            await Navigation.PushModalAsync(new BindDevice());
+            await Navigation.PushModalAsync(new AddDevice());
         }
         #endregion
 
@@ -213,7 +213,7 @@ namespace ObroTia.Views
                 // Preferences.
                 Xamarin.Essentials.Preferences.Set("PetID", (string)JsonResult["PetID"]);
                 //跳转到设置头像
-                await Navigation.PushModalAsync(new AddPetImg());
+                await Navigation.PushModalAsync(new SettingPetInfo());
             }
         }
         #endregion

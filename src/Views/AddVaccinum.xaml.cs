@@ -19,7 +19,7 @@ namespace ObroTia.Views
         public AddVaccinum()
         {
             InitializeComponent();
-            btnNavBack.Source = Xamarin.Forms.ImageSource.FromResource("ObroTia.Images.circleleft.png", null);
+            btnNavBack.Source = Xamarin.Forms.ImageSource.FromResource("ObroTia.Images.circleleft.png");
             LoadPetList();
             entVaccinumName.Text = string.Empty;
         }

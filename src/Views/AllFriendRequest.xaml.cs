@@ -6,13 +6,11 @@ using System.Collections.ObjectModel;
 using ObroTia.Models;
 using ObroTia.Utils;
 using Xamarin.Essentials;
-using Rg.Plugins.Popup.Extensions;
 using ObroTia.Global;
 
 using Xamarin.Forms;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
-using ObroTia.ControlTemplates;
 using Xamarin.Essentials;
 using Xamarin.Forms.Xaml;
 using System.Linq;

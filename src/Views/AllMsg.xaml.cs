@@ -10,7 +10,6 @@ using ObroTia.Utils;
 using ObroTia.Models;
 using Xamarin.Essentials;
 
-using static ObroTia.Utils.Base64;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -10,10 +10,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 
-using System.Drawing.Imaging;
 
 using ObroTia.Models;
-using ObroTia.Utils.Utils_Pic;
 using LeoJHarris.FormsPlugin.Abstractions;
 using ObroTia.Utils;
 using ObroTia.Global;

@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using ObroTia.Utils;
 using AiForms.Effects;
-using Rg.Plugins.Popup.Extensions;
 using ObroTia.Global;
 using ObroTia.Models;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Rg.Plugins.Popup.Extensions;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -12,10 +11,8 @@ using System.Net.Http.Headers;
 using System.Net.Http;
 
 using ObroTia.Models;
-using ObroTia.Views.ChildViews;
 using ObroTia.Utils;
 using ObroTia.Global;
-using ObroTia.Utils.ParameterClause;
 
 using Rg.Plugins.Popup.Services;
 using Plugin.Media;

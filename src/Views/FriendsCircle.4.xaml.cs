@@ -8,6 +8,13 @@ namespace ObroTia.Views
 {
     public partial class FriendsCircle : ContentPage
     {
+        // The controls InitializeComponent creates (the fields a FriendsCircle.xaml would generate).
+        private Button btnShowFriend, btnShowDiscovery;
+        private ImageButton imgbtnAddMoments;
+        private ActivityIndicator aiMomentsLoading;
+        private Label MomentsLoading, NoMoments;
+        private ListView lvFriendMomentsList, lvDiscoveryMomentsList;
+
         /// <summary>
         /// Builds the page in code; both feed lists start hidden behind the loading spinner.
         /// </summary>
@@ -164,8 +171,7 @@ namespace ObroTia.Views
             lvFriendMomentsList.ItemAppearing += lvFriendMomentsList_ItemAppearing;
             lvFriendMomentsList.ItemTapped += lvFriendMomentsList_ItemTapped;
             lvFriendMomentsList.Refreshing += LvFriendMomentsList_Refreshing;
-            var friendMomentsTemplate = new FriendMomentsTemplate { root = this };
-            lvFriendMomentsList.ItemTemplate = new DataTemplate(friendMomentsTemplate.LoadDataTemplate);
+            lvFriendMomentsList.ItemTemplate = new DataTemplate(() => CreateMomentCell(CreateMomentTemplate()));
 
             lvDiscoveryMomentsList = new ListView(ListViewCachingStrategy.RecycleElementAndDataTemplate)
             {
@@ -183,8 +189,7 @@ namespace ObroTia.Views
             lvDiscoveryMomentsList.ItemAppearing += lvDiscoveryMomentsList_ItemAppearing;
             lvDiscoveryMomentsList.ItemTapped += lvDiscoveryMomentsList_ItemTapped;
             lvDiscoveryMomentsList.Refreshing += lvDiscoveryMomentsList_Refreshing;
-            var discoveryMomentsTemplate = new DiscoveryMomentsTemplate { root = this };
-            lvDiscoveryMomentsList.ItemTemplate = new DataTemplate(discoveryMomentsTemplate.LoadDataTemplate);
+            lvDiscoveryMomentsList.ItemTemplate = new DataTemplate(() => CreateMomentCell(CreateDiscoveryMomentTemplate()));
 
             var mainLayout = new StackLayout
             {

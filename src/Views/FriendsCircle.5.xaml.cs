@@ -1,13 +1,13 @@
 using System;
-using ObroTia.ViewModels;
 using ObroTia.Models;
-using ObroTia.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace ObroTia.Views
 {
+#if OTHER_APP_VERSION // the class carries [XamlCompilation] once, in FriendsCircle.xaml.cs
     [XamlCompilation(XamlCompilationOptions.Compile)]
+#endif
     public partial class FriendsCircle : ContentPage
     {
         /// <summary>

@@ -5,17 +5,18 @@ using Xamarin.Forms.Xaml;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using SkiaSharp;
-using ObroTia.Code.Model;
 using Newtonsoft.Json;
-using ObroTia.Code.RequestModel;
 using ImageCircle.Forms.Plugin.Abstractions;
 using CarouselView.FormsPlugin.Abstractions;
 
 namespace ObroTia.Views
 {
+#if OTHER_APP_VERSION // the class carries [XamlCompilation] once, in FriendsCircle.xaml.cs
     [XamlCompilation(XamlCompilationOptions.Compile)]
+#endif
     public partial class FriendsCircle : ContentPage
     {
+#if OTHER_APP_VERSION // another version's constructor (cloud feed); FriendsCircle.xaml.cs has this app's
         /// <summary>
         /// Loads the public feed once on construction, through the cached path when a cached list
         /// exists.
@@ -26,11 +27,12 @@ namespace ObroTia.Views
             // 刷新
             refreshData(false);
         }
+#endif
 
         /// <summary>
         /// 朋友圈动态的单元格
         /// </summary>
-        private ViewCell CreateMomentCell()
+        private ViewCell CreateMomentCell(DataTemplate picTemplate)
         {
             // There are seven columns: 10 | 60 | 60 | 30 | 60 | * | 10. Rows are 50 and 30 for the
             // header, Auto for the text, Auto for the photos, and 40 for the action bar. Column
@@ -146,7 +148,7 @@ namespace ObroTia.Views
                 ShowIndicators = true,
                 IndicatorsTintColor = Color.White,
                 CurrentPageIndicatorTintColor = Color.FromHex("#96C5E3"),
-                ItemTemplate = new DataTemplate(CreatePictureView)
+                ItemTemplate = picTemplate
             };
             cvPics.SetBinding(CarouselViewControl.ItemsSourceProperty, "ImagesList");
             Grid.SetRow(cvPics, 3);
@@ -267,6 +269,8 @@ namespace ObroTia.Views
 
             return new ViewCell { View = grid };
         }
+
+#if OTHER_APP_VERSION // another version's feed and handlers (cloud API); FriendsCircle.xaml.cs/.2/.3 have this app's
 
         /// <summary>
         /// Reloads the feed. With IsEnter false and a cached list already stored under
@@ -676,5 +680,6 @@ namespace ObroTia.Views
             }
 
         }
+#endif
     }
 }

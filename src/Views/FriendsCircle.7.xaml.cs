@@ -1,7 +1,4 @@
-using ObroTia.Common;
-using ObroTia.HelpCommon;
 using ObroTia.Models;
-using ObroTia.ViewModels;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -9,7 +6,9 @@ using Xamarin.Forms.Xaml;
 
 namespace ObroTia.Views
 {
+#if OTHER_APP_VERSION // the class carries [XamlCompilation] once, in FriendsCircle.xaml.cs
     [XamlCompilation(XamlCompilationOptions.Compile)]
+#endif
     public partial class FriendsCircle : ContentPage
     {
         private DataTemplate CreateMomentTemplate()

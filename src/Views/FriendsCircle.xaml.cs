@@ -1,4 +1,3 @@
-using Rg.Plugins.Popup.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -11,13 +10,10 @@ using ObroTia.Global;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ObroTia.Service;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ObroTia.Views.Popup;
 using System.Timers;
-using ObroTia.DAL;
 
 namespace ObroTia.Views
 {

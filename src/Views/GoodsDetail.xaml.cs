@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ObroTia.Global;
 using Xamarin.Forms.Internals;
-using ObroTia.Utilities;
 using Stormlion.PhotoBrowser;
 using ImageCircle.Forms.Plugin.Abstractions;
 using Xamarin.Essentials;

@@ -22,6 +22,9 @@ namespace ObroTia.Views
     /// </summary>
     public partial class Home : ContentPage
     {
+        // Battery and mode-switch polls; nothing else creates them, the constructor wires them.
+        Timer tmrBattery = new Timer(), tmrSwitchHome = new Timer(), tmrSwitchWalk = new Timer(), tmrSwitchTrack = new Timer();
+
         /// <summary>
         /// 显示设备状态
         /// </summary>
@@ -355,7 +358,7 @@ namespace ObroTia.Views
                            if (int.Parse(BleUtils.CurrBATTERY) <= 5)
                            {
                                lblBattery.Text = "电量不足";
-                               btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery_low.png", null);
+                               btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery_low.png", typeof(Home).Assembly);
                                tmrBattery.Enabled = false;
                            }
                            else
@@ -363,12 +366,12 @@ namespace ObroTia.Views
                                lblBattery.Text = BleUtils.CurrBATTERY + "%";
                                if (int.Parse(BleUtils.CurrBATTERY) > 90)
                                {
-                                   btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery_full.png", null);
+                                   btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery_full.png", typeof(Home).Assembly);
                                }
                                if (int.Parse(BleUtils.CurrBATTERY) > 5
                                    && int.Parse(BleUtils.CurrBATTERY) <= 90)
                                {
-                                   btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery.png", null);
+                                   btnBattery.Source = ImageSource.FromResource("ObroTia.Images.battery.png", typeof(Home).Assembly);
                                }
                                tmrBattery.Enabled = false;
                            }

@@ -6,6 +6,15 @@ namespace ObroTia.Views {
     
     public partial class Home : ContentPage {
         
+        // The named controls that InitializeComponent assigns (the fields a Home.xaml would generate).
+        private global::Xamarin.Forms.Grid gdAddPet, gdPet;
+        private global::ButtonCircle.FormsPlugin.Abstractions.CircleButton btnAddPet;
+        private global::ImageCircle.Forms.Plugin.Abstractions.CircleImage imgPetHead;
+        private global::Xamarin.Forms.Label lblPetName, lblConnected, lblBattery, lblGoodsLoading, lblPetEncycLoading;
+        private global::Xamarin.Forms.Button btnConnect, btnTrack, btnHomeStatus, btnWalkStatus, btnTrackStatus, btnMorePetEncyc;
+        private global::Xamarin.Forms.ImageButton btnBattery, Goods1, Goods2, Goods3, Goods4, Goods5, Goods6, Goods7, Goods8;
+        private global::Xamarin.Forms.ListView lvPetEncycList;
+        
         /// <summary>
         /// Builds the page in code; both pet grids start hidden.
         /// </summary>
@@ -604,16 +613,27 @@ namespace ObroTia.Views {
             lvpetencylist.SelectionMode = global::Xamarin.Forms.ListViewSelectionMode.None;
             lvpetencylist.SeparatorColor = new global::Xamarin.Forms.Color(0.800000011920929, 0.800000011920929, 0.800000011920929, 1);
             lvpetencylist.ItemTapped += new System.EventHandler<Xamarin.Forms.ItemTappedEventArgs>(this.lvPetEncycList_ItemTapped);
-            PetEncycItemTemplateLoader itemTemplateLoader = new PetEncycItemTemplateLoader();
-            itemTemplateLoader.parentValues = new object[] {
-                lvpetencyitemtemplate,
-                lvpetencylist,
-                petEncyc,
-                scrollPetEncyc,
-                contentStackLayout,
-                this};
-            itemTemplateLoader.root = this;
-            ((global::Xamarin.Forms.Internals.IDataTemplate)lvpetencyitemtemplate).LoadTemplate = new global::System.Func<object>(itemTemplateLoader.LoadDataTemplate);
+            // The article row, as AllPetEncyc.xaml has it: the title picture and the title.
+            lvpetencyitemtemplate = new global::Xamarin.Forms.DataTemplate(() => {
+                global::Xamarin.Forms.Grid grid = new global::Xamarin.Forms.Grid();
+                grid.ColumnDefinitions.Add(new global::Xamarin.Forms.ColumnDefinition { Width = 90 });
+                grid.ColumnDefinitions.Add(new global::Xamarin.Forms.ColumnDefinition { Width = global::Xamarin.Forms.GridLength.Star });
+                grid.ColumnDefinitions.Add(new global::Xamarin.Forms.ColumnDefinition { Width = global::Xamarin.Forms.GridLength.Star });
+                grid.RowDefinitions.Add(new global::Xamarin.Forms.RowDefinition { Height = 40 });
+                grid.RowDefinitions.Add(new global::Xamarin.Forms.RowDefinition { Height = 40 });
+                global::Xamarin.Forms.ImageButton btntitlepic = new global::Xamarin.Forms.ImageButton { Margin = 0, Aspect = global::Xamarin.Forms.Aspect.AspectFill, WidthRequest = 70, HeightRequest = 70 };
+                btntitlepic.SetBinding(global::Xamarin.Forms.ImageButton.SourceProperty, new global::Xamarin.Forms.Binding("TitlePic"));
+                global::Xamarin.Forms.Frame frame = new global::Xamarin.Forms.Frame { Margin = new global::Xamarin.Forms.Thickness(10, 0, 0, 0), HasShadow = false, WidthRequest = 70, HeightRequest = 70, CornerRadius = 5, HorizontalOptions = global::Xamarin.Forms.LayoutOptions.Center, VerticalOptions = global::Xamarin.Forms.LayoutOptions.Center, Padding = 0, BorderColor = global::Xamarin.Forms.Color.Transparent, Content = btntitlepic };
+                global::Xamarin.Forms.Grid.SetRowSpan(frame, 2);
+                grid.Children.Add(frame);
+                global::Xamarin.Forms.Label lbltitle = new global::Xamarin.Forms.Label { Margin = new global::Xamarin.Forms.Thickness(15, 0, 0, 0), TextColor = global::Xamarin.Forms.Color.FromHex("#454545"), FontAttributes = global::Xamarin.Forms.FontAttributes.Bold, FontSize = 15, HorizontalOptions = global::Xamarin.Forms.LayoutOptions.FillAndExpand, VerticalOptions = global::Xamarin.Forms.LayoutOptions.Center, BackgroundColor = global::Xamarin.Forms.Color.Transparent };
+                lbltitle.SetBinding(global::Xamarin.Forms.Label.TextProperty, new global::Xamarin.Forms.Binding("EncycTitle"));
+                global::Xamarin.Forms.Grid.SetRowSpan(lbltitle, 2);
+                global::Xamarin.Forms.Grid.SetColumn(lbltitle, 1);
+                global::Xamarin.Forms.Grid.SetColumnSpan(lbltitle, 2);
+                grid.Children.Add(lbltitle);
+                return new global::Xamarin.Forms.ViewCell { View = grid };
+            });
             lvpetencylist.ItemTemplate = lvpetencyitemtemplate;
             petEncyc.Children.Add(lvpetencylist);
             scrollPetEncyc.Content = petEncyc;

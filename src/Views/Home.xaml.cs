@@ -274,7 +274,7 @@ namespace ObroTia.Views
 
         async void BtnTestDevice_Clicked(System.Object sender, System.EventArgs e)
         {
-            await Navigation.PushModalAsync(new BindDevice());
+            await Navigation.PushModalAsync(new AddDevice());
         }
 
         /// <summary>

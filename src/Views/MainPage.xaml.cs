@@ -2,7 +2,6 @@ using System;
 
 using ObroTia.Utils;
 using ObroTia.Global;
-using ObroTia.Services;
 
 using Xamarin.Forms;
 using Xamarin.Essentials;

@@ -16,11 +16,9 @@ using SkiaSharp.Views.Forms;
 using System.Runtime.CompilerServices;
 using ObroTia.Global;
 
-using ObroTia.Services;
 
 using CarouselView.FormsPlugin.Abstractions;
 using Plugin.Permissions;
-using Rg.Plugins.Popup.Extensions;
 
 using Plugin.Media;
 using Plugin.Media.Abstractions;

@@ -3,7 +3,6 @@ using System.Runtime.Serialization.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Collections.ObjectModel;
-using Rg.Plugins.Popup.Extensions;
 using System.Net.Http;
 using Xamarin.Essentials;
 using Newtonsoft.Json.Linq;

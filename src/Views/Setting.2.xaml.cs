@@ -1,14 +1,15 @@
 using ImageCircle.Forms.Plugin.Abstractions;
 using System;
-using ObroTia.Model;
 using Xamarin.Forms;
 
 namespace ObroTia.Views
 {
 	public partial class Setting : ContentPage
 	{
+#if OTHER_APP_VERSION // from another version of the app: these fields serve only its code below
 		UserInfo _UserInfo;
 		string HeadImgName = "";//头像名称不带后缀
+#endif
 
 		CircleImage btnMyHead;
 		Button btnNickName;
@@ -26,10 +27,12 @@ namespace ObroTia.Views
 		Button btnTutorial;
 		Button btnAbout;
 
+#if OTHER_APP_VERSION // from another version of the app: Setting.xaml.cs holds this page's constructor
 		public Setting ()
 		{
 			InitializeComponent ();
 		}
+#endif
 
 		private void InitializeComponent()
 		{
@@ -54,7 +57,7 @@ namespace ObroTia.Views
 			tipsBoxStyle.Setters.Add(new Setter { Property = VisualElement.OpacityProperty, Value = 1d });
 			tipsBoxStyle.Setters.Add(new Setter { Property = Grid.ColumnSpacingProperty, Value = 0d });
 			tipsBoxStyle.Setters.Add(new Setter { Property = Grid.RowSpacingProperty, Value = 0d });
-			tipsBoxStyle.Setters.Add(new Setter { Property = Layout.IsClippedToBoundsProperty, Value = true });
+			tipsBoxStyle.Setters.Add(new Setter { Property = Xamarin.Forms.Layout.IsClippedToBoundsProperty, Value = true });
 			Resources.Add("TipsBoxStyle", tipsBoxStyle);
 
 			Title = "设置";
@@ -388,6 +391,7 @@ namespace ObroTia.Views
 			return line;
 		}
 
+#if OTHER_APP_VERSION // from another version of the app: Setting.xaml.cs holds this page's OnAppearing and click handlers
 		protected override void OnAppearing ()
 		{
 			base.OnAppearing ();
@@ -535,5 +539,6 @@ namespace ObroTia.Views
 		{
 			Navigation.PushAsync (new AboutUs());
 		}
+#endif
 	}
 }

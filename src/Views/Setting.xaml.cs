@@ -250,7 +250,7 @@ namespace ObroTia.Views
         }
         private async void BtnAccountSecurity_Clicked(object sender, EventArgs e)
         {
-            await Navigation.PushModalAsync(new SettingUserAccount());
+            await Navigation.PushModalAsync(new ResetPassword());
         }
         private async void BtnTutorial_Clicked(object sender, EventArgs e)
         {

@@ -88,7 +88,7 @@ namespace ObroTia.Views
                     JObject obj = new JObject();
                     obj.Add("PhoneNumber", phonenuber);
                     obj.Add("ElectronicFenceRadius", radius);
-                    Boolean bresult = WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj);
+                    Boolean bresult = (bool)WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj)["IsSuccess"];
                 }
             }
             else
@@ -103,7 +103,7 @@ namespace ObroTia.Views
                     JObject obj = new JObject();
                     obj.Add("PhoneNumber", phonenuber);
                     obj.Add("ElectronicFenceRadius", "0");
-                    Boolean bresult = WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj);
+                    Boolean bresult = (bool)WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj)["IsSuccess"];
                 }
             }
             // Other screens are notified after both the on and the off branch.
@@ -124,7 +124,7 @@ namespace ObroTia.Views
                 JObject obj = new JObject();
                 obj.Add("PhoneNumber", phonenuber);
                 obj.Add("ElectronicFenceRadius", radius);
-                Boolean bresult = WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj);
+                Boolean bresult = (bool)WebAPI.CallPostWebAPI("UpdateUserElectronicFenceRadius", "POST", obj)["IsSuccess"];
             }
 
         }

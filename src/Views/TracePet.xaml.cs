@@ -10,7 +10,6 @@ using SkiaSharp;
 using ButtonCircle.FormsPlugin.Abstractions;
 
 using ImageCircle.Forms.Plugin.Abstractions;
-using Rg.Plugins.Popup.Extensions;
 
 using Stormlion.PhotoBrowser;
 
@@ -32,9 +31,7 @@ using System.Net.Http;
 using Xamarin.Essentials;
 
 
-using ObroTia.Model;
 
-using ObroTia.UIControl;
 
 using Newtonsoft.Json;
 using Xamarin.Forms.MultiSelectListView;
@@ -42,7 +39,6 @@ using System.Net.NetworkInformation;
 
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
-using ObroTia.Tools;
 
 namespace ObroTia.Views
 {
