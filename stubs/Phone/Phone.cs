@@ -11,14 +11,15 @@ using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
-namespace ObroTia.Phone
+namespace ObroTia.PhoneHost
 {
     public class Phone
     {
-        /// <summary>Settings read from the environment before the app starts; unset ones keep the code's defaults.</summary>
+        /// <summary>Settings read from the environment before the app starts (one line each); unset ones keep the code's defaults.</summary>
         public static readonly (string Name, Action<string> Apply)[] Settings =
         {
             ("OBROTIA_API_URL", v => ObroTia.App.WebAPIURL = v),
+            ("OBROTIA_DEVICE_SERVER_URL", v => ObroTia.App.DeviceServerURL = v),
         };
 
         static UiThread ui;
@@ -71,6 +72,7 @@ namespace ObroTia.Phone
                 Device.Info = new PhoneDeviceInfo();
                 Device.SetIdiom(TargetIdiom.Phone);
                 DependencyService.Register<ISystemResourcesProvider, SystemResources>();
+                // src/DependencyServices' interfaces are resolved nowhere in src (no DependencyService.Get), so none is registered.
                 MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, "Xamarin.SendAlert", (p, a) => Current?.Dialogs.Add(a));
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(subscriber, "Xamarin.ShowActionSheet", (p, a) => Current?.Dialogs.Add(a));
             });
@@ -81,7 +83,7 @@ namespace ObroTia.Phone
         void Crash(Exception e)
         {
             Console.Error.WriteLine("[phone] crash: " + e);
-            Notice($"crash: {e.GetType().Name}: {e.Message}");
+            Notice($"crash: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message}");
         }
 
         void Notice(string text)
@@ -172,18 +174,23 @@ namespace ObroTia.Phone
             var top = Shown().Last();
             var e = Names(top).FirstOrDefault(kv => kv.Value == name).Key ?? top.FindByName<Element>(name)
                 ?? throw new PhoneException($"no control named {name} on {Describe(top)}");
-            if (!Visible(e)) throw new PhoneException(name + " is not on screen");
+            if (!Visible(e, top) || e is ToolbarItem t && !Toolbar(Shown()).Contains(t)) throw new PhoneException(name + " is not on screen");
             return e;
         }
+
+        /// <summary>Android shows toolbar items only in the bar of a NavigationPage, for its current page.</summary>
+        static IEnumerable<ToolbarItem> Toolbar(List<Page> chain) =>
+            chain.Where(p => p.Parent is NavigationPage).SelectMany(p => p.ToolbarItems);
 
         static Element Named(View root, string name) =>
             root.FindByName<Element>(name) ?? throw new PhoneException("no control named " + name + " in that row");
 
-        static bool Visible(Element e)
+        /// <summary>On the top page, and neither it nor any layout it is in hidden.</summary>
+        static bool Visible(Element e, Page top)
         {
-            for (; e != null && !(e is Page); e = e.Parent)
+            for (; e != null && e != top; e = e.Parent)
                 if (e is VisualElement v && !v.IsVisible) return false;
-            return true;
+            return e == top;
         }
 
         static void Tap(Element e)
@@ -275,14 +282,13 @@ namespace ObroTia.Phone
             setResult();
         }
 
-        // Android's back key: a dialog is cancelled; else the top popup, then the pages, may handle it;
-        // else the top modal page is popped; at the bottom the app goes to the background.
+        // Android's back key: a dialog is cancelled, else the top popup closes, else the pages may handle it
+        // (a modal page pops itself), else the top modal page is popped; at the bottom the app goes to the background.
         void Back()
         {
             if (Dialogs.LastOrDefault() is AlertArguments a) { Answer(() => a.SetResult(false)); return; }
             if (Dialogs.LastOrDefault() is ActionSheetArguments s) { Answer(() => s.SetResult(s.Cancel)); return; }
-            var popups = PopupNavigation.Instance.PopupStack;
-            if (popups.Count > 0) { if (!popups[popups.Count - 1].SendBackButtonPressed()) _ = PopupNavigation.Instance.PopAsync(); return; }
+            if (PopupNavigation.Instance.PopupStack.Count > 0) { _ = PopupNavigation.Instance.PopAsync(); return; } // no popup here keeps the key
             if (Shown()[0].SendBackButtonPressed()) return;
             if (App.NavigationProxy.ModalStack.Count > 0) { _ = App.NavigationProxy.PopModalAsync(); return; }
             asleep = true;
@@ -295,6 +301,7 @@ namespace ObroTia.Phone
         void Tab(string which)
         {
             var tabs = Shown().OfType<TabbedPage>().LastOrDefault() ?? throw new PhoneException("no tabs on screen");
+            if (PopupNavigation.Instance.PopupStack.Count > 0) throw new PhoneException("a popup covers the tabs");
             tabs.CurrentPage = tabs.Children.FirstOrDefault(c => c.Title == which)
                 ?? (int.TryParse(which, out int i) && i >= 0 && i < tabs.Children.Count ? tabs.Children[i]
                 : throw new PhoneException("no tab " + which));
@@ -316,9 +323,9 @@ namespace ObroTia.Phone
             if (tabs != null && !(top is Rg.Plugins.Popup.Pages.PopupPage))
                 sb.AppendLine("tabs: " + string.Join(" | ", tabs.Children.Select((c, i) => (c == tabs.CurrentPage ? "*" : "") + i + " " + c.Title)));
             var names = Names(top);
-            foreach (var item in chain.SelectMany(p => p.ToolbarItems).Distinct())
-                sb.AppendLine($"toolbar {names.GetValueOrDefault(item, "")} [{item.Text}]");
-            Print(sb, top, names, "");
+            foreach (var item in Toolbar(chain))
+                sb.AppendLine($"toolbar: {names.GetValueOrDefault(item, "")} [{item.Text}]");
+            Print(sb, top, names);
             foreach (var d in Dialogs)
                 sb.AppendLine(d is AlertArguments a ? $"!! alert: {a.Title} | {a.Message} | {Buttons(a.Accept, a.Cancel)}"
                     : d is ActionSheetArguments s ? $"!! sheet: {s.Title} | {Buttons(s.Buttons.Append(s.Destruction).Append(s.Cancel).ToArray())}" : "");
@@ -329,7 +336,7 @@ namespace ObroTia.Phone
 
         static string Buttons(params string[] texts) => string.Join(" ", texts.Where(t => t != null).Select(t => $"[{t}]"));
 
-        static string Describe(Page p) => $"{p.Title} ({p.GetType().Name})";
+        static string Describe(Page p) => string.IsNullOrEmpty(p.Title) ? p.GetType().Name : $"{p.Title} ({p.GetType().Name})";
 
         /// <summary>Named elements of a page: the fields of its class that hold elements (XAML makes one per x:Name).</summary>
         static Dictionary<Element, string> Names(Element page)
@@ -342,25 +349,25 @@ namespace ObroTia.Phone
             return names;
         }
 
-        void Print(StringBuilder sb, Element e, Dictionary<Element, string> names, string indent)
+        static void Print(StringBuilder sb, Element e, Dictionary<Element, string> names)
         {
             if (e is VisualElement v && !v.IsVisible) return;
-            if (names.TryGetValue(e, out string name)) sb.AppendLine($"{indent}{name}: {Value(e)}");
+            if (names.TryGetValue(e, out string name)) sb.AppendLine($"{name}: {Value(e)}");
             if (e is ListView list)
                 for (int i = 0; i < list.TemplatedItems.Count; i++)
-                    sb.AppendLine($"{indent}  [{i}] {RowText(list.TemplatedItems[i])}");
+                    sb.AppendLine($"  [{i}] {RowText(list.TemplatedItems[i])}");
             else if (e is TableView table)
             {
                 foreach (var cell in table.Root.SelectMany(section => section))
-                    if (cell is ViewCell vc) Print(sb, vc.View, names, indent);
-                    else if (names.TryGetValue(cell, out name)) sb.AppendLine($"{indent}{name}: {Value(cell)}");
+                    if (cell is ViewCell vc) Print(sb, vc.View, names);
+                    else if (names.TryGetValue(cell, out name)) sb.AppendLine($"{name}: {Value(cell)}");
             }
             else
                 foreach (var child in ((IElementController)e).LogicalChildren.ToList())
-                    if (!(child is Page)) Print(sb, child, names, indent);
+                    if (!(child is Page)) Print(sb, child, names);
         }
 
-        string RowText(Cell cell)
+        static string RowText(Cell cell)
         {
             if (!(cell is ViewCell vc)) return Value(cell);
             var parts = new List<string>();

@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
-namespace ObroTia.Phone
+namespace ObroTia.PhoneHost
 {
     public class PlatformServices : IPlatformServices
     {
@@ -51,7 +51,7 @@ namespace ObroTia.Phone
 
         public Color GetNamedColor(string name) => Color.Default;
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
-        public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("no isolated storage on this phone");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new AppStorage();
         public void OpenUriAction(Uri uri) => UriOpened?.Invoke(uri);
         public void QuitApplication() => Quit?.Invoke();
 
@@ -61,6 +61,20 @@ namespace ObroTia.Phone
             string text = (view as Label)?.Text ?? (view as Button)?.Text ?? (view as Entry)?.Text ?? "";
             return new SizeRequest(new Size(Math.Min(widthConstraint, 8 * text.Length + 16), 40));
         }
+    }
+
+    /// <summary>The app's private storage (Forms keeps its image cache there): a folder in the temp directory.</summary>
+    class AppStorage : IIsolatedStorageFile
+    {
+        static readonly string root = Path.Combine(Path.GetTempPath(), "ObroTia-phone-storage");
+        static string At(string path) => Path.Combine(root, path);
+        public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(At(path)));
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(At(path)));
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(At(path)));
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(At(path))));
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) =>
+            Task.FromResult<Stream>(new FileStream(At(path), mode, access, share));
     }
 
     /// <summary>Drives Forms' animations at 60 frames a second on the UI thread.</summary>

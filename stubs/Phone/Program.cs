@@ -2,7 +2,7 @@
 // from standard input (tap, type, pick, row, rowtap, menu, refresh, choose, back, tab, wait, quit) and prints the screen again.
 using System;
 
-namespace ObroTia.Phone
+namespace ObroTia.PhoneHost
 {
     public static class Program
     {
@@ -12,14 +12,22 @@ namespace ObroTia.Phone
             var phone = Phone.Start();
             Console.Write(phone.Screen());
             string line;
-            while (!phone.Quit && (line = Console.ReadLine()) != null)
+            // The prompt "\n> " ends each screen: the phone waits for the next command there.
+            while (!phone.Quit && Prompt() && (line = Console.ReadLine()) != null)
             {
+                if (Console.IsInputRedirected) Console.WriteLine(line.Trim());
                 if (line.Trim() == "" || line.TrimStart().StartsWith("#")) continue;
-                Console.WriteLine("> " + line.Trim());
                 try { Console.Write(phone.Do(line)); }
                 catch (PhoneException e) { Console.WriteLine("?? " + e.Message); }
             }
             return 0;
+        }
+
+        static bool Prompt()
+        {
+            Console.Write("\n> ");
+            Console.Out.Flush();
+            return true;
         }
     }
 }

@@ -2,11 +2,10 @@
 // Device.BeginInvokeOnMainThread come back to the one thread the app's pages live on.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 
-namespace ObroTia.Phone
+namespace ObroTia.PhoneHost
 {
     public class UiThread : SynchronizationContext
     {
