@@ -277,7 +277,7 @@ namespace ObroTia.Views
             }
 
             //调用API
-            string url = String.Format("http://203.0.113.10:8000/app/device/{0}", oPetdogDeviceModel.IMEI);
+            string url = String.Format(App.DeviceServerURL + "app/device/{0}", oPetdogDeviceModel.IMEI);
 
             var JObjectForDeviceConfig = new JObject();
             JObjectForDeviceConfig.Add("bleAddr", BleUtils.CurrMACADDRESS);
@@ -372,7 +372,7 @@ namespace ObroTia.Views
         private async void BtnUnbindDevice_Clicked(object sender, EventArgs e)
         {
             //调用API
-            string url = String.Format("http://203.0.113.10:8000/app/device/{0}", BleUtils.CurrIMEI);
+            string url = String.Format(App.DeviceServerURL + "app/device/{0}", BleUtils.CurrIMEI);
 
             var JObjectDeviceConfig = new JObject();
 

@@ -247,7 +247,7 @@ namespace ObroTia.Views
                     StringContent picDir = new StringContent("pet/" + strPetID);
                     form.Add(picDir, "PicDir");
 
-                    var response = await httpClient.PostAsync("http://pet.example/api/UploadHeadPic/", form);
+                    var response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
 
                     // The preview switches to the server copy without checking the upload
                     // response, so a failed upload leaves a path with no file behind it.

@@ -79,7 +79,7 @@ namespace ObroTia.Views
                     string curStuID = Preferences.Get("UserID", "");
                     StringContent stuIDContent = new StringContent("user/" + curStuID);
                     irFormContent.Add(stuIDContent, "PicDir");
-                    await httpClient.PostAsync("http://api.example/api/UploadHeadPic/", irFormContent);
+                    await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", irFormContent);
 
                     string currentUserPhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
                     JObject jsonParam = new JObject();

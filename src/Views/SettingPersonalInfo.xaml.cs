@@ -219,7 +219,7 @@ namespace ObroTia.Views
                 string strUserID = Preferences.Get("UserID", "");
                 var fileName = new StringContent("user/"+ strUserID);    //自己服务器的文件夹名称
                 form.Add(fileName, "PicDir");
-                var response = await httpClient.PostAsync("http://pet.example/api/UploadHeadPic/", form);
+                var response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
 
                 UserHeadPic.Source = "http://pet.example/Upload/user/" + strUserID + "/" + strPicName + ".jpg";
 

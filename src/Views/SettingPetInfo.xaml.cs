@@ -453,7 +453,7 @@ namespace ObroTia.Views
             }
 
             //绑定设备
-            string strApiUrl = "http://203.0.113.10:8000/app/device/" + oPetdogDeviceModel.IMEI;
+            string strApiUrl = App.DeviceServerURL + "app/device/" + oPetdogDeviceModel.IMEI;
 
             
             JObject oParamJObject = new JObject();
@@ -670,7 +670,7 @@ namespace ObroTia.Views
                  multiContent.Add(fileRelateContent, "PicDir");
 
 
-                await httpClient.PostAsync("http://pet.example/api/UploadHeadPic/", multiContent);
+                await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", multiContent);
 
 
                  PetHeadPic.Source = "http://pet.example/upload/pet/" + strPetID + "/" + strPicName + ".jpg";
