@@ -14,6 +14,8 @@ namespace ObroTia
         public static string WebAPIURL = "http://pet.example/api/";
         // The collar vendor's device server (app/device/{IMEI}); the phone stand-in points it at this machine.
         public static string DeviceServerURL = "http://203.0.113.10:8000/";
+        // The company's web pages (PetWalkMap.aspx, the map tab's page); the phone stand-in points it at this machine.
+        public static string WebURL = "https://pet.example/";
 
         public App()
         {

@@ -233,6 +233,7 @@ namespace ObroTia.Views
 
         async void NaviBack()
         {
+            MessagingCenter.Send<AllFriendRequest>(this, "BackToMsg");
             await Navigation.PopModalAsync();
         }
         /// <summary>

@@ -133,8 +133,8 @@ namespace ObroTia.Views
                                                              "?LoginName=" + ToAccount);
                                                      
 
-            // Only the exact text "[]" counts as no chats; in that case the friend-request and
-            // comment summaries are never fetched, so they are not shown either.
+            // Only the exact text "[]" counts as no chats; the friend-request and comment
+            // summaries below are still added.
             if (sGetMsgList == "[]")
             {
                 NoMsg.IsVisible = true;
@@ -145,7 +145,6 @@ namespace ObroTia.Views
                 aiMsgLoading.IsVisible = false;
                 MsgLoading.IsVisible = false;
                 lvMsgList.IsRefreshing = false;
-                return;
             }
             else
             {
@@ -401,8 +400,8 @@ namespace ObroTia.Views
             aiMsgLoading.IsRunning = false;
             aiMsgLoading.IsVisible = false;
             MsgLoading.IsVisible = false;
-            NoMsg.IsVisible = false;
-            lvMsgList.IsVisible = true;
+            NoMsg.IsVisible = AppGlobalState.MsgModelList.Count == 0;
+            lvMsgList.IsVisible = !NoMsg.IsVisible;
 
             // This flag is only ever set here; nothing shown reads it.
             G_bNeverLoaded = false;
@@ -542,6 +541,8 @@ namespace ObroTia.Views
 
             string item = mi.CommandParameter as string;
 
+            // 登录者的手机号（构造时可能还未登录）
+            G_PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
             JObject joParam = new JObject();
             joParam.Add("Oneself", G_PhoneNumber);
             joParam.Add("Other", item);

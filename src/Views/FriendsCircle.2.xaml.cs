@@ -94,6 +94,9 @@ namespace ObroTia.Views
             {
                 NoMoments.IsVisible = true;
                 lvDiscoveryMomentsList.IsVisible = false;
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -561,7 +564,7 @@ namespace ObroTia.Views
                     ImagesList = PicList,
                 };
 
-                AppGlobalState.DiscoveryMomentsModelList.Add(objMomentsModel);
+                AppGlobalState.DiscoveryMomentsModelList.Insert(i, objMomentsModel);
             }
 
             if (Moments.Count > 0)
@@ -613,7 +616,7 @@ namespace ObroTia.Views
                     SwithMomentsPanel("Friends");
                 }
                 LoadNewFriendMoments(G_LastNewMsgTime);
-                lvFriendMomentsList.ScrollTo(AppGlobalState.MomentsModelList.First<MomentsModel>(), ScrollToPosition.Start, true);
+                lvFriendMomentsList.ScrollTo(AppGlobalState.MomentsModelList.FirstOrDefault<MomentsModel>(), ScrollToPosition.Start, true);
 
                 AppGlobalState.pTimerNewMomentsAdded.Enabled = false;
             });

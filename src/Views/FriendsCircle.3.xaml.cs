@@ -68,7 +68,7 @@ namespace ObroTia.Views
             ImageButton imgbtnLikeIt = (ImageButton)sender;
             // The heart icon is set before any web call, so it shows as liked even when the lookup
             // or AddRemark request does not succeed.
-            imgbtnLikeIt.Source = ImageSource.FromResource("ObroTia.Images.heart.png");
+            imgbtnLikeIt.Source = ImageSource.FromFile("heart.png");
             string strMomentsID = imgbtnLikeIt.CommandParameter.ToString();
             LikeIt(strMomentsID);
 

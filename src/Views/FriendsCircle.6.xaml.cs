@@ -267,6 +267,15 @@ namespace ObroTia.Views
             btnRemark.Clicked += BtnRemark_Clicked;
             grid.Children.Add(btnRemark);
 
+            // The controls' names in the cell (x:Name in a XAML template), in its own name scope as CreateMomentTemplate does.
+            var scope = new Xamarin.Forms.Internals.NameScope();
+            Xamarin.Forms.Internals.NameScope.SetNameScope(grid, scope);
+            foreach (var (strName, view) in new (string, View)[] { ("btnHead", btnHead), ("imgbtnRemark", imgbtnRemark), ("imgbtnLikeIt", imgbtnLikeIt), ("btnRemark", btnRemark) })
+            {
+                ((Xamarin.Forms.Internals.INameScope)scope).RegisterName(strName, view);
+                view.StyleId = strName;
+            }
+
             return new ViewCell { View = grid };
         }
 

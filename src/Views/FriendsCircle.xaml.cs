@@ -146,6 +146,9 @@ namespace ObroTia.Views
             {
                 NoMoments.IsVisible = true;
                 lvFriendMomentsList.IsVisible = false;
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -486,8 +489,9 @@ namespace ObroTia.Views
 
             NoMoments.IsVisible = false;
             lvFriendMomentsList.IsVisible = true;
+            lvFriendMomentsList.ItemsSource = AppGlobalState.MomentsModelList;
             JArray oMomentsArray = (JArray)JsonConvert.DeserializeObject(JsonStringData);
-            for (int i = 0; i < oMomentsArray.Count; i++) // 往容器里加入新数据
+            for (int i = oMomentsArray.Count - 1; i >= 0; i--) // 往容器里加入新数据（最新的最后插到最上面）
             {
                 // 根据用户手机号码获取用户名，用户头像文件名
                 string PhoneNumber = oMomentsArray[i]["PhoneNumber"].ToString();

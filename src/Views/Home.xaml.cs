@@ -297,6 +297,9 @@ namespace ObroTia.Views
                 lblConnected.IsVisible = true;
                 btnBattery.IsVisible = true;
                 lblBattery.IsVisible = true;
+                // The battery and mode buttons talk to the collar stored here, as PetList's 设为活跃 stores it.
+                Xamarin.Essentials.Preferences.Set("CurrDeviceGUID", petJObject["DeviceSN"].ToString());
+                Xamarin.Essentials.Preferences.Set("CurrDeviceIMEI", petJObject["DeviceIMEI"].ToString());
             }
             else
             {

@@ -37,9 +37,8 @@ namespace ObroTia.Views
             // Blocks the constructing thread in a busy loop until the network reports available.
             while (!ObroTia.Utils.NetworkUtils.IsNetworkAvailable()) { }
 
-			// When not logged in, no map is loaded and no subscriptions are made.
-			if (!Preferences.Get("UserLogin", false)) return;
-			LoadMyMapInfo();
+			// When not logged in, no map is loaded until the login's "LoadMyMapInfo" below.
+			if (Preferences.Get("UserLogin", false)) LoadMyMapInfo();
 
 			// This handler repeats LoadMyMapInfo for a login that happens after the page is built.
 			// Each run adds another Elapsed and DeviceConnectionLost handler to the shared global
@@ -48,7 +47,7 @@ namespace ObroTia.Views
 				string strPhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 				
 				G_PhoneNumber = strPhoneNumber;
-				string MapUrl = "https://pet.example/PetWalkMap.aspx?PhoneNumber=" + strPhoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
+				string MapUrl = App.WebURL + "PetWalkMap.aspx?PhoneNumber=" + strPhoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
 				webView.Source = MapUrl;
 
 				// 启动定位
@@ -90,10 +89,10 @@ namespace ObroTia.Views
 					btnStealth.Source = ImageSource.FromResource("ObroTia.Images.show.png");
 				}
 			});
-			// Handlers are detached before restarting, so they are not attached twice. The Start
-			// methods only listen and reattach when the locator is not already listening, so a
-			// running locator keeps its old interval and loses its handlers.
+			// The locator is stopped (and its handlers detached) first, so the Start methods listen
+			// again at the new interval and attach the handlers once.
 			MessagingCenter.Subscribe<SettingPositionFrequency>(this, "PositionFrequencyChanged", async (sender) => {
+				await StopPosition();
 				if (Preferences.Get("LowPowerMode", false))
 				{
 					CrossGeolocator.Current.PositionChanged -= CrossGeolocator_PositionChanged;
@@ -181,7 +180,7 @@ namespace ObroTia.Views
 			G_PhoneNumber = strPhoneNumber;
 			// The V tick value makes each map URL unique, so the WebView does not show a cached
 			// page.
-			string MapUrl = "https://pet.example/PetWalkMap.aspx?PhoneNumber=" + G_PhoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
+			string MapUrl = App.WebURL + "PetWalkMap.aspx?PhoneNumber=" + G_PhoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
 			webView.Source = MapUrl;
 
 			// 启动定位
@@ -450,7 +449,7 @@ namespace ObroTia.Views
 		{
 			// 重新加载网页
 			string phoneNumber = Preferences.Get("LoginUser_PhoneNumber", "00000000000");
-			string MapUrl = "https://pet.example/PetWalkMap.aspx?PhoneNumber=" + phoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
+			string MapUrl = App.WebURL + "PetWalkMap.aspx?PhoneNumber=" + phoneNumber + "&V=" + DateTime.Now.Ticks.ToString();
 
 			webView.Source = MapUrl;
 			webView.Reload();

@@ -31,6 +31,10 @@ namespace ObroTia.Views
         {
             if (Preferences.Get("UserLogin", false) == true)
             {
+                // Logged in by UserRegister: the tabs load the user as after a login.
+                MessagingCenter.Send(this, "UserLogin");
+                MessagingCenter.Send(this, "LoadFriendsMoments");
+                MessagingCenter.Send(this, "LoadMyMapInfo");
                 await Navigation.PopModalAsync();
                 return;
             }
@@ -101,7 +105,7 @@ namespace ObroTia.Views
                 Preferences.Set("Gender", returnedJObject["Gender"].ToString());
                 Preferences.Set("Labels", returnedJObject["Labels"].ToString());
                 Preferences.Set("ElectronicFenceRadius", returnedJObject["ElectronicFenceRadius"].ToString());
-                Preferences.Set("LowerPowerMode", (bool)returnedJObject["LowerPowerMode"]);
+                Preferences.Set("LowPowerMode", (bool)returnedJObject["LowerPowerMode"]);
                 Preferences.Set("CurrentGeoPos", returnedJObject["CurrentGeoPos"].ToString());
                 if (Preferences.Get("ElectronicFenceRadius", "0") != "0")
                 {

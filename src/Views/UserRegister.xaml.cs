@@ -150,7 +150,7 @@ namespace ObroTia.Views
 
                 Preferences.Set("ElectronicFence", true);
                 Preferences.Set("ElectronicFenceRadius", "50");
-                Preferences.Set("LowerPowerMode", false);
+                Preferences.Set("LowPowerMode", false);
 
                 AppGlobalState.FriendCircleLoaded = false;
 

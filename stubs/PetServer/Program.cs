@@ -48,7 +48,8 @@ Post("UserRegister", b =>
         ["Password"] = S(b, "Password"), ["NickName"] = "", ["Gender"] = "", ["Birthday"] = DateTime.MinValue.ToString(TimeFormat),
         ["Labels"] = "", ["AvatarUrl"] = "", ["AddedFriends"] = "", ["AddedGroups"] = "",
         ["CurrentGeoPos"] = b["CurrentGeoPos"] == null ? "0|0" : S(b, "CurrentGeoPos"), ["ElectronicFenceRadius"] = "50",
-        ["LowerPowerMode"] = false, ["CurrentViewUserID"] = "", ["SelToID"] = "", ["SelType"] = ""
+        // The app's own registration sends no LowerPowerMode (off); a user made by another client may come with it on.
+        ["LowerPowerMode"] = b["LowerPowerMode"]?.GetValue<bool>() ?? false, ["CurrentViewUserID"] = "", ["SelToID"] = "", ["SelType"] = ""
     });
     return Done(true);
 });
@@ -178,6 +179,38 @@ Post("SendMsgToDevice", b =>
 app.MapGet("/_sent", () => Reply(new JsonArray(SentSms.Select(s => (JsonNode)s.DeepClone()).ToArray())));
 Post("HistoryTrackPoint", b => { Insert(TrackPoints, b, "PetID", "Longitude", "Latitude", "DeviceIMEI")["AddedTime"] = Stamp(); return Done(true); });
 
+// ---- The web pages the app shows in its WebViews (App.WebURL), plain HTML.
+IResult Html(string body) => Results.Content("<html><body>" + body + "</body></html>", "text/html; charset=utf-8");
+// Two users are near each other within 2 km of their CurrentGeoPos ("lng|lat").
+bool Near(JsonObject a, JsonObject b)
+{
+    var p = S(a, "CurrentGeoPos").Split('|').Select(x => double.TryParse(x, out var d) ? d : double.NaN).ToArray();
+    var q = S(b, "CurrentGeoPos").Split('|').Select(x => double.TryParse(x, out var d) ? d : double.NaN).ToArray();
+    if (p.Length != 2 || q.Length != 2) return false;
+    double dx = (p[0] - q[0]) * 111320 * Math.Cos(q[1] * Math.PI / 180), dy = (p[1] - q[1]) * 110540;
+    return Math.Sqrt(dx * dx + dy * dy) <= 2000;
+}
+// The walk map, PetWalkMap.aspx?PhoneNumber=: my position and the users near me, each a link. Following one (&View={UserID})
+// makes that user the one I view (CurrentViewUserID), which the app's map tab polls for and then opens.
+app.MapGet("/PetWalkMap.aspx", (HttpRequest r) =>
+{
+    string phone = r.Query["PhoneNumber"].ToString();
+    var me = UserByPhone(phone);
+    if (me == null) return Html("");
+    if (r.Query["View"].ToString() != "") me["CurrentViewUserID"] = r.Query["View"].ToString();
+    var links = Users.Where(u => u != me && Near(u, me)).Select(u => $"<li><a href=\"PetWalkMap.aspx?PhoneNumber={Uri.EscapeDataString(phone)}&amp;View={S(u, "UserID")}\">"
+        + System.Net.WebUtility.HtmlEncode(S(u, "NickName") == "" ? S(u, "LoginName") : S(u, "NickName")) + "</a></li>");
+    return Html($"<p>{S(me, "CurrentGeoPos")}</p><ul>{string.Join("", links)}</ul>");
+});
+// The walk-track page, PetTracks.aspx?AddedTime={date}&PetID=: the pet's track points of that day, oldest first.
+app.MapGet("/PetTracks.aspx", (HttpRequest r) =>
+{
+    string? day = DateTime.TryParse(r.Query["AddedTime"].ToString(), out var d) ? d.ToString("yyyy-MM-dd") : null;
+    var points = TrackPoints.Where(t => day != null && Is(S(t, "PetID"), r.Query["PetID"].ToString()) && S(t, "AddedTime").StartsWith(day))
+        .Select(t => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>");
+    return Html($"<ol>{string.Join("", points)}</ol>");
+});
+
 // ---- Moments, remarks and likes (remarks and likes are Msg rows on a MomentsID)
 Post("AddMoments", b =>
 {
@@ -221,12 +254,12 @@ Post("AddMsg", AddMsg);
 Post("AddRemark", AddMsg);
 bool Between(JsonObject x, string a, string b) => (S(x, "FromAccount") == a && S(x, "ToAccount") == b) || (S(x, "FromAccount") == b && S(x, "ToAccount") == a);
 IEnumerable<JsonObject> Talks(string me) => Msgs.Where(x => (S(x, "FromAccount") == me || S(x, "ToAccount") == me) && S(x, "FromAccount") != S(x, "ToAccount"));
-// One row per other account, of any MsgMatter (the caller opens chat, remarks or requests by the row's MsgMatter): the latest
-// message and how many messages to me are unread; a session I deleted stays out until a new message comes.
+// One row per other account, of chats and remarks (the caller opens either by the row's MsgMatter; friend requests have their
+// own summary row): the latest message and how many messages to me are unread; a session I deleted stays out until a new message comes.
 Get("GetMsgListWithUnReadCountByLoginNameV4", q =>
 {
     string me = q("LoginName");
-    var rows = Talks(me).Where(x => !S(x, "HiddenFor").Split('|').Contains(me))
+    var rows = Talks(me).Where(x => !S(x, "HiddenFor").Split('|').Contains(me) && !S(x, "MsgMatter").StartsWith("Friend"))
         .GroupBy(x => S(x, "FromAccount") == me ? S(x, "ToAccount") : S(x, "FromAccount"))
         .Select(g =>
         {
@@ -244,7 +277,7 @@ Post("UpdateMsgRead", b =>
 });
 Post("UpdateMsgListRead", b =>
 {
-    foreach (var x in Msgs.Where(x => Between(x, S(b, "FromAccount"), S(b, "ToAccount")))) x["IsRead"] = true;
+    foreach (var x in Msgs.Where(x => Between(x, S(b, "FromAccount"), S(b, "ToAccount")) && !S(x, "MsgMatter").StartsWith("Friend"))) x["IsRead"] = true;
     return Done(true);
 });
 Post("SetChatSessionDeleted", b =>
@@ -267,7 +300,8 @@ JsonObject Summary(string me, string[] matters, string total, string last, strin
         [nick] = latest == null ? "" : NickNameOf(S(latest, "FromAccount")), ["MsgMatter"] = S(latest, "MsgMatter")
     };
 }
-Get("GetFriendRequests", q => Arr(Notices(q("LoginName"), requests)));
+// The list: requests to me and the answers to mine (both sent to me).
+Get("GetFriendRequests", q => Arr(Notices(q("LoginName"), requests).Where(x => S(x, "ToAccount") == q("LoginName"))));
 Get("GetFriendsComments", q => Arr(Notices(q("LoginName"), comments)));
 Get("GetFriendRequestsSummary", q => Summary(q("LoginName"), requests, "TotalRequestsCount", "LastRequestTime", "RequestNickName"));
 Get("GetFriendsCommentsSummary", q => Summary(q("LoginName"), comments, "TotalCommentsCount", "LastCommentTime", "CommentNickName"));

@@ -20,6 +20,7 @@ namespace ObroTia.PhoneHost
         {
             ("OBROTIA_API_URL", v => ObroTia.App.WebAPIURL = v),
             ("OBROTIA_DEVICE_SERVER_URL", v => ObroTia.App.DeviceServerURL = v),
+            ("OBROTIA_WEB_URL", v => ObroTia.App.WebURL = v),
         };
 
         static UiThread ui;
@@ -38,6 +39,8 @@ namespace ObroTia.PhoneHost
         public bool Quit { get; private set; }
 
         List<Page> shown = new List<Page>();
+        HashSet<(ListView, object)> rowsShown = new HashSet<(ListView, object)>();
+        static readonly List<(ListView List, Cell Cell)> rowsPrinted = new List<(ListView, Cell)>();
         int noticesPrinted;
         bool asleep;
 
@@ -183,7 +186,11 @@ namespace ObroTia.PhoneHost
             chain.Where(p => p.Parent is NavigationPage).SelectMany(p => p.ToolbarItems);
 
         static Element Named(View root, string name) =>
-            root.FindByName<Element>(name) ?? throw new PhoneException("no control named " + name + " in that row");
+            root.FindByName<Element>(name) ?? Nested(root, name) ?? throw new PhoneException("no control named " + name + " in that row");
+
+        // A control named in a template inside the row (a carousel's item), as the row prints it.
+        static Element Nested(Element e, string name) => e.StyleId == name && e.FindByName<Element>(name) == e ? e
+            : ((IElementController)e).LogicalChildren.Select(c => Nested(c, name)).FirstOrDefault(c => c != null);
 
         /// <summary>On the top page, and neither it nor any layout it is in hidden.</summary>
         static bool Visible(Element e, Page top)
@@ -246,7 +253,16 @@ namespace ObroTia.PhoneHost
             int i = int.Parse(index);
             var rows = list.TemplatedItems;
             if (i < 0 || i >= rows.Count) throw new PhoneException($"{listName} has {rows.Count} rows");
-            return (list, i, rows[i]);
+            return (list, i, RowCell(list, i));
+        }
+
+        // The cell a row shows, kept per item: a list that recycles cells makes a new one each time TemplatedItems is read,
+        // while a screen keeps showing the cell the finger touched (and what the app changed on it).
+        static readonly Dictionary<(ListView, object), Cell> cells = new Dictionary<(ListView, object), Cell>();
+        static Cell RowCell(ListView list, int i)
+        {
+            var cell = list.TemplatedItems[i];
+            return cells.TryGetValue((list, cell.BindingContext), out var kept) ? kept : cells[(list, cell.BindingContext)] = cell;
         }
 
         View RowView(string listName, string index) =>
@@ -331,6 +347,11 @@ namespace ObroTia.PhoneHost
                     : d is ActionSheetArguments s ? $"!! sheet: {s.Title} | {Buttons(s.Buttons.Append(s.Destruction).Append(s.Cancel).ToArray())}" : "");
             lock (Notices)
                 for (; noticesPrinted < Notices.Count; noticesPrinted++) sb.AppendLine("** " + Notices[noticesPrinted]);
+            // The rows now on screen that were not on it last time appear (ItemAppearing), after they are drawn.
+            var appearing = rowsPrinted.Where(r => !rowsShown.Contains((r.List, r.Cell.BindingContext))).ToList();
+            rowsShown = rowsPrinted.Select(r => (r.List, r.Cell.BindingContext)).ToHashSet();
+            rowsPrinted.Clear();
+            if (appearing.Count > 0) ui.Enqueue(() => appearing.ForEach(r => ((IListViewController)r.List).SendCellAppearing(r.Cell)));
             return sb.ToString();
         });
 
@@ -355,7 +376,10 @@ namespace ObroTia.PhoneHost
             if (names.TryGetValue(e, out string name)) sb.AppendLine($"{name}: {Value(e)}");
             if (e is ListView list)
                 for (int i = 0; i < list.TemplatedItems.Count; i++)
-                    sb.AppendLine($"  [{i}] {RowText(list.TemplatedItems[i])}");
+                {
+                    sb.AppendLine($"  [{i}] {RowText(RowCell(list, i))}");
+                    rowsPrinted.Add((list, RowCell(list, i)));
+                }
             else if (e is TableView table)
             {
                 foreach (var cell in table.Root.SelectMany(section => section))
@@ -406,6 +430,7 @@ namespace ObroTia.PhoneHost
             WebView w => "web " + ((w.Source as UrlWebViewSource)?.Url ?? "page"),
             ActivityIndicator a => a.IsRunning ? "(busy)" : "(idle)",
             ListView l => $"list of {l.TemplatedItems.Count}" + (l.IsRefreshing ? " (refreshing)" : ""),
+            CarouselView.FormsPlugin.Abstractions.CarouselViewControl c => $"photo {c.Position + 1} / {c.ItemsSource?.Cast<object>().Count() ?? 0}",
             MenuItem m => $"[{m.Text}]",
             _ => $"({e.GetType().Name})",
         };

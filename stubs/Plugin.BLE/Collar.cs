@@ -18,7 +18,9 @@
 //                                              10 + 10, so each reply fits one 20-byte BLE packet
 //   05 GET_VERSION     request no payload      reply: the version, ASCII text
 //   06 CHG_DEVICESTATUS request [mode][light]  mode 00 home / 01 walk / 02 track, light 00 off / 01 on; the collar
-//                                              keeps both and replies [mode][light] as its acknowledgement
+//                                              keeps both, shows them (a line "[collar NAME] mode walk, light on" on
+//                                              the console, where the user sees the collar) and replies [mode][light]
+//                                              as its acknowledgement
 //   09 GET_BATTERY     request [01]            reply: one byte, the charge in percent
 //   0B GET_MACADDRESS  request [01]            reply: the 6 address bytes, most significant first
 using System;
@@ -95,6 +97,7 @@ namespace Plugin.BLE.Simulation
                     if (payload.Length != 2 || payload[0] > 2 || payload[1] > 1) return null;
                     Mode = (CollarMode)payload[0];
                     Light = payload[1] == 1;
+                    Console.WriteLine($"[collar {Name}] mode {Mode.ToString().ToLowerInvariant()}, light {(Light ? "on" : "off")}");
                     return Frame(0x06, payload);
                 case 0x09:
                     return Frame(0x09, new[] { (byte)Math.Max(0, Math.Min(100, Battery)) });

@@ -1,7 +1,9 @@
 // Stand-in for Plugin.Geolocator (the phone's GPS). Positions come from a file of `lat,lng` lines (an optional
 // third field is the accuracy in metres) named by the setting OBROTIA_GPS_FILE (or GpsReplay.File). While
-// listening, one line is replayed per listener interval and raised as PositionChanged on a thread-pool timer;
-// a line that does not parse is a lost signal and raises PositionError. After the last line the position holds.
+// listening, one line is replayed per listener interval (the first at once, as a GPS gives its first fix) and raised
+// as PositionChanged on the thread that started listening (Android calls back on that thread's looper); a line that
+// does not parse is a lost signal and raises PositionError. The file is read again at each interval: after its last
+// line the position holds until lines are added (the phone moves on).
 using System;
 using System.Globalization;
 using System.IO;
@@ -69,6 +71,7 @@ namespace Plugin.Geolocator
 
         readonly object gate = new object();
         Timer timer;
+        SynchronizationContext listener;    // the thread that started listening, where the events are raised
         int next;           // index of the next line to replay
         Position last;      // the latest replayed position
 
@@ -96,7 +99,8 @@ namespace Plugin.Geolocator
             lock (gate)
             {
                 if (timer != null) return Task.FromResult(false);
-                timer = new Timer(_ => Tick(), null, minimumTime, minimumTime);
+                listener = SynchronizationContext.Current;
+                timer = new Timer(_ => Tick(), null, TimeSpan.Zero, minimumTime);
                 return Task.FromResult(true);
             }
         }
@@ -122,8 +126,13 @@ namespace Plugin.Geolocator
                 position = Parse(lines[next++]);
                 if (position != null) last = position;
             }
-            if (position != null) PositionChanged?.Invoke(this, new PositionEventArgs(position));
-            else PositionError?.Invoke(this, new PositionErrorEventArgs());
+            SendOrPostCallback raise = _ =>
+            {
+                if (!IsListening) return;
+                if (position != null) PositionChanged?.Invoke(this, new PositionEventArgs(position));
+                else PositionError?.Invoke(this, new PositionErrorEventArgs());
+            };
+            if (listener != null) listener.Post(raise, null); else raise(null);
         }
 
         static string[] ReadLines() =>
