@@ -251,7 +251,9 @@ JsonObject AddMsg(JsonObject b)
     return Done(true);
 }
 Post("AddMsg", AddMsg);
-Post("AddRemark", AddMsg);
+// A like is recorded once per account and moment (IsMomentLikeItAlready then answers true).
+Post("AddRemark", b => S(b, "MsgMatter") == "LikeIt" && OnMoment(S(b, "MomentsID"), "LikeIt").Any(x => S(x, "FromAccount") == S(b, "FromAccount"))
+    ? Done(true) : AddMsg(b));
 bool Between(JsonObject x, string a, string b) => (S(x, "FromAccount") == a && S(x, "ToAccount") == b) || (S(x, "FromAccount") == b && S(x, "ToAccount") == a);
 IEnumerable<JsonObject> Talks(string me) => Msgs.Where(x => (S(x, "FromAccount") == me || S(x, "ToAccount") == me) && S(x, "FromAccount") != S(x, "ToAccount"));
 // One row per other account, of chats and remarks (the caller opens either by the row's MsgMatter; friend requests have their

@@ -174,6 +174,7 @@ namespace ObroTia.Tests
             Assert.Contains("imgbtnLikeIt: [image heart.png]", rows[0]);
             Assert.Contains("!! sheet: 做点什么呢？ | [点个赞] [发表评论] [取消]", phone.Do("rowtap lvFriendMomentsList 1 btnRemark"));
             phone.Do("choose 点个赞");
+            phone.Do("rowtap lvFriendMomentsList 0 imgbtnLikeIt");
 
             var likes = Server.Get("api/GetFriendsComments?LoginName=" + friend).Where(x => (string)x["MsgMatter"] == "LikeIt").ToList();
             Assert.Equal(2, likes.Count);

@@ -102,7 +102,8 @@ namespace ObroTia.Tests
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
                 StandardOutputEncoding = Encoding.UTF8,
-                Environment = { ["OBROTIA_API_URL"] = Server.Url + "api/", ["OBROTIA_DEVICE_SERVER_URL"] = Server.Url },
+                Environment = { ["OBROTIA_API_URL"] = Server.Url + "api/", ["OBROTIA_DEVICE_SERVER_URL"] = Server.Url,
+                    ["OBROTIA_WEB_URL"] = Server.Url },
             };
             foreach (var (name, value) in settings) psi.Environment[name] = value;
             process = Process.Start(psi);

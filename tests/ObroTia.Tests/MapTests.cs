@@ -29,7 +29,7 @@ namespace ObroTia.Tests
 
         /// <summary>The app with the map page's host on the server stand-in, the GPS file and a collar in range.</summary>
         static PhoneSession Open(string gps, string imei = "") =>
-            new PhoneSession(("OBROTIA_WEB_URL", Server.Url), ("OBROTIA_GPS_FILE", gps), ("OBROTIA_COLLAR_IMEI", imei));
+            new PhoneSession(("OBROTIA_GPS_FILE", gps), ("OBROTIA_COLLAR_IMEI", imei));
 
         static string UserID(string phone) => (string)Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + phone)["UserID"];
         static string GeoPos(string phone) => (string)Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + phone)["CurrentGeoPos"];
