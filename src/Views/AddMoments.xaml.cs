@@ -75,12 +75,6 @@ namespace ObroTia.Views
         /// </summary>
         private async void BtnPublish_Clicked(object sender, EventArgs e)
         {
-            if (!Preferences.Get("UserLogin", false))
-            {
-                await DisplayAlert("提示", "请先登录", "知道了");
-                return;
-            }
-
             if (string.IsNullOrWhiteSpace(edtMomentsText.Text))
             {
                 await DisplayAlert("提示", "说点什么吧!", "知道了");
@@ -100,13 +94,7 @@ namespace ObroTia.Views
                 if (file == null)
                     continue;
 
-                string strPicName = await UploadMomentsPic(file);
-                if (strPicName == null)
-                {
-                    await DisplayAlert("提示", "照片上传失败，请稍后再试", "知道了");
-                    return;
-                }
-                strMomentsPics += strPicName + "|";
+                strMomentsPics += await UploadMomentsPic(file) + "|";
             }
 
             JObject jParam = new JObject();
@@ -129,8 +117,7 @@ namespace ObroTia.Views
         }
 
         /// <summary>
-        /// Uploads one picture as {Guid}.jpg into upload/moments; returns the name without .jpg,
-        /// or null if the server did not take it.
+        /// Uploads one picture as {Guid}.jpg into upload/moments; returns the name without .jpg.
         /// </summary>
         private async Task<string> UploadMomentsPic(MediaFile file)
         {
@@ -149,10 +136,7 @@ namespace ObroTia.Views
             StringContent picDir = new StringContent("moments");
             form.Add(picDir, "PicDir");
 
-            var response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
-            if (!response.IsSuccessStatusCode)
-                return null;
-
+            await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
             return strPicName;
         }
     }
