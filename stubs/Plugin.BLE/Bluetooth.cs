@@ -138,7 +138,7 @@ namespace Plugin.BLE
             lock (gate) devices.TryGetValue(collar.Id, out device);
             if (device == null || device.State == DeviceState.Disconnected) return;
             device.Unlink();
-            DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device, ErrorMessage = "The connection to " + device.Name + " was lost." });
+            DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device });
         }
     }
 

@@ -52,7 +52,7 @@ namespace Plugin.BLE.Simulation
         }
 
         public Guid Id { get; }
-        public string Name { get; set; }
+        public string Name { get; }
         public string Imei { get; }
         /// <summary>The whole SIM number; the protocol carries it in two parts.</summary>
         public string Sim { get; set; }
@@ -65,8 +65,8 @@ namespace Plugin.BLE.Simulation
         /// <summary>The mode and light the last mode command set.</summary>
         public CollarMode Mode { get; set; } = CollarMode.Home;
         public bool Light { get; set; }
-        public int ConnectDelayMs { get; set; } = 50;
-        public int ReplyDelayMs { get; set; } = 30;
+        public int ConnectDelayMs { get; } = 50;
+        public int ReplyDelayMs { get; } = 30;
 
         /// <summary>Near enough to be found and connected; going out of range drops the link.</summary>
         public bool InRange

@@ -66,8 +66,8 @@ namespace Plugin.Geolocator
 
     public class GpsReplay : IGeolocator
     {
-        // The file of positions; settable by the phone stand-in or tests.
-        public static string File { get; set; } = Environment.GetEnvironmentVariable("OBROTIA_GPS_FILE");
+        // The file of positions.
+        public static string File { get; } = Environment.GetEnvironmentVariable("OBROTIA_GPS_FILE");
 
         readonly object gate = new object();
         Timer timer;

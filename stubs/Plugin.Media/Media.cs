@@ -1,5 +1,5 @@
-// Stand-in for Plugin.Media (the phone's photo gallery and camera). The photo the user picks is the image file
-// named by the setting OBROTIA_GALLERY_PHOTO (or Gallery.PhotoFile); unset means the user cancelled (null).
+// Stand-in for Plugin.Media (the phone's photo gallery). The photo the user picks is the image file
+// named by the setting OBROTIA_GALLERY_PHOTO; unset means the user cancelled (null).
 // The file is returned as it is: the size and quality options are not applied.
 using System;
 using System.IO;
@@ -19,16 +19,6 @@ namespace Plugin.Media.Abstractions
         public bool RotateImage { get; set; }
     }
 
-    public class StoreCameraMediaOptions
-    {
-        public PhotoSize PhotoSize { get; set; }
-        public int CustomPhotoSize { get; set; }
-        public bool SaveToAlbum { get; set; }
-        public string Name { get; set; }
-        public int CompressionQuality { get; set; } = 100;
-        public bool RotateImage { get; set; }
-    }
-
     public class MediaFile
     {
         public MediaFile(string path) { Path = path; }
@@ -42,7 +32,6 @@ namespace Plugin.Media.Abstractions
     {
         bool IsPickPhotoSupported { get; }
         Task<MediaFile> PickPhotoAsync(PickMediaOptions options);
-        Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options);
     }
 }
 
@@ -55,21 +44,12 @@ namespace Plugin.Media
 
     public class Gallery : IMedia
     {
-        // The gallery photo the user picks; settable by the phone stand-in or tests.
-        public static string PhotoFile { get; set; } = Environment.GetEnvironmentVariable("OBROTIA_GALLERY_PHOTO");
+        // The gallery photo the user picks.
+        public static string PhotoFile { get; } = Environment.GetEnvironmentVariable("OBROTIA_GALLERY_PHOTO");
 
         public bool IsPickPhotoSupported => true;
 
         public Task<MediaFile> PickPhotoAsync(PickMediaOptions options) =>
             Task.FromResult(string.IsNullOrEmpty(PhotoFile) ? null : new MediaFile(PhotoFile));
-
-        // The camera shoots the same picture into a new file named options.Name, which the caller may move.
-        public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options)
-        {
-            if (string.IsNullOrEmpty(PhotoFile)) return Task.FromResult<MediaFile>(null);
-            var shot = Path.Combine(Path.GetTempPath(), options?.Name ?? Path.GetFileName(PhotoFile));
-            File.Copy(PhotoFile, shot, true);
-            return Task.FromResult(new MediaFile(shot));
-        }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for Rg.Plugins.Popup's popup navigation service: the stack of popups shown over the app's pages.
-// The phone stand-in watches Changed to show the top popup and to send it Appearing/Disappearing.
-using System;
+// The phone stand-in reads PopupStack to show the top popup and to send it Appearing/Disappearing.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
@@ -17,16 +16,12 @@ namespace Rg.Plugins.Popup.Services
         /// <summary>The popups shown, bottom first; the last one is on top.</summary>
         public IReadOnlyList<PopupPage> PopupStack => stack;
 
-        /// <summary>Raised after a popup was added to or removed from PopupStack.</summary>
-        public event EventHandler Changed;
-
         /// <summary>Shows a popup over everything. There is nothing to animate here, the hooks run either way.</summary>
         public async Task PushAsync(PopupPage page, bool animate = true)
         {
             page.Parent = Application.Current;
             await page.AppearingAnimationBegin();
             stack.Add(page);
-            Changed?.Invoke(this, EventArgs.Empty);
             await page.AppearingAnimationEnd();
         }
 
@@ -48,7 +43,6 @@ namespace Rg.Plugins.Popup.Services
         {
             await page.DisappearingAnimationBegin();
             stack.Remove(page);
-            Changed?.Invoke(this, EventArgs.Empty);
             await page.DisappearingAnimationEnd();
             page.Parent = null;
         }

@@ -24,13 +24,13 @@ namespace Xamarin.Essentials
 
     public static class Connectivity
     {
-        // The phone is online unless the phone stand-in or a test says otherwise.
-        public static NetworkAccess NetworkAccess { get; set; } = NetworkAccess.Internet;
+        // The phone here is online.
+        public static NetworkAccess NetworkAccess { get; } = NetworkAccess.Internet;
     }
 
     public static class AppInfo
     {
-        public static Version Version { get; set; } = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0, 0);
+        public static Version Version { get; } = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0, 0);
     }
 
     public static class ColorConverters

@@ -1,16 +1,12 @@
-// Stand-in for qcloudsms_csharp (the Tencent Cloud SMS gateway): it delivers the text to the phone, i.e. prints
-// `[SMS to 86-13800000000] template 423482: 13800000000,4567` on standard output, where the user sees it, and keeps
-// the parameters last delivered to each number in SmsSingleSender.Delivered for the phone stand-in and tests.
+// Stand-in for qcloudsms_csharp (the SMS gateway): it delivers the text to the phone, i.e. prints
+// `[SMS to 86-13800000000] template 423482: 13800000000,4567` on standard output, where the user sees it.
 using System;
-using System.Collections.Concurrent;
 using System.Threading;
 
 namespace qcloudsms_csharp
 {
     public class SmsSingleSender
     {
-        // Phone number -> the parameters of the last message delivered to it.
-        public static readonly ConcurrentDictionary<string, string[]> Delivered = new ConcurrentDictionary<string, string[]>();
         static int lastSid;
 
         readonly int appid;
@@ -21,7 +17,6 @@ namespace qcloudsms_csharp
             string[] parameters, string sign, string extend, string ext)
         {
             Console.WriteLine($"[SMS to {nationCode}-{phoneNumber}] template {templateId}: {string.Join(",", parameters)}");
-            Delivered[phoneNumber] = parameters;
             return new SmsSingleSenderResult { result = 0, errMsg = "OK", ext = ext, sid = $"{appid}-{Interlocked.Increment(ref lastSid)}" };
         }
     }
