@@ -78,7 +78,7 @@ namespace ObroTia.Views
 
 
             //秒数
-            string strMsgTime = Convert.ToString((G_LastOldDiscoveryTime.Ticks - 621356256000000000) / 10000000);
+            string strMsgTime = Convert.ToString((LastMsgTime.Ticks - 621356256000000000) / 10000000);
 
 
 

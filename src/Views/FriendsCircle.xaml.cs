@@ -134,7 +134,7 @@ namespace ObroTia.Views
                 FriendsList = FriendsList + "'" + CurLoginName + "'"; //加入自己的编号
             }
 
-            String AddedTimeStamp = ((G_LastOldMsgTime.Ticks - 621356256000000000) / 10000000).ToString();
+            String AddedTimeStamp = ((LastMsgTime.Ticks - 621356256000000000) / 10000000).ToString();
 
             JObject oData = new JObject();
             oData.Add("FriendsList", FriendsList);

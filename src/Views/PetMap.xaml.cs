@@ -512,6 +512,7 @@ namespace ObroTia.Views
                         // The trace start time is recorded only when the SMS is accepted, and
                         // DetectingTraceMode compares against it.
                         G_TraceStartTime = DateTime.Now;
+                        AppGlobalState.pTimerTraceMode.Enabled = true;
                         await DisplayAlert("提示", "已发送短信请求，定位器在收到短信后会切换到追踪模式。期间可能会遇到因定位器所处地理位置不佳而出现接收不到短信的情况，望知悉。", "知道了");
                     }
                 }

@@ -44,15 +44,17 @@ namespace ObroTia.Views
             // The typed text is appended to the query unencoded, so characters such as '&' or '#'
             // change the request rather than being searched for.
             string strResult = WebAPI.CallGetWebAPI_String("GetUserListByLoginName", "?LoginName=" + SearchLoginName, "GET");
-            // A "[]" reply or an empty array returns early, leaving the previous matches on screen
-            // instead of clearing the list.
             if(strResult == "[]")
             {
+                FriendModelList = new ObservableCollection<FriendModel>();
+                lvUserList.ItemsSource = FriendModelList;
                 return;
             }
             JArray jary = JArray.Parse(strResult);
             if(jary.Count == 0)
             {
+                FriendModelList = new ObservableCollection<FriendModel>();
+                lvUserList.ItemsSource = FriendModelList;
                 return;
             }
             FriendModelList = new ObservableCollection<FriendModel>();

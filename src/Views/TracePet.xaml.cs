@@ -54,6 +54,7 @@ namespace ObroTia.Views
         public TracePet()
         {
             InitializeComponent();
+            webView.Source = App.WebURL + "TracePet.aspx";
         }
 
         protected override void OnAppearing()
@@ -83,7 +84,7 @@ namespace ObroTia.Views
 
             Device.BeginInvokeOnMainThread(() =>
             {
-                webView.Source = "http://pet.tracker.example/TracePet.aspx?PhoneNumber="
+                webView.Source = App.WebURL + "TracePet.aspx?PhoneNumber="
                          + strPhoneNumber + "&PetID=" + strPetID 
                          + "&V=" + DateTime.Now.Ticks.ToString();
 

@@ -57,7 +57,7 @@ namespace ObroTia.Views {
             this.SwitchDay(this.G_SelectedDay);
             // The V parameter carries the current tick count, so every load requests a different
             // URL and the web view cannot reuse an earlier cached response.
-            this.webView.Source = $"http://pettracks.example/PetTracks.aspx?AddedTime={G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
+            this.webView.Source = $"{App.WebURL}PetTracks.aspx?AddedTime={G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
         }
         protected override void OnAppearing() {
         }
@@ -81,7 +81,7 @@ namespace ObroTia.Views {
             this.G_AddedTime = DateTime.Today.ToShortDateString();
             this.G_SelectedDay = SelectedDay.Today;
             this.SwitchDay(this.G_SelectedDay);
-            string Url = $"http://pettracks.example/PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
+            string Url = $"{App.WebURL}PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
             this.webView.Source = Url;
         }
 
@@ -91,7 +91,7 @@ namespace ObroTia.Views {
             this.G_AddedTime = System.DateTime.Today.AddDays(-1).ToShortDateString();
             this.G_SelectedDay = SelectedDay.TodaySub1;
             this.SwitchDay(this.G_SelectedDay);
-            string Url = $"http://pettracks.example/PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
+            string Url = $"{App.WebURL}PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
             this.webView.Source = Url;
         }
 
@@ -99,14 +99,14 @@ namespace ObroTia.Views {
             this.G_AddedTime = System.DateTime.Today.AddDays(-2).ToShortDateString();
             this.G_SelectedDay = SelectedDay.TodaySub2;
             this.SwitchDay(this.G_SelectedDay);
-            string Url = $"http://pettracks.example/PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
+            string Url = $"{App.WebURL}PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
             this.webView.Source = Url;
         }
         void BtnTodaySub3_Clicked(object sender, EventArgs e) {
             this.G_AddedTime = System.DateTime.Today.AddDays(-3).ToShortDateString();
             this.G_SelectedDay = SelectedDay.TodaySub3;
             this.SwitchDay(this.G_SelectedDay);
-            string Url = $"http://pettracks.example/PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
+            string Url = $"{App.WebURL}PetTracks.aspx?AddedTime={this.G_AddedTime}&PetID={this.G_PetID}&V={DateTime.Now.Ticks.ToString()}";
             this.webView.Source = Url;
         }
     }

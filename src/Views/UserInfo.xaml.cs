@@ -171,9 +171,7 @@ namespace ObroTia.Views
 
                     gdDelFriend.IsVisible = false;
                     gdSendMsg.IsVisible = false;
-                    // After deletion the page closes without NavBack, so the server is not told
-                    // viewing ended and UserPageOpenNum is not reset here.
-                    await Navigation.PopModalAsync();
+                    NavBack();
                     return;
                 }
             }

@@ -173,8 +173,12 @@ Post("SendMsgToDevice", b =>
     sms["SentTime"] = DateTime.Now.ToString(TimeFormat);
     SentSms.Add(sms);
     Console.WriteLine($"SMS to collar {S(sms, "NumSendTo")}: {S(sms, "MsgContent")}");
+    // The collar with that IoT number (sims.json: SIM to IoT number) switches to tracking and reports to the device server a moment later.
+    string? sim = Sims.FirstOrDefault(x => x.Value?.ToString() == S(b, "NumSendTo")).Key;
+    foreach (var d in Devices.Where(d => sim != null && S(d, "phone") == sim)) d["LastUpdateTime"] = DateTime.Now.AddSeconds(2).ToString(TimeFormat);
     return Done(true);
 });
+Get("GetDeviceByIMEI", q => Devices.FirstOrDefault(d => S(d, "IMEI") == q("IMEI")) is { } d ? Out(d) : null);
 // What the server sent to other machines, for the tests to read.
 app.MapGet("/_sent", () => Reply(new JsonArray(SentSms.Select(s => (JsonNode)s.DeepClone()).ToArray())));
 Post("HistoryTrackPoint", b => { Insert(TrackPoints, b, "PetID", "Longitude", "Latitude", "DeviceIMEI")["AddedTime"] = Stamp(); return Done(true); });
@@ -209,6 +213,16 @@ app.MapGet("/PetTracks.aspx", (HttpRequest r) =>
     var points = TrackPoints.Where(t => day != null && Is(S(t, "PetID"), r.Query["PetID"].ToString()) && S(t, "AddedTime").StartsWith(day))
         .Select(t => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>");
     return Html($"<ol>{string.Join("", points)}</ol>");
+});
+// The lost-pet trace page, TracePet.aspx?PhoneNumber=&PetID=: the pet's name, its lost state and its last known positions,
+// its CurrentGeoPos and then its track points, newest first.
+app.MapGet("/TracePet.aspx", (HttpRequest r) =>
+{
+    var pet = PetByPetID(r.Query["PetID"].ToString());
+    if (pet == null) return Html("");
+    var points = TrackPoints.Where(t => Is(S(t, "PetID"), S(pet, "PetID"))).OrderByDescending(t => S(t, "AddedTime"))
+        .Select(t => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>");
+    return Html($"<h1>{System.Net.WebUtility.HtmlEncode(S(pet, "PetName"))}</h1><p>IsLost: {S(pet, "IsLost")}</p><p>{S(pet, "CurrentGeoPos")}</p><ol>{string.Join("", points)}</ol>");
 });
 
 // ---- Moments, remarks and likes (remarks and likes are Msg rows on a MomentsID)

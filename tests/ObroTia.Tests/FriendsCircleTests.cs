@@ -59,6 +59,8 @@ namespace ObroTia.Tests
         {
             string me = NewUser("我"), friend = NewUser("小明"), stranger = NewUser("路人");
             Befriend(me, friend);
+            // The feed loads as of when it is opened: moments posted after the app started are in it.
+            using var phone = LoggedIn(me);
             PostMoment(me, "我的旧动态", "m1|");
             string liked = null;
             for (int i = 1; i <= 5; i++) liked = PostMoment(friend, "好友" + i, $"f{i}a|f{i}b|");
@@ -67,7 +69,6 @@ namespace ObroTia.Tests
             Remark(me, friend, liked, "LikeIt", "点了个赞");
             Remark(friend, friend, liked, "Remark", "自己评论");
 
-            using var phone = LoggedIn(me);
             string screen = phone.Run("tab 宠友圈", "wait 1.5");
             var rows = Rows(screen);
             Assert.Equal(5, rows.Length);
@@ -96,10 +97,10 @@ namespace ObroTia.Tests
         public void DiscoveryFeed_ShowsOthersMoments_PullingLoadsNewerOnTop()
         {
             string me = NewUser("我"), stranger = NewUser("路人");
+            using var phone = LoggedIn(me);
             PostMoment(stranger, "路人的猫");
             UntilPast(stranger);
 
-            using var phone = LoggedIn(me);
             string screen = phone.Run("tab 宠友圈", "wait 1.5");
             Assert.Contains("NoMoments: \"暂无动态\"", screen);
             Assert.DoesNotContain("正在加载新动态", screen);

@@ -109,22 +109,33 @@ namespace ObroTia.Tests
         }
 
         [Fact]
-        public void Trace_WithACollar_MarksThePetLost_SmsToTheCollar_OpensTheTracePage()
+        public void Trace_WithACollar_MarksThePetLost_SmsToTheCollar_OpensTheTracePage_ThenTheCollarCountsAsTracking()
         {
-            string number = Server.Register(), imei = NewImei(), petID = Pet(number, imei);
+            string number = Server.Register(), imei = NewImei(), petID = Pet(number, imei), gps = Gps("30.8,114.3,5");
             // The collar's SIM as the binding registered it at the vendor's device server; sims.json gives its IoT number.
             Server.Post("app/device/" + imei, new { bleAddr = "C0:11:22:33:44:55", phone = "89860000000000000001", ver = "V1.0.0" });
             int sent() => Server.Get("_sent").Count(s => (string)s["NumSendTo"] == "1440000000001" && (string)s["MsgContent"] == "hello");
             int before = sent();
-            using var phone = Open(Gps("30.8,114.3,5"), imei);
+            using var phone = Open(gps, imei);
             phone.Login(number);
-            phone.Do("tab 2");
+            // On a walk the map uploads the pet's position with mine.
+            phone.Run("tap btnWalkStatus", "wait 2", "tab 2");
             Assert.Contains("!! alert: 提示 | 已发送短信请求", phone.Do("tap btnTrace"));
             Assert.Equal(before + 1, sent());
             Assert.True((bool)Server.Get("api/GetPet?PetID=" + petID)["IsLost"]);
             string trace = phone.Do("choose 知道了");
             Assert.StartsWith("== 追踪 (TracePet) (modal over MainPage)", trace);
-            Assert.Contains($"webView: web http://pet.tracker.example/TracePet.aspx?PhoneNumber={number}&PetID={petID}&V=", trace);
+            string page = Regex.Match(trace, @"webView: web (\S+)").Groups[1].Value;
+            Assert.StartsWith($"{Server.Url}TracePet.aspx?PhoneNumber={number}&PetID={petID}&V=", page);
+            Assert.Contains("<h1>小黑</h1><p>IsLost: true</p>", web.GetStringAsync(page).Result);
+
+            // The collar reported after the SMS, so the check counts it as tracking: no longer walking, the pet's position stays.
+            phone.Run("tap btnNavBack", "wait 3");
+            string mine = GeoPos(number);
+            File.AppendAllLines(gps, new[] { "30.801,114.3,5", "lost" });
+            WaitFor(phone, "gridPositionTipsBox:");
+            Assert.NotEqual(mine, GeoPos(number));
+            Assert.NotEqual(GeoPos(number), (string)Server.Get("api/GetPet?PetID=" + petID)["CurrentGeoPos"]);
         }
 
         [Fact]
@@ -148,6 +159,7 @@ namespace ObroTia.Tests
         public void UserPickedOnTheWebMap_OpensTheirProfile_ClosingItClearsTheViewing()
         {
             string number = Server.Register(), other = Other("小红");
+            Server.Post("api/UpdateUserFriendList", new { PhoneNumber = number, AddedFriends = other + "|" });
             using var phone = Open(Gps("31.0,114.3,5"));
             phone.Login(number);
             Server.Post("api/UpdateUserGeoPos", new { PhoneNumber = other, CurrentGeoPos = GeoPos(number) });
@@ -155,15 +167,26 @@ namespace ObroTia.Tests
 
             // The user taps 小红 on the web map: the page follows the link (the test fetches the page and the link, as the WebView would).
             string page = Regex.Match(map, @"webView: web (\S+)").Groups[1].Value;
-            string link = Regex.Match(web.GetStringAsync(page).Result, "href=\"([^\"]+)\">小红<").Groups[1].Value;
-            web.GetStringAsync(new Uri(new Uri(page), WebUtility.HtmlDecode(link))).Wait();
-            string profile = WaitFor(phone, "== 查看用户资料");
+            string Pick()
+            {
+                string link = Regex.Match(web.GetStringAsync(page).Result, "href=\"([^\"]+)\">小红<").Groups[1].Value;
+                web.GetStringAsync(new Uri(new Uri(page), WebUtility.HtmlDecode(link))).Wait();
+                return WaitFor(phone, "== 查看用户资料");
+            }
+            string profile = Pick();
             Assert.StartsWith("== 查看用户资料 (UserInfo) (modal over MainPage)", profile);
             Assert.Contains("lblNickName: [小红]", profile);
 
             Assert.StartsWith("== 地图 (PetMap)", phone.Do("tap btnNavBack"));
             Assert.Equal("", (string)Server.Get("api/GetCurrentViewUserID?phoneNumber=" + number)["CurrentViewUserID"]);
             Assert.StartsWith("== 地图 (PetMap)", phone.Do("wait 1"));
+
+            // 删除好友 closes the profile the same way, so the next pick opens it again.
+            Pick();
+            Assert.StartsWith("== 地图 (PetMap)", phone.Do("tap btnDelFriend"));
+            Assert.Equal("", (string)Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + number)["AddedFriends"]);
+            Assert.Equal("", (string)Server.Get("api/GetCurrentViewUserID?phoneNumber=" + number)["CurrentViewUserID"]);
+            Assert.Contains("lblNickName: [小红]", Pick());
         }
 
         [Fact]
@@ -176,6 +199,9 @@ namespace ObroTia.Tests
             string list = phone.Do("type sbUserLoginName " + other.Substring(3));
             Assert.Contains("lvUserList: list of 1", list);
             Assert.Contains("\"小蓝\"", list);
+            // A search that finds no one empties the list.
+            Assert.Contains("lvUserList: list of 0", phone.Do("type sbUserLoginName 无此用户"));
+            phone.Do("type sbUserLoginName " + other.Substring(3));
             string profile = phone.Do("row lvUserList 0");
             Assert.StartsWith("== 查看用户资料 (UserInfo) (modal over 查找宠物主 (SearchUser))", profile);
             Assert.Contains("lblNickName: [小蓝]", profile);

@@ -235,11 +235,15 @@ namespace ObroTia.Tests
         {
             string number = Server.Register(), imei = NewImei();
             string petID = Pet(number, "小黑", imei);
+            Server.Post("api/HistoryTrackPoint", new { PetID = petID, Longitude = "114.31", Latitude = "30.51", DeviceIMEI = imei });
             using var phone = WithCollar(imei);
             phone.Login(number);
-            string Page(int days) => $"webView: web http://pettracks.example/PetTracks.aspx?AddedTime={DateTime.Today.AddDays(days).ToShortDateString()}&PetID={petID}&V=";
+            string Page(int days) => $"webView: web {Server.Url}PetTracks.aspx?AddedTime={DateTime.Today.AddDays(days).ToShortDateString()}&PetID={petID}&V=";
             Assert.Contains(Page(-1), phone.Do("tap btnTrack"));
             Assert.Contains(Page(0), phone.Do("tap btnToday"));
+            // The page the WebView shows lists the day's track point.
+            string page = Regex.Match(phone.Screen, @"webView: web (\S+)").Groups[1].Value;
+            Assert.Contains("<li>114.31|30.51 ", new System.Net.Http.HttpClient().GetStringAsync(page).Result);
             Assert.Contains(Page(-2), phone.Do("tap btnTodaySub2"));
         }
 
