@@ -1,6 +1,6 @@
 // Stand-in for Plugin.BLE's contracts (the phone's Bluetooth LE radio): the types the app and its BleUtils use.
-// One IDevice object per collar, so every holder of it sees the same link State. Replies of the collar come as
-// ValueUpdated on the notify characteristic, on a thread-pool thread, only while StartUpdatesAsync is in force.
+// One IDevice object per collar per scan, so every holder of it sees the same link State. Replies of the collar come
+// as ValueUpdated on the notify characteristic, on a thread-pool thread, only while StartUpdatesAsync is in force.
 // The simulated radio and collars that serve these contracts are in Bluetooth.cs and Collar.cs.
 using System;
 using System.Threading;

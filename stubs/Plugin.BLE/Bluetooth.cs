@@ -5,6 +5,8 @@
 //   State Off and scanning and connecting throw.
 // - Connecting takes the collar's ConnectDelayMs (State Connecting, then Connected) and throws
 //   DeviceConnectionException when the collar is out of range or its id is unknown.
+// - As on Android, each scan hands out new device objects and each object has a link of its own: one whose collar is
+//   linked through another object is Limited until it is connected itself.
 // - The collar offers one service (CollarSimulator.ServiceUuid) with a write characteristic (WriteUuid) and a notify
 //   characteristic (NotifyUuid). A frame written to the first is answered by the collar; the reply frame comes
 //   ReplyDelayMs later as ValueUpdated on the second, if the link is still up and updates were started.
@@ -39,19 +41,21 @@ namespace Plugin.BLE
 
         readonly object gate = new object();
         readonly Dictionary<Guid, Device> devices = new Dictionary<Guid, Device>();
+        readonly List<Device> handedOut = new List<Device>();
         CancellationTokenSource scan;
 
         public int ScanTimeout { get; set; } = 10000;
         public event EventHandler<DeviceEventArgs> DeviceDiscovered;
         public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
 
-        // One device object per collar, so that everyone holding it sees the same State.
+        // One device object per collar per scan, as Plugin.BLE's discovered devices, so that everyone holding it sees
+        // the same State.
         Device DeviceFor(SimulatedCollar collar)
         {
             lock (gate)
             {
                 if (!devices.TryGetValue(collar.Id, out var device))
-                    devices[collar.Id] = device = new Device(collar);
+                    handedOut.Add(devices[collar.Id] = device = new Device(collar));
                 device.Collar = collar;
                 return device;
             }
@@ -61,7 +65,7 @@ namespace Plugin.BLE
         {
             if (!CollarSimulator.BluetoothOn) throw new InvalidOperationException("Bluetooth is off.");
             var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            lock (gate) { scan?.Cancel(); scan = cts; }
+            lock (gate) { scan?.Cancel(); scan = cts; devices.Clear(); }
             var seen = new HashSet<Guid>();
             var end = DateTime.UtcNow.AddMilliseconds(ScanTimeout);
             try
@@ -131,14 +135,21 @@ namespace Plugin.BLE
             return Task.CompletedTask;
         }
 
-        // The link to the collar dropped on its own.
+        // The link to the collar dropped on its own, for every object that held it.
         internal void Lose(SimulatedCollar collar)
         {
-            Device device;
-            lock (gate) devices.TryGetValue(collar.Id, out device);
-            if (device == null || device.State == DeviceState.Disconnected) return;
-            device.Unlink();
-            DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device });
+            List<Device> lost;
+            lock (gate) lost = handedOut.FindAll(d => d.Id == collar.Id && d.Link != DeviceState.Disconnected);
+            foreach (var device in lost)
+            {
+                device.Unlink();
+                DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device });
+            }
+        }
+
+        internal bool LinkedElsewhere(Device device)
+        {
+            lock (gate) return handedOut.Exists(d => d != device && d.Id == device.Id && d.Link == DeviceState.Connected);
         }
     }
 
@@ -156,7 +167,13 @@ namespace Plugin.BLE
         internal SimulatedCollar Collar { get; set; }
         public Guid Id => Collar.Id;
         public string Name => Collar.Name;
-        public DeviceState State { get => state; internal set => state = value; }
+        // Its own link; State is Limited while it has none and another object holds the collar's link.
+        internal DeviceState Link => state;
+        public DeviceState State
+        {
+            get => state == DeviceState.Disconnected && Adapter.Instance.LinkedElsewhere(this) ? DeviceState.Limited : state;
+            internal set => state = value;
+        }
 
         public Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default)
         {

@@ -183,10 +183,18 @@ namespace ObroTia.Tests
             // The SIM read over Bluetooth reached the device server.
             Assert.Equal(new SimulatedCollar(imei).Sim, (string)Server.Get("api/GetDeviceSimNum?IMEI=" + imei)["SimNum"]);
             Assert.Contains("[旺旺] | [已绑定设备]", phone.Do("back"));
+            // A mode switch on the home page leaves the collar connected.
+            phone.Run("back", "tab 0", "tap btnWalkStatus");
+            Assert.Contains("lblConnected: \"状态切换成功\"", phone.Do("wait 3"));
 
-            phone.Run("row lvPetList 0", "tap btnUnbindDevice");
+            phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnUnbindDevice");
             Assert.Contains("btnScanDevice: [扫描可连接设备]", phone.Do("choose 知道了"));
             Assert.Equal("", (string)Server.Get("api/GetPet?PetID=" + petID)["DeviceIMEI"]);
+            // The scan after the unbind lists the collar again, and it binds again.
+            Assert.Contains($"[0] \"IMEI: {imei}\"", phone.Do("tap btnScanDevice"));
+            Assert.Contains("!! alert: 提示 | 绑定成功！", phone.Do("row lvDeviceList 0"));
+            Assert.Contains($"lblBindDeviceIMEI: [IMEI：{imei}]", phone.Do("choose 知道了"));
+            Assert.Equal(imei, (string)Server.Get("api/GetPet?PetID=" + petID)["DeviceIMEI"]);
         }
 
         [Fact]
