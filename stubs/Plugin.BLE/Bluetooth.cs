@@ -5,8 +5,7 @@
 //   State Off and scanning and connecting throw.
 // - Connecting takes the collar's ConnectDelayMs (State Connecting, then Connected) and throws
 //   DeviceConnectionException when the collar is out of range or its id is unknown.
-// - As on Android, each scan hands out new device objects and each object has a link of its own: one whose collar is
-//   linked through another object is Limited until it is connected itself.
+// - As on Android, each scan hands out new device objects, and each object has a link of its own.
 // - The collar offers one service (CollarSimulator.ServiceUuid) with a write characteristic (WriteUuid) and a notify
 //   characteristic (NotifyUuid). A frame written to the first is answered by the collar; the reply frame comes
 //   ReplyDelayMs later as ValueUpdated on the second, if the link is still up and updates were started.
@@ -139,17 +138,12 @@ namespace Plugin.BLE
         internal void Lose(SimulatedCollar collar)
         {
             List<Device> lost;
-            lock (gate) lost = handedOut.FindAll(d => d.Id == collar.Id && d.Link != DeviceState.Disconnected);
+            lock (gate) lost = handedOut.FindAll(d => d.Id == collar.Id && d.State != DeviceState.Disconnected);
             foreach (var device in lost)
             {
                 device.Unlink();
                 DeviceConnectionLost?.Invoke(this, new DeviceErrorEventArgs { Device = device });
             }
-        }
-
-        internal bool LinkedElsewhere(Device device)
-        {
-            lock (gate) return handedOut.Exists(d => d != device && d.Id == device.Id && d.Link == DeviceState.Connected);
         }
     }
 
@@ -167,13 +161,7 @@ namespace Plugin.BLE
         internal SimulatedCollar Collar { get; set; }
         public Guid Id => Collar.Id;
         public string Name => Collar.Name;
-        // Its own link; State is Limited while it has none and another object holds the collar's link.
-        internal DeviceState Link => state;
-        public DeviceState State
-        {
-            get => state == DeviceState.Disconnected && Adapter.Instance.LinkedElsewhere(this) ? DeviceState.Limited : state;
-            internal set => state = value;
-        }
+        public DeviceState State { get => state; internal set => state = value; }
 
         public Task<IService> GetServiceAsync(Guid id, CancellationToken cancellationToken = default)
         {
