@@ -206,12 +206,14 @@ app.MapGet("/PetWalkMap.aspx", (HttpRequest r) =>
         + System.Net.WebUtility.HtmlEncode(S(u, "NickName") == "" ? S(u, "LoginName") : S(u, "NickName")) + "</a></li>");
     return Html($"<p>{S(me, "CurrentGeoPos")}</p><ul>{string.Join("", links)}</ul>");
 });
+// A track point as a list row of the web pages.
+string Point(JsonObject t) => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>";
 // The walk-track page, PetTracks.aspx?AddedTime={date}&PetID=: the pet's track points of that day, oldest first.
 app.MapGet("/PetTracks.aspx", (HttpRequest r) =>
 {
     string? day = DateTime.TryParse(r.Query["AddedTime"].ToString(), out var d) ? d.ToString("yyyy-MM-dd") : null;
     var points = TrackPoints.Where(t => day != null && Is(S(t, "PetID"), r.Query["PetID"].ToString()) && S(t, "AddedTime").StartsWith(day))
-        .Select(t => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>");
+        .Select(Point);
     return Html($"<ol>{string.Join("", points)}</ol>");
 });
 // The lost-pet trace page, TracePet.aspx?PhoneNumber=&PetID=: the pet's name, its lost state and its last known positions,
@@ -221,7 +223,7 @@ app.MapGet("/TracePet.aspx", (HttpRequest r) =>
     var pet = PetByPetID(r.Query["PetID"].ToString());
     if (pet == null) return Html("");
     var points = TrackPoints.Where(t => Is(S(t, "PetID"), S(pet, "PetID"))).OrderByDescending(t => S(t, "AddedTime"))
-        .Select(t => $"<li>{S(t, "Longitude")}|{S(t, "Latitude")} {S(t, "AddedTime")}</li>");
+        .Select(Point);
     return Html($"<h1>{System.Net.WebUtility.HtmlEncode(S(pet, "PetName"))}</h1><p>IsLost: {S(pet, "IsLost")}</p><p>{S(pet, "CurrentGeoPos")}</p><ol>{string.Join("", points)}</ol>");
 });
 
