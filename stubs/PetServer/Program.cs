@@ -232,7 +232,7 @@ Post("AddMoments", b =>
 {
     var m = Insert(Moments, b, "PhoneNumber", "LoginName", "MomentsText", "MomentsPics");
     m["MomentsID"] = Guid.NewGuid().ToString();
-    m["AddedTime"] = Stamp();
+    m["AddedTime"] = Stamp(Moments);
     return Done(true);
 });
 // FriendsList comes as "'a', 'b', 'me'".
@@ -261,7 +261,9 @@ JsonObject AddMsg(JsonObject b)
 {
     var x = Insert(Msgs, b, "PhoneNumber", "MsgContent", "MsgType", "MsgMatter", "FromAccount", "ToAccount", "MomentsID");
     x["MsgID"] = Guid.NewGuid().ToString();
-    x["AddedTime"] = Stamp();
+    // After the newest message to or from either account: each list that orders messages (a chat, an inbox) is one account's.
+    string[] ends = { S(x, "FromAccount"), S(x, "ToAccount") };
+    x["AddedTime"] = Stamp(Msgs.Where(m => ends.Contains(S(m, "FromAccount")) || ends.Contains(S(m, "ToAccount"))));
     x["IsRead"] = false;
     x["HiddenFor"] = "";
     return Done(true);

@@ -17,16 +17,16 @@ static class Store
     // that DateTime.Parse reads in any culture. The callers' cursors are seconds counted from 1970-01-01 08:00 on that clock.
     public const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
     static readonly DateTime Epoch = new DateTime(1970, 1, 1, 8, 0, 0);
-    static DateTime lastStamp;
 
-    // Each new record takes the next whole second after now (and after the last record), so a cursor taken from "now" or
-    // from an earlier record, cut to whole seconds, never hides it from an "after" query.
-    public static string Stamp()
+    // Each new record takes the next whole second after now (and after the newest of rows, the records one cursor pages
+    // with it), so a cursor taken from "now" or from an earlier record, cut to whole seconds, never hides it from an
+    // "after" query; records no cursor pages together do not push each other's times on.
+    public static string Stamp(IEnumerable<JsonObject>? rows = null)
     {
         var now = DateTime.Now;
         var s = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second).AddSeconds(1);
-        lastStamp = s > lastStamp ? s : lastStamp.AddSeconds(1);
-        return lastStamp.ToString(TimeFormat);
+        string last = rows?.Select(r => S(r, "AddedTime")).Max() ?? "";
+        return (string.CompareOrdinal(s.ToString(TimeFormat), last) > 0 ? s : DateTime.Parse(last).AddSeconds(1)).ToString(TimeFormat);
     }
 
     // One page of rows by AddedTime from a body {AddedTime (cursor), Count, TimeDirection "before"/"after"}: newest first.

@@ -59,7 +59,7 @@ namespace ObroTia.Tests
             using var phone = new PhoneSession();
             phone.Login(me);
             phone.Run("tab 1", "wait 1");
-            string screen = phone.Run("row lvMsgList 0", "wait 1");
+            string screen = phone.Run("row lvMsgList 0", "wait 2");
             Assert.StartsWith("== 对话 (ChatC2C)", screen);
             Assert.Contains("lblTitle: \"小明\"", screen);
             Assert.Matches(@"btnToAccountMyHead: image blank_user.png \| ""今天 \d\d:\d\d:\d\d"" \| ""在吗""", screen);
