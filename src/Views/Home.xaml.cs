@@ -299,7 +299,9 @@ namespace ObroTia.Views
                 lblBattery.IsVisible = true;
                 // The battery and mode buttons talk to the collar stored here, as PetList's 设为活跃 stores it.
                 Xamarin.Essentials.Preferences.Set("CurrDeviceGUID", petJObject["DeviceSN"].ToString());
+                Global.AppGlobalState.CurrDeviceGUID = Guid.Parse(petJObject["DeviceSN"].ToString());
                 Xamarin.Essentials.Preferences.Set("CurrDeviceIMEI", petJObject["DeviceIMEI"].ToString());
+                Global.AppGlobalState.CurrDeviceIMEI = petJObject["DeviceIMEI"].ToString();
             }
             else
             {

@@ -46,6 +46,9 @@ namespace ObroTia.Tests
             return petID;
         }
 
+        /// <summary>The SMS sent so far to the IoT number that sims.json gives the test collars' SIM.</summary>
+        static int Sent() => Server.Get("_sent").Count(s => (string)s["NumSendTo"] == "1440000000001" && (string)s["MsgContent"] == "hello");
+
         /// <summary>Another user with a name, as another phone would have made.</summary>
         static string Other(string nickName)
         {
@@ -114,14 +117,13 @@ namespace ObroTia.Tests
             string number = Server.Register(), imei = NewImei(), petID = Pet(number, imei), gps = Gps("30.8,114.3,5");
             // The collar's SIM as the binding registered it at the vendor's device server; sims.json gives its IoT number.
             Server.Post("app/device/" + imei, new { bleAddr = "C0:11:22:33:44:55", phone = "89860000000000000001", ver = "V1.0.0" });
-            int sent() => Server.Get("_sent").Count(s => (string)s["NumSendTo"] == "1440000000001" && (string)s["MsgContent"] == "hello");
-            int before = sent();
+            int before = Sent();
             using var phone = Open(gps, imei);
             phone.Login(number);
             // On a walk the map uploads the pet's position with mine.
             phone.Run("tap btnWalkStatus", "wait 2", "tab 2");
             Assert.Contains("!! alert: 提示 | 已发送短信请求", phone.Do("tap btnTrace"));
-            Assert.Equal(before + 1, sent());
+            Assert.Equal(before + 1, Sent());
             Assert.True((bool)Server.Get("api/GetPet?PetID=" + petID)["IsLost"]);
             string trace = phone.Do("choose 知道了");
             Assert.StartsWith("== 追踪 (TracePet) (modal over MainPage)", trace);
@@ -153,6 +155,17 @@ namespace ObroTia.Tests
             Assert.Contains("[设为丢失] [算了]", phone.Do("tap btnTrace"));
             Assert.Contains("!! alert: 提示 | 已将当前活跃宠物设为丢失。", phone.Do("choose 设为丢失"));
             Assert.True((bool)Server.Get("api/GetPet?PetID=" + petID)["IsLost"]);
+
+            // A pet whose collar the home page stored at login, unbound from 我的宠物: the same offer, and no SMS to the collar.
+            string owner = Server.Register(), imei = NewImei();
+            Pet(owner, imei);
+            Server.Post("app/device/" + imei, new { bleAddr = "C0:11:22:33:44:56", phone = "89860000000000000001", ver = "V1.0.0" });
+            int before = Sent();
+            using var collarPhone = Open(Gps("30.9,114.3,5"), imei);
+            collarPhone.Login(owner);
+            collarPhone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnUnbindDevice", "choose 知道了", "back", "back", "tab 2");
+            Assert.Contains("[设为丢失] [算了]", collarPhone.Do("tap btnTrace"));
+            Assert.Equal(before, Sent());
         }
 
         [Fact]
