@@ -34,15 +34,15 @@ namespace ObroTia.Views
 			btnStealth.Source = ImageSource.FromResource("ObroTia.Images.show.png");
 			gridStealthTipsBox.IsVisible = AppGlobalState.StealthOnMap;
 
-            // Blocks the constructing thread in a busy loop until the network reports available.
-            while (!ObroTia.Utils.NetworkUtils.IsNetworkAvailable()) { }
+            // Without a network the no-network page is opened once, and the page is built on.
+            if (!ObroTia.Utils.NetworkUtils.IsNetworkAvailable()) { _ = OpenPageNoNetwork(); }
 
 			// When not logged in, no map is loaded until the login's "LoadMyMapInfo" below.
 			if (Preferences.Get("UserLogin", false)) LoadMyMapInfo();
 
 			// This handler repeats LoadMyMapInfo for a login that happens after the page is built.
-			// Each run adds another Elapsed and DeviceConnectionLost handler to the shared global
-			// objects.
+			// Each run detaches its Elapsed and DeviceConnectionLost handlers before adding them, so
+			// the shared global objects hold one of each.
 			MessagingCenter.Subscribe<UserLogin>(this, "LoadMyMapInfo", async (sender) => {
 				string strPhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 				
@@ -60,13 +60,16 @@ namespace ObroTia.Views
 					await StartPosition_HighRateMode();
 				}
 				// 监听蓝牙连接是否断开
+				AppGlobalState.BleAdapter.DeviceConnectionLost -= BleAdapter_DeviceConnectionLost;
 				AppGlobalState.BleAdapter.DeviceConnectionLost += BleAdapter_DeviceConnectionLost;
 
+				AppGlobalState.pTimerMap.Elapsed -= DetectingViewUser;
 				AppGlobalState.pTimerMap.Elapsed += new System.Timers.ElapsedEventHandler(DetectingViewUser);
 				AppGlobalState.pTimerMap.AutoReset = true;
 				AppGlobalState.pTimerMap.Enabled = true;
 
 				AppGlobalState.pTimerTraceMode.Enabled = false;
+				AppGlobalState.pTimerTraceMode.Elapsed -= DetectingTraceMode;
 				AppGlobalState.pTimerTraceMode.Elapsed += new System.Timers.ElapsedEventHandler(DetectingTraceMode);
 				AppGlobalState.CurrPetGUID = Guid.Parse(Preferences.Get("CurrPetID", Guid.Empty.ToString()));
 				JObject jsonResult = WebAPI.CallGetWebAPI("GetPet", "?PetID=" + AppGlobalState.CurrPetGUID.ToString(), "GET");
