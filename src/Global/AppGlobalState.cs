@@ -100,6 +100,8 @@ namespace ObroTia.Global
         public static string CurrEditTIMGroupID = string.Empty;
 
         public static string VerifyCode = string.Empty;
+        // The number VerifyCode was sent to: the code holds only for that number.
+        public static string VerifyPhoneNumber = string.Empty;
 
         public static string CurrMomentsID = string.Empty;
 

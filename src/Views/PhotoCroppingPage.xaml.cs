@@ -79,7 +79,12 @@ namespace ObroTia.Views
                     string curStuID = Preferences.Get("UserID", "");
                     StringContent stuIDContent = new StringContent("user/" + curStuID);
                     irFormContent.Add(stuIDContent, "PicDir");
-                    await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", irFormContent);
+                    HttpResponseMessage response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", irFormContent);
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        await DisplayAlert("提示", "头像上传失败，请稍后再试", "知道了");
+                        return;
+                    }
 
                     string currentUserPhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
                     JObject jsonParam = new JObject();

@@ -102,7 +102,7 @@ namespace ObroTia.Views
                 return;
             }
 
-            if (strVerifyCode != AppGlobalState.VerifyCode)
+            if (strVerifyCode != AppGlobalState.VerifyCode || strPhoneNum != AppGlobalState.VerifyPhoneNumber)
             {
                 await DisplayAlert("提示", "手机验证码有误", "知道了");
                 return;
@@ -129,12 +129,15 @@ namespace ObroTia.Views
                 rng.GetBytes(randomBytes);
             }
             AppGlobalState.VerifyCode = (1234 + (int)(BitConverter.ToUInt32(randomBytes, 0) % 8642)).ToString();
+            AppGlobalState.VerifyPhoneNumber = entPhoneNumber.Text.Trim();
+            bool sent = false;
             try
             {
                 SmsSingleSender ssender = new SmsSingleSender(appid, appkey);
                 var result = ssender.sendWithParam("86", entPhoneNumber.Text.Trim(), templateId,
                     new String[] { AppGlobalState.VerifyCode }, smsSign, "", "");
                 Console.WriteLine(result);
+                sent = result.result == 0;
             }
             catch (JSONException e1)
             {
@@ -149,6 +152,11 @@ namespace ObroTia.Views
                 Console.WriteLine(e3);
             }
 
+            if (!sent)
+            {
+                DisplayAlert("提示", "验证码发送失败，请稍后再试", "知道了");
+                return;
+            }
             btnVerifyCode.Text = "已发送";
             btnVerifyCode.IsEnabled = false;
         }

@@ -396,6 +396,11 @@ namespace ObroTia.Views
 		{
 			base.OnAppearing ();
 			this._UserInfo = UserInfo.GetUserInfo ();
+			// The switch rows start from the saved values, as their click handlers leave them.
+			this.btnVaccinationRemindStatus.Opacity = this._UserInfo.DashedLineNoticeSwitch == 1 ? 1 : 0.3;
+			this.lblVaccinationRemindStatus.Text = this._UserInfo.DashedLineNoticeSwitch == 1 ? "关闭" : "开启";
+			this.btnPositionFrequency.Opacity = this._UserInfo.PositionUpdateInterval == 1 ? 0.3 : 1;
+			this.lblPositionFrequency.Text = this._UserInfo.PositionUpdateInterval == 1 ? "30秒" : "1分钟";
 			// The avatar and nickname are reloaded only when the user data is marked as changed.
 			// Otherwise the controls keep whatever they were showing before.
 			if(this._UserInfo.Status.Equals(UserDataStatus.Change))
@@ -443,9 +448,9 @@ namespace ObroTia.Views
 		/// <param name="e"></param>
 		private void BtnVaccinationRemindStatus_Clicked(object sender, EventArgs e)
         {
-			// The overlay's Opacity holds the switch state: 1 means the branch below switches it
-			// off and dims the row to 0.3, and 0.3 means the else branch restores it. Each tap
-			// flips the state, and no other field records it.
+			// The overlay's Opacity holds the switch state, set from the saved value in OnAppearing:
+			// 1 means the branch below switches it off and dims the row to 0.3, and 0.3 means the
+			// else branch restores it. Each tap flips the state.
 			if(this.btnVaccinationRemindStatus.Opacity == 1)
             {
 				this.btnVaccinationRemindStatus.Opacity = 0.3;

@@ -28,7 +28,7 @@ namespace ObroTia.Views
         public Setting()
         {
             InitializeComponent();
-            while (!Utils.NetworkUtils.IsNetworkAvailable()) ;
+            if (!Utils.NetworkUtils.IsNetworkAvailable()) OpenPageNoNetwork();
                 // Profile and mode labels are filled only for a signed-in owner. When signed out,
                 // the XAML values stay in place until the "UserLogin" message arrives.
                 if (Preferences.Get("UserLogin", false) == true)

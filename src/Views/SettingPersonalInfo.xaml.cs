@@ -192,7 +192,7 @@ namespace ObroTia.Views
             }
             var mediaOptions = new PickMediaOptions()
             {
-                PhotoSize = PhotoSize.Medium,
+                PhotoSize = PhotoSize.MaxWidthHeight,
                 MaxWidthHeight=400,
                 CompressionQuality=80,
                 SaveMetaData=true,
@@ -220,6 +220,11 @@ namespace ObroTia.Views
                 var fileName = new StringContent("user/"+ strUserID);    //自己服务器的文件夹名称
                 form.Add(fileName, "PicDir");
                 var response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
+                if (!response.IsSuccessStatusCode)
+                {
+                    await DisplayAlert("提示", "头像上传失败，请稍后再试", "知道了");
+                    return;
+                }
 
                 UserHeadPic.Source = "http://pet.example/Upload/user/" + strUserID + "/" + strPicName + ".jpg";
 

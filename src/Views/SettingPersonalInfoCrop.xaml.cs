@@ -52,8 +52,8 @@ namespace ObroTia.Views
             if (Preferences.Get("UserLogin", false))
             {
                 string UserID = Preferences.Get("UserID", "");
-                // Any failure while loading is swallowed, and every field after the failing step
-                // keeps its default.
+                // A failure while loading leaves every field after the failing step at its default,
+                // so it is shown and saving is turned off, lest the defaults overwrite the profile.
                 try
                 {
                     // The two text fields are cleared first so they are not left holding earlier
@@ -95,7 +95,10 @@ namespace ObroTia.Views
                     lblGender.Text = G_Gender;
                 }
                 catch
-                { }
+                {
+                    btnSaveInfo.IsEnabled = false;
+                    DisplayAlert("提示", "个人资料读取失败，请稍后再试", "知道了");
+                }
             }
         }
         protected override void OnAppearing()
@@ -176,7 +179,7 @@ namespace ObroTia.Views
             // 1600x1200 becomes 400x300.
             var file = await CrossMedia.Current.PickPhotoAsync(new Plugin.Media.Abstractions.PickMediaOptions
             {
-                PhotoSize = Plugin.Media.Abstractions.PhotoSize.Full,
+                PhotoSize = Plugin.Media.Abstractions.PhotoSize.MaxWidthHeight,
                 //影响质量
                 MaxWidthHeight = 400,
                 CompressionQuality = 80,

@@ -97,7 +97,6 @@ namespace ObroTia.Views
 
                 Preferences.Set("UserLogin", true);
                 Preferences.Set("LoginUser_PhoneNumber", phonenumber);
-                Preferences.Set("UserLogin_Password", password);
                 Preferences.Set("UserID", returnedJObject["UserID"].ToString());
                 Preferences.Set("NickName", returnedJObject["NickName"].ToString());
                 Preferences.Set("LoginName", returnedJObject["LoginName"].ToString());

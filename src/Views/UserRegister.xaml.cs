@@ -111,7 +111,7 @@ namespace ObroTia.Views
 
             if (AppGlobalSetting.RegisterNeedVerifyCode)
             {
-                if (strVerifyCode != AppGlobalState.VerifyCode)
+                if (strVerifyCode != AppGlobalState.VerifyCode || strPhoneNumber != AppGlobalState.VerifyPhoneNumber)
                 {
                     await DisplayAlert("提示", "手机验证码有误", "知道了");
                     return;
@@ -135,12 +135,17 @@ namespace ObroTia.Views
             if ((Boolean)ResData["IsSuccess"])
             {
                 ResData = WebAPI.CallPostWebAPI("UserLogin", "POST", ReqData);
+                if (ResData == null || !(bool)ResData["IsSuccess"])
+                {
+                    await DisplayAlert("提示", "注册成功，请登录", "知道了");
+                    await Navigation.PopModalAsync();
+                    return;
+                }
 
                 //持久化存储登录信息
                 Preferences.Clear();
                 Preferences.Set("UserLogin", true);
                 Preferences.Set("LoginUser_PhoneNumber", strPhoneNumber);
-                Preferences.Set("UserLogin_Password", strPassword);
                 Preferences.Set("UserID", ResData["UserID"].ToString());
                 Preferences.Set("NickName", ResData["NickName"].ToString());
                 Preferences.Set("LoginName", ResData["LoginName"].ToString());
@@ -182,6 +187,8 @@ namespace ObroTia.Views
             }
             
             AppGlobalState.VerifyCode = NextSecureInt(1234, 9876).ToString();
+            AppGlobalState.VerifyPhoneNumber = strPhoneNumber;
+            bool sent = false;
 
             try
             {
@@ -195,6 +202,7 @@ namespace ObroTia.Views
                     "", 
                     "");
                 Console.WriteLine(result);
+                sent = result.result == 0;
             }
             catch (JSONException ex)
             {
@@ -210,6 +218,11 @@ namespace ObroTia.Views
                 Console.WriteLine(ex);
             }
 
+            if (!sent)
+            {
+                DisplayAlert("提示", "验证码发送失败，请稍后再试", "知道了");
+                return;
+            }
             btnVerifyCode.Text = "已发送";
             btnVerifyCode.IsEnabled = false;
         }

@@ -84,9 +84,9 @@ namespace ObroTia.Tests
         }
 
         [Fact]
-        public void Register_Checks_RegisteredPhone_EmptyFields_DifferentPasswords_WrongCode()
+        public void Register_Checks_RegisteredPhone_EmptyFields_DifferentPasswords_WrongCode_CodeOfAnotherNumber()
         {
-            string registered = Server.Register(), number = Server.NewPhoneNumber();
+            string registered = Server.Register(), number = Server.NewPhoneNumber(), other = Server.NewPhoneNumber();
             using var phone = new PhoneSession();
             phone.Run("tap btnAgree", "tap btnRegister");
             Assert.Contains("| 请输入手机号 |", phone.Do("tap btnRegister"));
@@ -101,8 +101,12 @@ namespace ObroTia.Tests
             Assert.Contains("| 两次输入的登录密码不一致 |", phone.Do("tap btnRegister"));
             phone.Run("choose 知道了", "type entPasswordAgain pw123456", "type entVerifyCode 0000");
             Assert.Contains("| 手机验证码有误 |", phone.Do("tap btnRegister"));
+            // The code sent to one number does not register another.
+            phone.Run("choose 知道了", $"type entVerifyCode {phone.SmsCode(number)}", $"type entPhoneNumber {other}");
+            Assert.Contains("| 手机验证码有误 |", phone.Do("tap btnRegister"));
             Assert.StartsWith("== 新用户注册", phone.Do("choose 知道了"));
             Assert.Empty(Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + number));
+            Assert.Empty(Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + other));
         }
 
         [Fact]
@@ -118,22 +122,28 @@ namespace ObroTia.Tests
         }
 
         [Fact]
-        public void ResetPassword_Checks_EmptyFields_DifferentPasswords_WrongCode()
+        public void ResetPassword_Checks_EmptyFields_DifferentPasswords_NoCodeSent_WrongCode_CodeOfAnotherNumber()
         {
-            string number = Server.Register();
+            string number = Server.Register(), other = Server.Register();
             using var phone = new PhoneSession();
             phone.Run("tap btnAgree", "tap btnFindPassword");
             Assert.Contains("| 请输入手机号 |", phone.Do("tap btnOK"));
-            phone.Run("choose 知道了", $"type entPhoneNumber {number}", "tap btnVerifyCode");
+            phone.Run("choose 知道了", $"type entPhoneNumber {number}");
             Assert.Contains("| 请输入登录密码 |", phone.Do("tap btnOK"));
             phone.Run("choose 知道了", "type entPassword newpw1");
             Assert.Contains("| 请再次输入登录密码 |", phone.Do("tap btnOK"));
             phone.Run("choose 知道了", "type entPasswordAgain newpw2");
             Assert.Contains("| 两次输入的密码不一致 |", phone.Do("tap btnOK"));
-            phone.Run("choose 知道了", "type entPasswordAgain newpw1", "type entVerifyCode 0000");
+            phone.Run("choose 知道了", "type entPasswordAgain newpw1");
+            Assert.Contains("| 手机验证码有误 |", phone.Do("tap btnOK")); // no code sent yet, the code left empty
+            phone.Run("choose 知道了", "tap btnVerifyCode", "type entVerifyCode 0000");
+            Assert.Contains("| 手机验证码有误 |", phone.Do("tap btnOK"));
+            // The code sent to one number does not reset another's password.
+            phone.Run("choose 知道了", $"type entVerifyCode {phone.SmsCode(number)}", $"type entPhoneNumber {other}");
             Assert.Contains("| 手机验证码有误 |", phone.Do("tap btnOK"));
             Assert.StartsWith("== 重置密码", phone.Do("choose 知道了"));
-            Assert.True((bool)Server.Post("api/UserLogin", new { PhoneNumber = number, Password = "pw123456" })["IsSuccess"]);
+            foreach (var n in new[] { number, other })
+                Assert.True((bool)Server.Post("api/UserLogin", new { PhoneNumber = n, Password = "pw123456" })["IsSuccess"]);
         }
 
         [Fact]
@@ -153,6 +163,20 @@ namespace ObroTia.Tests
             string screen = phone.Do("tap btnNickName");
             foreach (var shown in new[] { "entNickName: \"小明\"", "lblGender: \"女\"", "entBirthday: 2015-06-01", "entLabels: \"爱遛狗\"" })
                 Assert.Contains(shown, screen);
+        }
+
+        [Fact]
+        public void EditProfile_WhenTheProfileFailsToLoad_SaveIsOff_AndTheProfileKept()
+        {
+            string number = Server.Register();
+            Server.Post("api/SaveUserInfo", new { PhoneNumber = number, NickName = "小红", Gender = "女", Birthday = "", Labels = "爱猫" });
+            using var phone = new PhoneSession();
+            phone.Login(number);
+            Assert.Contains("个人资料读取失败", phone.Run("tab 4", "tap btnNickName"));
+            Assert.Contains("btnSaveInfo: [保存] (disabled)", phone.Do("choose 知道了"));
+            phone.Do("tap btnSaveInfo");
+            var user = Server.Get("api/GetUserInfoByPhoneNumber?phoneNumber=" + number);
+            Assert.Equal("小红 女 爱猫", $"{user["NickName"]} {user["Gender"]} {user["Labels"]}");
         }
 
         [Fact]
