@@ -34,6 +34,9 @@ namespace ObroTia.Views
             string strLoginName = Preferences.Get("LoginName", "");
             if (strLoginName == "")
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -41,12 +44,18 @@ namespace ObroTia.Views
 
             if (Resp == "[]")
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
              JObject jo = JObject.Parse(Resp);
 
             if (!((bool)jo["IsExists"]))
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -94,6 +103,7 @@ namespace ObroTia.Views
             {
                 NoMoments.IsVisible = true;
                 lvDiscoveryMomentsList.IsVisible = false;
+                lvDiscoveryMomentsList.IsRefreshing = false;
                 aiMomentsLoading.IsVisible = false;
                 aiMomentsLoading.IsRunning = false;
                 MomentsLoading.IsVisible = false;

@@ -342,9 +342,9 @@ namespace ObroTia.Views
                 try
                 {
                     // Post returns null when the request throws. In that case result.Content
-                    // throws here and the empty catch absorbs it, so the list keeps whatever was
-                    // set before, which is null at this point.
-                    HttpResponseMessage result = Post(json, apiUri);
+                    // throws here and the catch shows the generic error toast; the list keeps
+                    // whatever was set before, which is null at this point.
+                    using HttpResponseMessage result = Post(json, apiUri);
                     string s = result.Content.ReadAsStringAsync().Result;
                     JObject o = JObject.Parse(s);
 
@@ -378,7 +378,7 @@ namespace ObroTia.Views
                 }
                 catch (Exception ex)
                 {
-
+                    DependencyService.Get<IToast>().Show(App.Language.ErrorTip);
                 }
             }
 
@@ -398,7 +398,7 @@ namespace ObroTia.Views
             try
             {
                 // 创建url请求
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
 
                 string url = apiUrl;
@@ -471,7 +471,7 @@ namespace ObroTia.Views
 
                     try
                     {
-                        HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
+                        using HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
                         string s = result.Content.ReadAsStringAsync().Result;
                         JObject o = JObject.Parse(s);
 
@@ -506,7 +506,7 @@ namespace ObroTia.Views
                     }
                     catch (Exception ex)
                     {
-
+                        DependencyService.Get<IToast>().Show(App.Current.Resources["ErrorTip"].ToString());
                     }
 
                 }
@@ -593,7 +593,7 @@ namespace ObroTia.Views
 
                     try
                     {
-                        HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
+                        using HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
                         string s = result.Content.ReadAsStringAsync().Result;
                         JObject o = JObject.Parse(s);
 
@@ -623,7 +623,7 @@ namespace ObroTia.Views
                     }
                     catch (Exception ex)
                     {
-
+                        DependencyService.Get<IToast>().Show(App.Current.Resources["ErrorTip"].ToString());
                     }
                 }
 
@@ -654,7 +654,7 @@ namespace ObroTia.Views
 
             try
             {
-                HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
+                using HttpResponseMessage result = Post(JObject.Parse(jsonstr.ToString()), apiUri);
                 string s = result.Content.ReadAsStringAsync().Result;
                 JObject o = JObject.Parse(s);
 
@@ -686,6 +686,7 @@ namespace ObroTia.Views
             }
             catch (Exception ex)
             {
+                DependencyService.Get<IToast>().Show(App.Current.Resources["ErrorTip"].ToString());
             }
 
         }

@@ -35,20 +35,22 @@ namespace ObroTia.Views
 
             AppGlobalState.MomentsModelList = new ObservableCollection<MomentsModel>();
             AppGlobalState.DiscoveryMomentsModelList = new ObservableCollection<MomentsModel>();
-            MessagingCenter.Subscribe<UserLogin>(this, "LoadFriendsMoments", sender =>
+            MessagingCenter.Subscribe<UserLogin>(this, "LoadFriendsMoments", async sender =>
             {
                 AppGlobalState.FriendCircleLoaded = false;
                 AppGlobalState.DiscoveryLoaded = false;
-                do
+                if (!NetworkUtils.IsNetworkAvailable())
                 {
-                } while (!NetworkUtils.IsNetworkAvailable());
+                    await OpenPageNoNetwork();
+                }
             });
 
-            MessagingCenter.Subscribe<MainPage>(this, "LoadFriendsMoments", sender =>
+            MessagingCenter.Subscribe<MainPage>(this, "LoadFriendsMoments", async sender =>
             {
-                do
+                if (!NetworkUtils.IsNetworkAvailable())
                 {
-                } while (!NetworkUtils.IsNetworkAvailable());
+                    await OpenPageNoNetwork();
+                }
             });
 
             AppGlobalState.pTimerNewMomentsAdded.Enabled = false; //是否执行System.Timers.Timer.Elapsed事件；     
@@ -74,7 +76,7 @@ namespace ObroTia.Views
                 return;
             }
 
-            while (!NetworkUtils.IsNetworkAvailable())
+            if (!NetworkUtils.IsNetworkAvailable())
             {
                 if (Device.RuntimePlatform == "Android")
                 {
@@ -95,6 +97,9 @@ namespace ObroTia.Views
             string CurLoginName = Preferences.Get("LoginName", "");
             if (CurLoginName == "")
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -102,12 +107,18 @@ namespace ObroTia.Views
             string JsonString = WebAPI.CallGetWebAPI_String("GetUserByLoginName", "?LoginName=" + CurLoginName);
             if (JsonString == "[]")
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
             JObject oUserData = JObject.Parse(JsonString);
             if (!(bool)oUserData["IsExists"])
             {
+                aiMomentsLoading.IsVisible = false;
+                aiMomentsLoading.IsRunning = false;
+                MomentsLoading.IsVisible = false;
                 return;
             }
 
@@ -146,6 +157,7 @@ namespace ObroTia.Views
             {
                 NoMoments.IsVisible = true;
                 lvFriendMomentsList.IsVisible = false;
+                lvFriendMomentsList.IsRefreshing = false;
                 aiMomentsLoading.IsVisible = false;
                 aiMomentsLoading.IsRunning = false;
                 MomentsLoading.IsVisible = false;

@@ -70,16 +70,17 @@ namespace ObroTia.Views
                 string strAddedMonth = DateTime.Parse(arrMomentsList[i]["AddedTime"].ToString()).Month.ToString() + "月";
                 string strAddedDay = DateTime.Parse(arrMomentsList[i]["AddedTime"].ToString()).Day.ToString() + "日";
                 MomentsModel MomentsModel = null;
-                // At most three thumbnails are shown; MomentsPics always holds only the first
+                // At most three thumbnails are shown (a moment with more shows its first three, one
+                // with none gets the one-picture row); MomentsPics always holds only the first
                 // picture's URL.
-                if (strMomentsPics.Length == 2) {
+                if (strMomentsPics.Length <= 2) {
                     MomentsModel = new MomentsModel { ID = strID, MomentsID = strMomentsID, MomentsText = strMomentsText, MomentsPics = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic1 = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic2 = "", MomentsPic3 = "", AddedMonth = strAddedMonth, AddedDay = strAddedDay, AddedTime = strAddedTime };
                 }
                 if (strMomentsPics.Length == 3)
                 {
                     MomentsModel = new MomentsModel { ID = strID, MomentsID = strMomentsID, MomentsText = strMomentsText, MomentsPics = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic1 = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic2 = "http://pet.example/upload/moments/" + strMomentsPics[1] + ".jpg", MomentsPic3 = "", AddedMonth = strAddedMonth, AddedDay = strAddedDay, AddedTime = strAddedTime };
                 }
-                if (strMomentsPics.Length == 4)
+                if (strMomentsPics.Length >= 4)
                 {
                     MomentsModel = new MomentsModel { ID = strID, MomentsID = strMomentsID, MomentsText = strMomentsText, MomentsPics = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic1 = "http://pet.example/upload/moments/" + strMomentsPics[0] + ".jpg", MomentsPic2 = "http://pet.example/upload/moments/" + strMomentsPics[1] + ".jpg", MomentsPic3 = "http://pet.example/upload/moments/" + strMomentsPics[2] + ".jpg", AddedMonth = strAddedMonth, AddedDay = strAddedDay, AddedTime = strAddedTime };
                 }

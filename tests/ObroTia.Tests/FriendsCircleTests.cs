@@ -299,6 +299,21 @@ namespace ObroTia.Tests
             Assert.Equal("三张", (string)MomentsOf(me).Single()["MomentsText"]);
         }
 
+        [Fact]
+        public void MyAlbum_AMomentWithFourOrNoPictures_HasItsRow()
+        {
+            string me = NewUser("我");
+            PostMoment(me, "四张", "z1|z2|z3|z4|");
+            PostMoment(me, "没有照片", "");
+
+            using var phone = LoggedIn(me);
+            var rows = Rows(phone.Run("tab 设置", "tap btnMomentsList"));
+            Assert.Equal(2, rows.Length);
+            Assert.Contains("btnMomentsPic2: image  | btnMomentsPic3: image  |", rows[0]);
+            Assert.Contains("z1.jpg | btnMomentsPic2: image http://pet.example/upload/moments/z2.jpg | btnMomentsPic3: image http://pet.example/upload/moments/z3.jpg", rows[1]);
+            Assert.StartsWith("== 评论 (RemarkList)", phone.Do("row lvPetList 1"));
+        }
+
         // ---- 9. comments and likes inbox
 
         [Fact]
