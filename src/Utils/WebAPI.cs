@@ -173,7 +173,7 @@ namespace ObroTia.Utils
             }
             var UserInfo = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + MyUserID);
             string myFriend = UserInfo["AddedFriends"].ToString();
-            myFriend = myFriend.Replace((UserPhoneNumber + "|"), "");
+            myFriend = ("|" + myFriend).Replace(("|" + UserPhoneNumber + "|"), "|").Substring(1);
             var PostData = new JObject();
             PostData.Add("PhoneNumber", MyNumber);
             PostData.Add("AddedFriends", myFriend);

@@ -36,6 +36,8 @@ namespace ObroTia.Views
             FriendList.Remove(FriendList.Last()); //去掉最后一个，因为最后一个总是空
             if (FriendList.Count == 0)
             {
+                FriendModelList = new MultiSelectObservableCollection<FriendModel>();
+                lvFriendList.ItemsSource = FriendModelList;
                 return;
             }
 
@@ -99,7 +101,7 @@ namespace ObroTia.Views
             }
 
             JObject Json = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + UserID, "GET");
-            string strAddedFriends = ((object)Json["AddedFriends"]).ToString().Replace(strLoginName + "|", "");
+            string strAddedFriends = ("|" + ((object)Json["AddedFriends"]).ToString()).Replace("|" + strLoginName + "|", "|").Substring(1);
 
             JObject Updater = new JObject();
             Updater.Add("PhoneNumber", G_PhoneNumber);

@@ -175,9 +175,9 @@ namespace ObroTia.Views
                 JObject joGetUser = WebAPI.CallGetWebAPI("GetUserByPhoneNumber",
                                                          "?PhoneNumber=" + sLoginName);
 
-                string MyAccountID = (string)joGetUser["ObroTiaUserID"];
-                string AvatarFileName = (string)joGetUser["AvatarUrl"];
-                string NickName = (string)joGetUser["NickName"];
+                string MyAccountID = (string)joGetUser?["ObroTiaUserID"];
+                string AvatarFileName = (string)joGetUser?["AvatarUrl"];
+                string NickName = (string)joGetUser?["NickName"];
 
                 string sAvatarUrl = String.Empty;
                 if (!String.IsNullOrEmpty(AvatarFileName))

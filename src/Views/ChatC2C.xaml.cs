@@ -97,8 +97,8 @@ namespace ObroTia.Views
                 //查询我的头像
                 JObject jObroTiaUser = Utils.WebAPI.CallGetWebAPI("GetUserByPhoneNumber", param, "GET");
 
-                // Only my own profile is null-checked; a null profile for the other user throws on
-                // the next lookup.
+                // Only my own profile stops the load; a null profile for the other user (unknown or
+                // deleted) leaves their name and avatar empty.
                 if (jObroTiaUser == null)
                 {
                     return;
@@ -113,9 +113,9 @@ namespace ObroTia.Views
                 param = "?PhoneNumber=" + Global.AppGlobalState.ChatOtherPhoneNum;
                 jObroTiaUser = Utils.WebAPI.CallGetWebAPI("GetUserByPhoneNumber", param, "GET");
 
-                G_ToAccount_UserID = ((string)jObroTiaUser["ObroTiaUserID"]);
-                G_ToAccount_AvatarUrl = ((string)jObroTiaUser["AvatarUrl"]);
-                G_ToAccount_NickName = ((string)jObroTiaUser["NickName"]);
+                G_ToAccount_UserID = ((string)jObroTiaUser?["ObroTiaUserID"]);
+                G_ToAccount_AvatarUrl = ((string)jObroTiaUser?["AvatarUrl"]);
+                G_ToAccount_NickName = ((string)jObroTiaUser?["NickName"]);
 
                 //查询最新消息
                 if (jSelType["SelType"].ToString() == "C2C")
@@ -142,9 +142,9 @@ namespace ObroTia.Views
                 Global.AppGlobalState.pTimerForLoadC2CMsgListDelay.Enabled = true;
             }
 
-            // The handler is added on every appearance and removed only in NaviBack, so repeated
-            // appearances without going back attach it again and each tick then polls once per
-            // attachment.
+            // The handler is added on every appearance and removed in NaviBack; removing it first
+            // keeps repeated appearances from attaching it more than once.
+            pTimerMap.Elapsed -= DetectingChat;
             pTimerMap.Elapsed += DetectingChat;
             pTimerMap.AutoReset = true;
             // Every 500 ms a poll for newer messages is queued on the main thread; the request

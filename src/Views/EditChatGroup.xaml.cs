@@ -25,7 +25,7 @@ namespace ObroTia.Views
         /// <summary>
         /// 群外好友列表
         /// </summary>
-        public MultiSelectObservableCollection<FriendModel> FriendModelList { get; set; }
+        public MultiSelectObservableCollection<FriendModel> FriendModelList { get; set; } = new MultiSelectObservableCollection<FriendModel>();
 
         /// <summary>
         /// 本页已加载过群组成员列表
@@ -102,6 +102,8 @@ namespace ObroTia.Views
             PhoneNumberList.Remove(PhoneNumberList.Last());
             if (PhoneNumberList.Count == 0)
             {
+                FriendModelList = new MultiSelectObservableCollection<FriendModel>();
+                lvFriendList.ItemsSource = FriendModelList;
                 return;
             }
             FriendModelList = new MultiSelectObservableCollection<FriendModel>();
@@ -195,7 +197,7 @@ namespace ObroTia.Views
 
             //获取当前登录成员的好友列表
             JObject jar = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + MyUserID, "GET");
-            string strAddedFriends = jar["AddedFriends"].ToString().Replace((strDelPhoneNumber + "|"), "");
+            string strAddedFriends = ("|" + jar["AddedFriends"].ToString()).Replace(("|" + strDelPhoneNumber + "|"), "|").Substring(1);
 
 
             //通过端口存储修改后的好友列表

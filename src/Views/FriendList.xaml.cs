@@ -110,10 +110,10 @@ namespace ObroTia.Views
                 return;
             }
             var jsonTokenUserDetail = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + strCurrUserID, "GET");
-            // Removal depends on the trailing '|' separator: "a|b|" minus "a|" gives "b|". Every
-            // occurrence of the name followed by '|' is removed, so a name that ends another name
-            // with the same suffix is removed from inside that name too.
-            var strFriendsVals = jsonTokenUserDetail["AddedFriends"].ToString().Replace(strFriendLoginName + "|", "");
+            // Removal depends on the '|' separators: "a|b|" minus "a|" gives "b|". A leading '|'
+            // is added for the match and dropped after it, so only the whole name is removed and a
+            // name that ends another name leaves that name intact.
+            var strFriendsVals = ("|" + jsonTokenUserDetail["AddedFriends"].ToString()).Replace("|" + strFriendLoginName + "|", "|").Substring(1);
 
             JObject jsonTokenAddFriend = new JObject();
             jsonTokenAddFriend.Add("PhoneNumber", G_PhoneNumber);
@@ -149,7 +149,7 @@ namespace ObroTia.Views
                 var jsonTokenUserDetail = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + strCurrUserID, "GET");
                 // Same removal as in MiDel_Clicked. The current list is read again from the server
                 // just before the update rather than taken from the page.
-                var strFriendsVals = jsonTokenUserDetail["AddedFriends"].ToString().Replace(strFriendLoginName + "|", "");
+                var strFriendsVals = ("|" + jsonTokenUserDetail["AddedFriends"].ToString()).Replace("|" + strFriendLoginName + "|", "|").Substring(1);
 
                 JObject jsonTokenAddFriend = new JObject();
                 jsonTokenAddFriend.Add("PhoneNumber", G_PhoneNumber);

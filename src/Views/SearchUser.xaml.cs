@@ -81,13 +81,10 @@ namespace ObroTia.Views
 
         private void SbUserLoginName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // The handler ignores blank or whitespace-only input, so clearing the box never
-            // reaches the empty branch of LoadUserList and old results stay visible.
-            string strNickName = sbUserLoginName.Text.Trim();
-            if (!string.IsNullOrEmpty(strNickName))
-            {
-                LoadUserList(strNickName);
-            }
+            // Blank or whitespace-only input reaches the empty branch of LoadUserList, which
+            // clears the old results.
+            string strNickName = (sbUserLoginName.Text ?? string.Empty).Trim();
+            LoadUserList(strNickName);
         }
 
         async private void BtnUserInfo_Clicked(object sender, EventArgs e)

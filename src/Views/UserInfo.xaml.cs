@@ -80,10 +80,11 @@ namespace ObroTia.Views
 
             lblGender.Text = (string)jUserInfo["Gender"];
 
-            // Age is the difference of calendar years only, so someone born in December shows a
-            // year older until their birthday, e.g. born 2015-12-01, viewed 2020-08-30 gives "5岁".
+            // Age is the difference of calendar years, less one until this year's birthday, e.g.
+            // born 2015-12-01, viewed 2020-08-30 gives "4岁".
             // DateTime.Parse throws if Birthday is missing or unparseable.
-            lblBirthday.Text = (DateTime.Now.Year - DateTime.Parse((string)jUserInfo["Birthday"]).Year).ToString() + "岁";
+            DateTime dtBirthday = DateTime.Parse((string)jUserInfo["Birthday"]);
+            lblBirthday.Text = (DateTime.Now.Year - dtBirthday.Year - (DateTime.Now.Date < dtBirthday.Date.AddYears(DateTime.Now.Year - dtBirthday.Year) ? 1 : 0)).ToString() + "岁";
 
             lblLabels.Text = (string)jUserInfo["Labels"];
 

@@ -214,6 +214,9 @@ namespace ObroTia.Tests
             Assert.Contains("\"小蓝\"", list);
             // A search that finds no one empties the list.
             Assert.Contains("lvUserList: list of 0", phone.Do("type sbUserLoginName 无此用户"));
+            // So does clearing the box.
+            phone.Do("type sbUserLoginName " + other.Substring(3));
+            Assert.Contains("lvUserList: list of 0", phone.Do("type sbUserLoginName"));
             phone.Do("type sbUserLoginName " + other.Substring(3));
             string profile = phone.Do("row lvUserList 0");
             Assert.StartsWith("== 查看用户资料 (UserInfo) (modal over 查找宠物主 (SearchUser))", profile);

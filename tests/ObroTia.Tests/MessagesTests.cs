@@ -7,10 +7,10 @@ namespace ObroTia.Tests
     public class MessagesTests
     {
         // A user registered on the server with a nickname, as another phone would have done.
-        static string User(string nickName)
+        static string User(string nickName, string birthday = "2000-01-01")
         {
             string phone = Server.Register();
-            Server.Post("api/SaveUserInfo", new { PhoneNumber = phone, NickName = nickName, Gender = "男", Birthday = "2000-01-01", Labels = "" });
+            Server.Post("api/SaveUserInfo", new { PhoneNumber = phone, NickName = nickName, Gender = "男", Birthday = birthday, Labels = "" });
             return phone;
         }
 
@@ -79,6 +79,21 @@ namespace ObroTia.Tests
         }
 
         [Fact]
+        public void Chat_WithAnAccountThatHasNoProfile_IsListedAndOpens()
+        {
+            string me = Server.Register(), unknown = Server.NewPhoneNumber();
+            Send(unknown, me, "ChatC2C", "在吗");
+            using var phone = new PhoneSession();
+            phone.Login(me);
+            string screen = phone.Run("tab 1", "wait 1");
+            Assert.Contains("\"在吗\" | [1]", screen);
+            screen = phone.Run("row lvMsgList 0", "wait 2");
+            Assert.StartsWith("== 对话 (ChatC2C)", screen);
+            Assert.Contains("btnToAccountMyHead: image blank_user.png | \"今天 ", screen);
+            Assert.DoesNotContain("crash", phone.Output);
+        }
+
+        [Fact]
         public void Chat_FromAFriendsProfile_RefusesAnEmptyMessage()
         {
             string me = Server.Register(), other = User("小明");
@@ -144,7 +159,8 @@ namespace ObroTia.Tests
         [Fact]
         public void FriendList_ShowsMyFriends_TapOpensTheProfile_DeleteRemovesThem()
         {
-            string me = Server.Register(), friend = User("小明");
+            // Born 20 years before tomorrow: 19 until the birthday comes.
+            string me = Server.Register(), friend = User("小明", DateTime.Today.AddDays(1).AddYears(-20).ToString("yyyy-MM-dd"));
             Befriend(me, friend);
             using var phone = new PhoneSession();
             phone.Login(me);
@@ -155,6 +171,7 @@ namespace ObroTia.Tests
             screen = phone.Do("row lvFriendList 0");
             Assert.StartsWith("== 查看用户资料 (UserInfo)", screen);
             Assert.Contains("lblNickName: [小明]", screen);
+            Assert.Contains("lblBirthday: [19岁]", screen);
             Assert.Contains("btnDelFriend: [删除好友]", screen);
 
             phone.Do("tap btnNavBack");
@@ -162,6 +179,24 @@ namespace ObroTia.Tests
             screen = phone.Do("choose 删除该宠友");
             Assert.Contains("NoFriends: \"您还没有添加过好友\"", screen);
             Assert.Equal("", Friends(me));
+        }
+
+        [Fact]
+        public void FriendDelete_KeepsAFriendWhoseLoginNameEndsWithTheirs()
+        {
+            string me = Server.Register(), friend = User("小明"), longer = "86" + friend;
+            Server.Post("api/UserRegister", new { PhoneNumber = Server.NewPhoneNumber(), Password = "pw123456", LoginName = longer });
+            Server.Post("api/UpdateUserFriendList", new { PhoneNumber = me, AddedFriends = longer + "|" + friend + "|" });
+            using var phone = new PhoneSession();
+            phone.Login(me);
+            phone.Run("tab 4", "tap btnFriendList", "rowtap lvFriendList 1 btnDel");
+            Assert.Contains("lvFriendList: list of 1", phone.Do("choose 删除该宠友"));
+            Assert.Equal(longer + "|", Friends(me));
+
+            // The same from the friend's profile (删除好友).
+            Server.Post("api/UpdateUserFriendList", new { PhoneNumber = me, AddedFriends = longer + "|" + friend + "|" });
+            phone.Run("tap btnNavBack", "tap btnFriendList", "row lvFriendList 1", "tap btnDelFriend");
+            Assert.Equal(longer + "|", Friends(me));
         }
     }
 }
