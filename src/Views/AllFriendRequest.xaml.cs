@@ -29,7 +29,7 @@ namespace ObroTia.Views
 
         /// <summary>
         /// Fetches requests for the saved login name and builds one row per entry. With no login
-        /// name it returns early, leaving the empty label shown and IsBusy set.
+        /// name it returns early, leaving the empty label shown.
         /// </summary>
         public void LoadRemarkList()
         {
@@ -40,6 +40,8 @@ namespace ObroTia.Views
             string strLoginName = Preferences.Get("LoginName", "");
             if (strLoginName == "")
             {
+                this.IsBusy = false;
+                lvRemarkList.IsRefreshing = false;
                 return;
             }
 
@@ -213,7 +215,7 @@ namespace ObroTia.Views
 
             // Only incoming add requests open the decision page; agree and disagree rows are just
             // marked read.
-            if (Item.MsgMatter == "FriendAdd")
+            if (Item.MsgMatter == "FriendAdd" && Item.ToAccount == Preferences.Get("LoginName", ""))
             {
                 JObject jFromUser = Utils.WebAPI.CallGetWebAPI("GetUserByPhoneNumber", "?PhoneNumber=" + Item.FromAccount, "GET");
                 string strUserID = (string)jFromUser["ObroTiaUserID"];

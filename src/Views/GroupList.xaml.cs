@@ -44,11 +44,11 @@ namespace ObroTia.Views {
         {
 			string PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 
+            string str_Param = "?phoneNumber=" + PhoneNumber;
+            JObject tUserInfo = WebAPI.CallGetWebAPI("GetSelToID", str_Param, "GET");
+
 			Device.BeginInvokeOnMainThread(async () =>
             {
-                string str_Param = "?phoneNumber=" + PhoneNumber;
-                JObject tUserInfo = WebAPI.CallGetWebAPI("GetSelToID", str_Param, "GET");
-
                 string KeySelToID = ((JValue)tUserInfo["SelToID"]).ToString();
                 if (KeySelToID != "")
                 {
@@ -113,7 +113,6 @@ namespace ObroTia.Views {
 				}
 
 				lvGroupListICreated.ItemsSource = GroupModelList;
-                lvGroupIJoinedList.ItemsSource = GroupModelList;
                 lytGroupICreated.IsVisible = true;
                 lytGroupIJoined.IsVisible = false;
 			}
@@ -178,6 +177,8 @@ namespace ObroTia.Views {
 
 		private async void BtnNavBack_Clicked(object sender, EventArgs e)
         {
+            AppGlobalState.pTimerMsg.Elapsed -= DetectingTalk;
+            AppGlobalState.pTimerNewGroupAdded.Elapsed -= DetectingNewGroup;
             await Navigation.PopModalAsync();
         }
 

@@ -49,11 +49,11 @@ namespace ObroTia.Views
         {
             string PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 
+            string param = "?phoneNumber=" + PhoneNumber;
+            JObject target = WebAPI.CallGetWebAPI("GetSelToID", param, "GET");
+
             Device.BeginInvokeOnMainThread(async () =>
             {
-                string param = "?phoneNumber=" + PhoneNumber;
-                JObject target = WebAPI.CallGetWebAPI("GetSelToID", param, "GET");
-         
                 if (target["SelToID"].ToString() != "" && AppGlobalState.ChatPageOpenNum<1)
                 {
                     //停止计时器
