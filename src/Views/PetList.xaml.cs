@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 using Xamarin.Essentials;
 using Newtonsoft.Json;
@@ -61,10 +62,19 @@ namespace ObroTia.Views
         {
             string UserID = Preferences.Get("UserID", "");
 
-            string responseStr = WebAPI.CallGetWebAPI_String("GetPetListByUserID", "?UserID=" + UserID, "GET");
+            string responseStr;
+            try
+            {
+                responseStr = WebAPI.CallGetWebAPI_String("GetPetListByUserID", "?UserID=" + UserID, "GET");
+            }
+            catch
+            {
+                // 网络异常时保留当前列表
+                return;
+            }
 
             // Only the exact text "[]" counts as an empty list; any other response is parsed as a
-            // JSON array below, and a non-array throws at the cast.
+            // JSON array below, and one that is not an array leaves the list as it is.
             if (responseStr == "[]")
             {
                 NoPets.IsVisible = true;
@@ -77,7 +87,11 @@ namespace ObroTia.Views
                 lvPetList.IsVisible = true;
             }
 
-            JArray ja = (JArray)JsonConvert.DeserializeObject(responseStr);
+            JArray ja = JsonConvert.DeserializeObject(responseStr) as JArray;
+            if (ja == null)
+            {
+                return;
+            }
             // A new collection is built on each load and then assigned to ItemsSource, replacing
             // the rows rather than editing them.
             this.PetModelList = new ObservableCollection<PetModel>();
@@ -102,6 +116,9 @@ namespace ObroTia.Views
         }
         async void BtnNavBack_Clicked(object sender, EventArgs e)
         {
+            MessagingCenter.Unsubscribe<SettingPetInfo>(this, "PetHeadPicChanged");
+            MessagingCenter.Unsubscribe<AddPet>(this, "PetAdded");
+            MessagingCenter.Unsubscribe<SettingPetInfo>(this, "DeviceChanged");
             await Navigation.PopModalAsync();
         }
 
@@ -125,18 +142,21 @@ namespace ObroTia.Views
             WebAPIParameters = "?ID=" + strPetID;
             WebAPI.CallDeleteWebAPI("DeletePet", WebAPIParameters, "Delete");
 
-            // The active pet and device state is cleared on every delete, even when the deleted
-            // pet was not the active one.
-            Preferences.Remove("CurrPetID");
-            AppGlobalState.CurrPetGUID = Guid.Empty;
+            // The active pet and device state is cleared only when the deleted pet (its record ID
+            // is the parameter) is the active one.
+            if (PetModelList != null && PetModelList.Any(p => p.ID == strPetID && p.PetID == Preferences.Get("CurrPetID", "")))
+            {
+                Preferences.Remove("CurrPetID");
+                AppGlobalState.CurrPetGUID = Guid.Empty;
 
-            Preferences.Remove("CurrDeviceGUID");
-            AppGlobalState.CurrDeviceGUID = Guid.Empty;
+                Preferences.Remove("CurrDeviceGUID");
+                AppGlobalState.CurrDeviceGUID = Guid.Empty;
 
-            Preferences.Remove("CurrDeviceIMEI");
-            AppGlobalState.CurrDeviceIMEI = string.Empty;
+                Preferences.Remove("CurrDeviceIMEI");
+                AppGlobalState.CurrDeviceIMEI = string.Empty;
 
-            AppGlobalState.CurrDevice = null;
+                AppGlobalState.CurrDevice = null;
+            }
 
             LoadPetList();
         }
@@ -162,16 +182,19 @@ namespace ObroTia.Views
             WebAPIParameters = "?ID=" + strPetID;
             WebAPI.CallDeleteWebAPI("DeletePet", WebAPIParameters, "Delete");
 
-            Preferences.Remove("CurrPetID");
-            AppGlobalState.CurrPetGUID = Guid.Empty;
+            if (PetModelList != null && PetModelList.Any(p => p.ID == strPetID && p.PetID == Preferences.Get("CurrPetID", "")))
+            {
+                Preferences.Remove("CurrPetID");
+                AppGlobalState.CurrPetGUID = Guid.Empty;
 
-            Preferences.Remove("CurrDeviceGUID");
-            AppGlobalState.CurrDeviceGUID = Guid.Empty;
+                Preferences.Remove("CurrDeviceGUID");
+                AppGlobalState.CurrDeviceGUID = Guid.Empty;
 
-            Preferences.Remove("CurrDeviceIMEI");
-            AppGlobalState.CurrDeviceIMEI = string.Empty;
+                Preferences.Remove("CurrDeviceIMEI");
+                AppGlobalState.CurrDeviceIMEI = string.Empty;
 
-            AppGlobalState.CurrDevice = null;
+                AppGlobalState.CurrDevice = null;
+            }
 
             LoadPetList();
         }
@@ -207,7 +230,15 @@ namespace ObroTia.Views
 
             // The pet is fetched again so the stored device matches what the server holds now
             // rather than the row data loaded earlier.
-            JObject objPet = WebAPI.CallGetWebAPI("GetPet", "?PetID=" + AppGlobalState.CurrPetGUID.ToString(), "GET");
+            JObject objPet = null;
+            try
+            {
+                objPet = WebAPI.CallGetWebAPI("GetPet", "?PetID=" + AppGlobalState.CurrPetGUID.ToString(), "GET");
+            }
+            catch
+            {
+
+            }
 
             // 如果旧的设备已连接，则先断开旧的设备连接
             try
@@ -226,10 +257,9 @@ namespace ObroTia.Views
 
             }
 
-            // The JSON value is cast to string, so a pet with no DeviceIMEI field gives null,
-            // which differs from "" and takes this branch; Guid.Parse then throws if DeviceSN is
-            // missing or not a GUID.
-            if ((String)objPet["DeviceIMEI"] != "")
+            // A pet that GetPet did not return, or one with no DeviceIMEI, takes the else branch
+            // and keeps no device; Guid.Parse throws if a bound pet's DeviceSN is not a GUID.
+            if (!String.IsNullOrEmpty((String)objPet?["DeviceIMEI"]))
             {
                 Preferences.Set("CurrDeviceGUID", ((String)objPet["DeviceSN"]));
                 AppGlobalState.CurrDeviceGUID = Guid.Parse((String)objPet["DeviceSN"]);
@@ -264,7 +294,15 @@ namespace ObroTia.Views
 
             //调用接口发送数据
             string WebAPIParameters = "?PetID=" + strPetID;
-            JObject objPet = WebAPI.CallGetWebAPI("GetPet", WebAPIParameters, "GET");
+            JObject objPet = null;
+            try
+            {
+                objPet = WebAPI.CallGetWebAPI("GetPet", WebAPIParameters, "GET");
+            }
+            catch
+            {
+
+            }
 
             if (objPet == null)
             {

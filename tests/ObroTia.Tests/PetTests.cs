@@ -132,6 +132,22 @@ namespace ObroTia.Tests
         }
 
         [Fact]
+        public void PetList_SetActiveOnAPetDeletedMeanwhile_ListsWhatIsLeft()
+        {
+            string number = Server.Register();
+            Pet(number, "阿黄");
+            string gone = Pet(number, "小黑");
+            using var phone = new PhoneSession();
+            phone.Login(number);
+            phone.Run("tab 4", "tap btnPetList");
+            // Another phone of the owner deletes it while the list is shown.
+            new System.Net.Http.HttpClient().DeleteAsync(Server.Url + "api/DeletePet?ID=" + Server.Get("api/GetPet?PetID=" + gone)["ID"]).Wait();
+            string list = phone.Do("rowtap lvPetList 1 btnSetPetActive");
+            Assert.DoesNotContain("crash", list);
+            Assert.Contains("lvPetList: list of 1", list);
+        }
+
+        [Fact]
         public void EditPet_ChangesFieldsAndPhoto_SavedAndShownWhenReopened()
         {
             File.WriteAllBytes(Photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, 0x4A, 0x46, 0x49, 0x46, 0, 0xFF, 0xD9 });
