@@ -82,18 +82,23 @@ namespace ObroTia.Views
                 LoadVaccinumList();
             }
 
-            // The timer is shared app-wide, so this handler is attached again every time a page of
-            // this type is built.
-            AppGlobalState.pTimerNewVaccinumAdded.Elapsed += new ElapsedEventHandler(ReLoadVaccinumList);
+            // The timer is shared app-wide, so this page attaches its handler while it is shown
+            // and detaches it when it disappears.
             AppGlobalState.pTimerNewVaccinumAdded.AutoReset = true;
             AppGlobalState.pTimerNewVaccinumAdded.Enabled = true;
         }
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            AppGlobalState.pTimerNewVaccinumAdded.Elapsed += new ElapsedEventHandler(ReLoadVaccinumList);
             AppGlobalState.pTimerNewVaccinumAdded.Enabled = true;
             // This load runs on every appearance, whatever the flag says.
             LoadVaccinumList();
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            AppGlobalState.pTimerNewVaccinumAdded.Elapsed -= new ElapsedEventHandler(ReLoadVaccinumList);
         }
 
         private async void ToolbarItem_Clicked(object sender, EventArgs e)
@@ -123,14 +128,19 @@ namespace ObroTia.Views
             {
                 LoadVaccinumList();
             }
+            lvVaccinumList.IsRefreshing = false;
         }
 
         private void ReLoadVaccinumList(object sender, ElapsedEventArgs e)
         {
-            if (!AppGlobalState.NewVaccinumLoaded)
+            // Elapsed fires on a pool thread; the flag is read and the list loaded on the UI thread.
+            Device.BeginInvokeOnMainThread(() =>
             {
-                LoadVaccinumList();
-            }
+                if (!AppGlobalState.NewVaccinumLoaded)
+                {
+                    LoadVaccinumList();
+                }
+            });
         }
     }
 }

@@ -79,18 +79,23 @@ namespace ObroTia.Views
             btnNavBack.Source = ImageSource.FromResource("ObroTia.Images.circleleft.png");
             if(!AppGlobalState.NewWalkPetLoaded)
                 LoadWalkPetList();
-            // The timer is shared app-wide, and each new page adds one more handler to it. With
-            // AutoReset it keeps firing on a thread-pool thread.
-            AppGlobalState.pTimerNewWalkPetAdded.Elapsed += ReLoadWalkPetList;
+            // The timer is shared app-wide, so this page attaches its handler while it is shown and
+            // detaches it when it disappears. With AutoReset it keeps firing on a thread-pool thread.
             AppGlobalState.pTimerNewWalkPetAdded.AutoReset = true;
             AppGlobalState.pTimerNewWalkPetAdded.Enabled = true;
         }
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            AppGlobalState.pTimerNewWalkPetAdded.Elapsed += ReLoadWalkPetList;
             AppGlobalState.pTimerNewWalkPetAdded.Enabled = true;
             // Reloads on every return, including from the add page, whatever the flag says.
             LoadWalkPetList();
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            AppGlobalState.pTimerNewWalkPetAdded.Elapsed -= ReLoadWalkPetList;
         }
         private async void ToolbarItem_Clicked(object sender, EventArgs e)
         {
@@ -112,11 +117,16 @@ namespace ObroTia.Views
         {
             if (!AppGlobalState.NewWalkPetLoaded)
                 LoadWalkPetList();
+            lvWalkPetList.IsRefreshing = false;
         }
         private void ReLoadWalkPetList(object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (!AppGlobalState.NewWalkPetLoaded)
-                LoadWalkPetList();
+            // Elapsed fires on a pool thread; the flag is read and the list loaded on the UI thread.
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                if (!AppGlobalState.NewWalkPetLoaded)
+                    LoadWalkPetList();
+            });
         }
     }
 }
