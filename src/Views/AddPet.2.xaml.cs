@@ -39,39 +39,48 @@ namespace ObroTia.Views
             _ = App.Http_Client.PostAsync(App.APP_API_SERVER + "/php/controller.php", content).ContinueWith(
             (postTask) =>
             {
-                if (postTask.Result.StatusCode == System.Net.HttpStatusCode.OK)
+                try
                 {
-                    string datastr = postTask.Result.Content.ReadAsStringAsync().Result;
-                    JObject data = JObject.Parse(datastr);
-                    string userdatastr = data["userdata"].ToString();
-
-                    Device.BeginInvokeOnMainThread( () =>
+                    if (postTask.Result.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        entPetName.Text = "";
-                        lblSpecies.Text = "";
-                        entYearsOld.Text = "";
-                        lblGender.Text = "";
-                        entHeight.Text = "";
-                        entWeight.Text = "";
-                        if (File.Exists(strPetHeadPic))
-                        {
-                            PetHeadPic.Source = strPetHeadPic;
-                        }
-                        else
-                        {
-                            System.IO.File.WriteAllBytes(strPetHeadPic, App.PetDefaultHead_png);
-                            PetHeadPic.Source = strPetHeadPic;
-                        }
+                        string datastr = postTask.Result.Content.ReadAsStringAsync().Result;
+                        JObject data = JObject.Parse(datastr);
+                        string userdatastr = data["userdata"].ToString();
 
-                        infoPanel.IsVisible = true;
+                        Device.BeginInvokeOnMainThread( () =>
+                        {
+                            entPetName.Text = "";
+                            lblSpecies.Text = "";
+                            entYearsOld.Text = "";
+                            lblGender.Text = "";
+                            entHeight.Text = "";
+                            entWeight.Text = "";
+                            if (File.Exists(strPetHeadPic))
+                            {
+                                PetHeadPic.Source = strPetHeadPic;
+                            }
+                            else
+                            {
+                                System.IO.File.WriteAllBytes(strPetHeadPic, App.PetDefaultHead_png);
+                                PetHeadPic.Source = strPetHeadPic;
+                            }
 
-                    });
+                            infoPanel.IsVisible = true;
+
+                        });
+                    }
+                    else
+                    {
+                        Tools.FlashStatusContent.NewMsg = Tools.FlashStatusContent.NewMsg + "查询宠物信息响应失败，网站暂时无效，请稍后重试";
+                        Tools.FlashStatusContent.MsgRecTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                        return;
+                    }
                 }
-                else
+                catch (Exception eeeee)
                 {
-                    Tools.FlashStatusContent.NewMsg = Tools.FlashStatusContent.NewMsg + "查询宠物信息响应失败，网站暂时无效，请稍后重试";
+                    // 网络异常或应答缺少字段时，同样提示失败
+                    Tools.FlashStatusContent.NewMsg = Tools.FlashStatusContent.NewMsg + "连接出错" + eeeee.ToString();
                     Tools.FlashStatusContent.MsgRecTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                    return;
                 }
             });
         }
@@ -262,14 +271,20 @@ namespace ObroTia.Views
         {
             string action = await DisplayActionSheet("选择品种", "取消", null, "Dog", "Cat", "Birds", "Rodent", "Rabbit", "Reptile", "DogCat", "Other", "Farm", "Race", "Dogp", "Catp", "Zoo", "None");
 
-            lblSpecies.Text = action;
+            if (action != null && action != "取消")
+            {
+                lblSpecies.Text = action;
+            }
         }
 
         async private void popupGender_Clicked(object sender, EventArgs e)
         {
             string action = await DisplayActionSheet("宠物的性别", "取消", null, "公", "母", "未知");
 
-            lblGender.Text = action;
+            if (action != null && action != "取消")
+            {
+                lblGender.Text = action;
+            }
         }
 
         async private void PetHeadPic_Clicked(object sender, EventArgs e)

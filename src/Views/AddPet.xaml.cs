@@ -230,9 +230,10 @@ namespace ObroTia.Views
                     ObroTia.Global.AppGlobalState.NewPetInfo.AvatarUrl = DateTime.Now.Ticks.ToString();
                     string strPicName = ObroTia.Global.AppGlobalState.NewPetInfo.AvatarUrl;
 
-                    HttpClient httpClient = new HttpClient();
+                    using HttpClient httpClient = new HttpClient();
 
-                    MultipartFormDataContent form = new MultipartFormDataContent();
+                    // Disposing the form disposes its parts, the picture's stream among them.
+                    using MultipartFormDataContent form = new MultipartFormDataContent();
 
                     StreamContent picData = new StreamContent(pickFile1.GetStream());
                     picData.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");

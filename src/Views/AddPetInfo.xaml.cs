@@ -204,10 +204,19 @@ namespace ObroTia.Views
             postdata.Add("UserID", UserID);
             postdata.Add("CurrentGeoPos", CurrentGeoPos);
             //PetID获取以后，可以进入个人信息中下一步操作。
-            JObject JsonResult = WebAPI.CallPostWebAPI("AddPetInfo", "POST", postdata);
-            // The cast throws if IsSuccess is missing or null. On false nothing is shown and the
-            // page stays open.
-            if ((bool)JsonResult["IsSuccess"])
+            JObject JsonResult;
+            try
+            {
+                JsonResult = WebAPI.CallPostWebAPI("AddPetInfo", "POST", postdata);
+            }
+            catch
+            {
+                await DisplayAlert("提示", "保存失败！", "知道了");
+                return;
+            }
+            // A reply without IsSuccess counts as false. On false nothing is shown and the page
+            // stays open.
+            if ((bool?)JsonResult?["IsSuccess"] == true)
             {
                 // PetID is stored before the photo page opens, so that page can read it from
                 // Preferences.

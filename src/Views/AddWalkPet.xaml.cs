@@ -94,16 +94,25 @@ namespace ObroTia.Views
 
             JObject userInfo = new JObject
                 {
-                    { "PetID", pkPetName.SelectedItem.ToString() },
+                    { "PetID", PetModelList[pkPetName.SelectedIndex].PetID },
                     { "PhoneNumber", phone },
                     { "LoginName", user },
                     { "WalkPetTime", dpWalkPetTime.Date }
                 };
 
-            JObject ret = WebAPI.CallPostWebAPI("AddWalkPet", "POST", userInfo);
-            bool isSuccess = (Boolean)ret["IsSuccess"];
+            JObject ret;
+            try
+            {
+                ret = WebAPI.CallPostWebAPI("AddWalkPet", "POST", userInfo);
+            }
+            catch
+            {
+                await DisplayAlert("提示", "保存失败！", "知道了");
+                return;
+            }
+            bool isSuccess = (bool?)ret?["IsSuccess"] == true;
 
-            // On failure the page stays open and shows no message.
+            // When the server answers no, the page stays open and shows no message.
             if (isSuccess)
             {
                 AppGlobalState.NewVaccinumLoaded = false;

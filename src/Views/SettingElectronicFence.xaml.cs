@@ -94,6 +94,7 @@ namespace ObroTia.Views
             else
             {
                 Preferences.Set("ElectronicFence", false);
+                vcRadius.IsEnabled = false;
                 // Off is stored as radius "0", and the server receives the same "0", so a radius
                 // of zero means no fence on both sides.
                 Preferences.Set("ElectronicFenceRadius", "0");
