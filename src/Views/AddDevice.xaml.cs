@@ -115,10 +115,17 @@ namespace ObroTia.Views
                     {
                         await BleUtils.ConnectPegDogDevice(device);
 
+                        //最多读10次，读不到IMEI的设备不列出
+                        int iTryCount = 0;
                         do
                         {
                             await BleUtils.GetIMEI();
-                        } while (!BleUtils.NewIMEI == true);
+                        } while (!BleUtils.NewIMEI == true && ++iTryCount < 10);
+
+                        if (!BleUtils.NewIMEI)
+                        {
+                            throw new TimeoutException("设备未返回IMEI");
+                        }
 
 
                         PetdogDeviceModel petdogDeviceModel = new PetdogDeviceModel()
@@ -216,10 +223,18 @@ namespace ObroTia.Views
                 await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
             }
 
+            //每项最多读10次，读不到则绑定失败
+            int iTryCount = 0;
             do
             {
                 await BleUtils.GetSimNumber_1();
-            } while (!BleUtils.NewSim_1 == true);
+            } while (!BleUtils.NewSim_1 == true && ++iTryCount < 10);
+
+            if (!BleUtils.NewSim_1)
+            {
+                await DisplayAlert("提示", "绑定失败！", "ok");
+                return;
+            }
 
             if (oPetdogDeviceModel.Device.State == DeviceState.Connected)
             {
@@ -231,10 +246,17 @@ namespace ObroTia.Views
                 await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
             }
 
+            iTryCount = 0;
             do
             {
                 await BleUtils.GetSimNumber_2();
-            } while (!BleUtils.NewSim_2 == true);
+            } while (!BleUtils.NewSim_2 == true && ++iTryCount < 10);
+
+            if (!BleUtils.NewSim_2)
+            {
+                await DisplayAlert("提示", "绑定失败！", "ok");
+                return;
+            }
 
             if (oPetdogDeviceModel.Device.State == DeviceState.Connected)
             {
@@ -249,10 +271,17 @@ namespace ObroTia.Views
                 await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
             }
 
+            iTryCount = 0;
             do
             {
                 await BleUtils.GetVersion();
-            } while (!BleUtils.NewVersion == true);
+            } while (!BleUtils.NewVersion == true && ++iTryCount < 10);
+
+            if (!BleUtils.NewVersion)
+            {
+                await DisplayAlert("提示", "绑定失败！", "ok");
+                return;
+            }
 
             if (oPetdogDeviceModel.Device.State == DeviceState.Connected)
             {
@@ -266,10 +295,17 @@ namespace ObroTia.Views
                 await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
             }
 
+            iTryCount = 0;
             do
             {
                 await BleUtils.GetMacAddress();
-            } while (!BleUtils.NewMacAddress == true);
+            } while (!BleUtils.NewMacAddress == true && ++iTryCount < 10);
+
+            if (!BleUtils.NewMacAddress)
+            {
+                await DisplayAlert("提示", "绑定失败！", "ok");
+                return;
+            }
 
             if (oPetdogDeviceModel.Device.State == DeviceState.Connected)
             {
@@ -314,6 +350,10 @@ namespace ObroTia.Views
             try
             {
                 var JObjectResponseBindPetAndDevice = WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", JObjectForBindPetAndDevice);
+                if (!(bool)JObjectResponseBindPetAndDevice["IsSuccess"])
+                {
+                    throw new Exception("服务器未保存绑定");
+                }
 
                 Preferences.Set("CurrDeviceGUID", oPetdogDeviceModel.Device.Id.ToString());
                 AppGlobalState.CurrDeviceGUID = Guid.Parse(Preferences.Get("CurrDeviceGUID", ""));
@@ -327,13 +367,7 @@ namespace ObroTia.Views
                 await DisplayAlert("提示", "绑定成功！", "ok");
 
                 MessagingCenter.Send<AddDevice>(this, "DeviceChanged");
-            }
-            catch (Exception err)
-            {
-                await DisplayAlert("提示", "绑定失败！", "ok");
-            }
-            finally
-            {
+
                 AppGlobalState.CurrDeviceIMEI = BleUtils.CurrIMEI;
                 Preferences.Set("CurrDeviceIMEI", BleUtils.CurrIMEI);
 
@@ -345,7 +379,13 @@ namespace ObroTia.Views
                 lblBindDeviceIMEI.Text = "IMEI：" + BleUtils.CurrIMEI;
                 lblBindDeviceIMEI.IsVisible = true;
                 btnUnbindDevice.IsVisible = true;
-
+            }
+            catch (Exception err)
+            {
+                await DisplayAlert("提示", "绑定失败！", "ok");
+            }
+            finally
+            {
                 this.gdDeviceList.IsVisible = false;
                 this.gdDeviceStatus.IsVisible = false;
             }
@@ -388,7 +428,10 @@ namespace ObroTia.Views
 
                 await BleUtils.SetDeviceStatusHomeLightOff();
 
-                WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", JObjectForBindPetAndDevice);
+                if (!(bool)WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", JObjectForBindPetAndDevice)["IsSuccess"])
+                {
+                    throw new Exception("服务器未解除绑定");
+                }
 
 
                 await BleUtils.DisconnectPegDogDevice(AppGlobalState.CurrDevice);
@@ -399,7 +442,9 @@ namespace ObroTia.Views
             }
             catch
             {
-
+                //解绑失败时保留本地的绑定信息
+                await DisplayAlert("提示", "解绑失败！", "ok");
+                return;
             }
 
             Preferences.Set("CurrDeviceGUID", "");

@@ -543,7 +543,7 @@ namespace ObroTia.Views
             DetectingSwitchHome(object sender, ElapsedEventArgs e)
         {
             // Stop before starting the BLE work so each attempt runs once. The catch restarts the
-            // timer for the next attempt.
+            // timer for the next attempt, up to 10 tries.
             tmrSwitchHome.Stop();
             tmrSwitchHome.Enabled = false;
 
@@ -564,8 +564,11 @@ namespace ObroTia.Views
                     Preferences.Set("CurrDeviceStatus", "home");
                     ShowDeviceStatus("home");
                     // Home and walk clear the lost flag on the web service and track sets it. This
-                    // only happens after the device has accepted the command.
-                    this.TogglePetLostState(false);
+                    // only happens after the device has accepted the command; a failure is shown.
+                    if (!this.TogglePetLostState(false))
+                    {
+                        await DisplayAlert("提示", "宠物的丢失状态未能更新到服务器，请稍后再试。", "知道了");
+                    }
 
                     G_TryHomeCount = 0;
                 }
@@ -573,13 +576,18 @@ namespace ObroTia.Views
                 {
                     AppGlobalState.DeviceConected = false;
                     G_TryHomeCount++;
-                    tmrSwitchHome.Start();
-                }
-                finally
-                {
-                    // This runs after success as well as failure, so the next switch always
-                    // reconnects before it sends its command.
-                    AppGlobalState.DeviceConected = false;
+                    if (G_TryHomeCount < 10)
+                    {
+                        tmrSwitchHome.Start();
+                    }
+                    else
+                    {
+                        // Gives up after 10 failed tries: the buttons work again and the poll stops.
+                        G_TryHomeCount = 0;
+                        DeviceButtonStatus(true);
+                        lblConnected.Text = "状态切换失败";
+                        AppGlobalState.pTimerDeviceStatus.Enabled = false;
+                    }
                 }
             });
         }
@@ -592,7 +600,7 @@ namespace ObroTia.Views
             DetectingSwitchWalk(object sender, ElapsedEventArgs e)
         {
             // Stop before starting the BLE work so each attempt runs once. The catch restarts the
-            // timer for the next attempt.
+            // timer for the next attempt, up to 10 tries.
             tmrSwitchWalk.Stop();
             tmrSwitchWalk.Enabled = false;
 
@@ -613,7 +621,10 @@ namespace ObroTia.Views
                     AppGlobalState.CurrDeviceStatus = "walk";
                     Preferences.Set("CurrDeviceStatus", "walk");
                     ShowDeviceStatus("walk");
-                    this.TogglePetLostState(false);
+                    if (!this.TogglePetLostState(false))
+                    {
+                        await DisplayAlert("提示", "宠物的丢失状态未能更新到服务器，请稍后再试。", "知道了");
+                    }
 
                     G_TryWalkCount = 0;
                 }
@@ -621,11 +632,18 @@ namespace ObroTia.Views
                 {
                     AppGlobalState.DeviceConected = false;
                     G_TryWalkCount++;
-                    tmrSwitchWalk.Start();
-                }
-                finally
-                {
-                    AppGlobalState.DeviceConected = false;
+                    if (G_TryWalkCount < 10)
+                    {
+                        tmrSwitchWalk.Start();
+                    }
+                    else
+                    {
+                        // Gives up after 10 failed tries: the buttons work again and the poll stops.
+                        G_TryWalkCount = 0;
+                        DeviceButtonStatus(true);
+                        lblConnected.Text = "状态切换失败";
+                        AppGlobalState.pTimerDeviceStatus.Enabled = false;
+                    }
                 }
             });
         }
@@ -638,7 +656,7 @@ namespace ObroTia.Views
             DetectingSwitchTrack(object sender, ElapsedEventArgs e)
         {
             // Stop before starting the BLE work so each attempt runs once. The catch restarts the
-            // timer for the next attempt.
+            // timer for the next attempt, up to 10 tries.
             tmrSwitchTrack.Stop();
             tmrSwitchTrack.Enabled = false;
 
@@ -659,7 +677,10 @@ namespace ObroTia.Views
                     Preferences.Set("CurrDeviceStatus", "track");
                     ShowDeviceStatus("track");
                     // Track mode is the only switch that marks the pet as lost.
-                    this.TogglePetLostState(true);
+                    if (!this.TogglePetLostState(true))
+                    {
+                        await DisplayAlert("提示", "宠物的丢失状态未能更新到服务器，请稍后再试。", "知道了");
+                    }
 
                     G_TryTrackCount = 0;
                 }
@@ -667,11 +688,18 @@ namespace ObroTia.Views
                 {
                     AppGlobalState.DeviceConected = false;
                     G_TryTrackCount++;
-                    tmrSwitchTrack.Start();
-                }
-                finally
-                {
-                    AppGlobalState.DeviceConected = false;
+                    if (G_TryTrackCount < 10)
+                    {
+                        tmrSwitchTrack.Start();
+                    }
+                    else
+                    {
+                        // Gives up after 10 failed tries: the buttons work again and the poll stops.
+                        G_TryTrackCount = 0;
+                        DeviceButtonStatus(true);
+                        lblConnected.Text = "状态切换失败";
+                        AppGlobalState.pTimerDeviceStatus.Enabled = false;
+                    }
                 }
             });
         }

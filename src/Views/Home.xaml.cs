@@ -367,10 +367,6 @@ namespace ObroTia.Views
                     {
                         Global.AppGlobalState.DeviceConected = false;
                     }
-                    finally
-                    {
-                        Global.AppGlobalState.DeviceConected = false;
-                    }
                     break;
                 case "walk":
                     try
@@ -393,10 +389,6 @@ namespace ObroTia.Views
                     {
                         Global.AppGlobalState.DeviceConected = false;
                     }
-                    finally
-                    {
-                        Global.AppGlobalState.DeviceConected = false;
-                    }
                     break;
                 case "track":
                     try
@@ -416,10 +408,6 @@ namespace ObroTia.Views
                         Xamarin.Essentials.Preferences.Set("CurrDeviceStatus", "track");
                     }
                     catch
-                    {
-                        Global.AppGlobalState.DeviceConected = false;
-                    }
-                    finally
                     {
                         Global.AppGlobalState.DeviceConected = false;
                     }

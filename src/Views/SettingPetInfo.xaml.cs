@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.ObjectModel;
@@ -255,12 +256,19 @@ namespace ObroTia.Views
                             await BleUtils.ConnectPegDogDevice(device);
                         }
 
+                        //最多读10次，读不到IMEI的设备不列出
+                        int iTryCount = 0;
                         do
                         {
                             await BleUtils.GetIMEI();
-                            Thread.Sleep(100);
+                            await Task.Delay(100);
                         }
-                        while (!BleUtils.NewIMEI);
+                        while (!BleUtils.NewIMEI && ++iTryCount < 10);
+
+                        if (!BleUtils.NewIMEI)
+                        {
+                            throw new TimeoutException("设备未返回IMEI");
+                        }
 
                         PetdogDeviceModel oPetdogDeviceModel = new PetdogDeviceModel
                         {
@@ -353,14 +361,10 @@ namespace ObroTia.Views
 
             PetdogDeviceModel oPetdogDeviceModel = e.Item as PetdogDeviceModel;
 
-            G_DeviceIMEI = oPetdogDeviceModel.IMEI;
-            G_DeviceSN = oPetdogDeviceModel.DeviceID;
-            this.G_DeviceStatus = "home";
-
 
             //验证当前设备是否已被绑定
             JObject oBindJObject = new JObject();
-            oBindJObject.Add("DeviceIMEI", G_DeviceIMEI);
+            oBindJObject.Add("DeviceIMEI", oPetdogDeviceModel.IMEI);
 
             JObject oReturnJObject = WebAPI.CallPostWebAPI("IsDeviceBinded", "POST", oBindJObject);
             if ((bool)oReturnJObject["IsBinded"]== true)
@@ -380,13 +384,19 @@ namespace ObroTia.Views
                     await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
                 }
 
-                //读取手机号
+                //读取手机号（每项最多读10次，读不到则绑定失败）
+                int iTryCount = 0;
                 do
                 {
                     await BleUtils.GetSimNumber_1();
-                    Thread.Sleep(100);
+                    await Task.Delay(100);
                 }
-                while (!BleUtils.NewSim_1);
+                while (!BleUtils.NewSim_1 && ++iTryCount < 10);
+
+                if (!BleUtils.NewSim_1)
+                {
+                    throw new TimeoutException("设备未返回手机号");
+                }
 
                 //调整服务
                 if ((oPetdogDeviceModel.Device.State != Plugin.BLE.Abstractions.DeviceState.Connected) && (oPetdogDeviceModel.Device.State != Plugin.BLE.Abstractions.DeviceState.Connecting))
@@ -394,12 +404,18 @@ namespace ObroTia.Views
                     await BleUtils.ConnectPegDogDevice(oPetdogDeviceModel.Device.Id);
                 }
 
+                iTryCount = 0;
                 do
                 {
                     await BleUtils.GetSimNumber_2();
-                    Thread.Sleep(100);
+                    await Task.Delay(100);
                 }
-                while (!BleUtils.NewSim_2);
+                while (!BleUtils.NewSim_2 && ++iTryCount < 10);
+
+                if (!BleUtils.NewSim_2)
+                {
+                    throw new TimeoutException("设备未返回手机号");
+                }
 
                 BleUtils.CurrSIM = BleUtils.CurrSIM_1 + BleUtils.CurrSIM_2;
 
@@ -412,12 +428,18 @@ namespace ObroTia.Views
                 }
 
                 //读取
+                iTryCount = 0;
                 do
                 {
                     await BleUtils.GetVersion();
-                    Thread.Sleep(100);
+                    await Task.Delay(100);
 
-                } while (!BleUtils.NewVersion);
+                } while (!BleUtils.NewVersion && ++iTryCount < 10);
+
+                if (!BleUtils.NewVersion)
+                {
+                    throw new TimeoutException("设备未返回版本号");
+                }
 
 
                 //调整服务
@@ -427,12 +449,18 @@ namespace ObroTia.Views
                 }
 
                 //读取设备蓝牙地址
+                iTryCount = 0;
                 do
                 {
                     await BleUtils.GetMacAddress();
-                    Thread.Sleep(100);
+                    await Task.Delay(100);
 
-                } while (!BleUtils.NewMacAddress);
+                } while (!BleUtils.NewMacAddress && ++iTryCount < 10);
+
+                if (!BleUtils.NewMacAddress)
+                {
+                    throw new TimeoutException("设备未返回蓝牙地址");
+                }
 
 
 
@@ -483,8 +511,9 @@ namespace ObroTia.Views
                 }
                 catch (Exception)
                 {
+                    await DisplayAlert("提示", "绑定失败！", "知道了");
                     lblDeviceListTitle.Text = "可连接设备";
-
+                    return;
                 }
                 
             }
@@ -493,7 +522,16 @@ namespace ObroTia.Views
 
             try
             {
-                WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", oJObject);
+                JObject oJBindResult = WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", oJObject);
+                if (!(bool)oJBindResult["IsSuccess"])
+                {
+                    throw new Exception("服务器未保存绑定");
+                }
+
+                //绑定成功后才记下设备，保存宠物信息时一并提交
+                G_DeviceIMEI = oPetdogDeviceModel.IMEI;
+                G_DeviceSN = oPetdogDeviceModel.DeviceID;
+                this.G_DeviceStatus = "home";
 
                 Preferences.Set("CurrDeviceGUID", oPetdogDeviceModel.Device.Id.ToString());
                 AppGlobalState.CurrDeviceGUID = Guid.Parse(Preferences.Get("CurrDeviceGUID", ""));
@@ -510,6 +548,10 @@ namespace ObroTia.Views
                 
                 MessagingCenter.Send<SettingPetInfo>(this, "DeviceChanged");//通知修改狗头
 
+                btnScanDevice.IsVisible = false;
+                lblBindDeviceIMEI.Text = "IMEI：" + AppGlobalState.CurrDeviceIMEI;
+                lblBindDeviceIMEI.IsVisible = true;
+                btnUnbindDevice.IsVisible = true;
             }
             catch (Exception ex)
             {
@@ -521,10 +563,6 @@ namespace ObroTia.Views
             finally
             {
 
-                btnScanDevice.IsVisible = false;
-                lblBindDeviceIMEI.Text = "IMEI：" + AppGlobalState.CurrDeviceIMEI;
-                lblBindDeviceIMEI.IsVisible = true;
-                btnUnbindDevice.IsVisible = true;
                 gdDeviceList.IsVisible = false;
             }
 
@@ -567,18 +605,14 @@ namespace ObroTia.Views
             try
             {
                 JObject oJResult = WebAPI.CallPostWebAPI("BindPetAndDevice", "POST", oJObject);
-                  string strMsg    = (string)oJResult["IsSuccess"].ToString();
+                if (!(bool)oJResult["IsSuccess"])
+                {
+                    throw new Exception("服务器未解除绑定");
+                }
                 await DisplayAlert("提示", "解绑成功！", "知道了");
                 MessagingCenter.Send<SettingPetInfo>(this, "DeviceChanged");//通知修改狗头
 
-            }
-            catch (Exception ex)
-            {
-                string strErrMsg = ex.ToString();
-            }
-            finally
-            {
-
+                //解绑成功后才清除本地的设备信息
                 if (AppGlobalState.CurrDeviceIMEI == this.G_DeviceIMEI)
                 {
                     Preferences.Set("CurrDeviceGUID", "");
@@ -597,13 +631,19 @@ namespace ObroTia.Views
                     AppGlobalState.CharacteristicNotify = null;
                     AppGlobalState.Service = null;
                     AppGlobalState.CurrDevice = null;
-                    G_DeviceIMEI = string.Empty;
 
                 }
+                G_DeviceIMEI = string.Empty;
+                G_DeviceSN = string.Empty;
 
                 btnScanDevice.IsVisible = true;
                 lblBindDeviceIMEI.IsVisible = false;
                 btnUnbindDevice.IsVisible = false;
+            }
+            catch (Exception ex)
+            {
+                string strErrMsg = ex.ToString();
+                await DisplayAlert("提示", "解绑失败！", "知道了");
             }
         }
        
@@ -644,8 +684,6 @@ namespace ObroTia.Views
                 //保存头像
                  string strPicName = DateTime.Now.Ticks.ToString();
 
-                 this.G_AvatarUrl = strPicName; //用该字段保存照片文件名，因为与数据库需匹配
-
                 //上传头像文件到服务器
                
                  HttpClient httpClient = new HttpClient();
@@ -670,7 +708,14 @@ namespace ObroTia.Views
                  multiContent.Add(fileRelateContent, "PicDir");
 
 
-                await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", multiContent);
+                HttpResponseMessage oUploadResponse = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", multiContent);
+                if (!oUploadResponse.IsSuccessStatusCode)
+                {
+                    await DisplayAlert("提示", "头像上传失败！", "知道了");
+                    return;
+                }
+
+                 this.G_AvatarUrl = strPicName; //用该字段保存照片文件名，因为与数据库需匹配，上传成功后才记下
 
 
                  PetHeadPic.Source = "http://pet.example/upload/pet/" + strPetID + "/" + strPicName + ".jpg";

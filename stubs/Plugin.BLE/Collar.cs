@@ -6,6 +6,7 @@
 //   OBROTIA_COLLAR_MAC      its Bluetooth address, 12 hex digits with or without ':'/'-'; default derived from the IMEI
 //   OBROTIA_COLLAR_BATTERY  its charge in percent (0..100); default 80
 //   OBROTIA_BLUETOOTH       "off" switches the phone's Bluetooth off
+//   OBROTIA_COLLAR_SILENT   commands the collar does not answer, hex codes separated by commas (e.g. "04")
 // Its device Id is derived from the IMEI (MD5) and its Name is "PetDog_" + the last 4 IMEI digits, so both stay the
 // same across runs.
 //
@@ -67,6 +68,8 @@ namespace Plugin.BLE.Simulation
         public bool Light { get; set; }
         public int ConnectDelayMs { get; } = 50;
         public int ReplyDelayMs { get; } = 30;
+        /// <summary>The command codes this collar does not answer.</summary>
+        public HashSet<byte> Silent { get; } = new HashSet<byte>();
 
         /// <summary>Near enough to be found and connected; going out of range drops the link.</summary>
         public bool InRange
@@ -83,6 +86,7 @@ namespace Plugin.BLE.Simulation
         {
             if (frame == null || frame.Length < 3 || frame[1] != frame.Length - 3 || frame[frame.Length - 1] != Sum(frame, frame.Length - 1))
                 return null;
+            if (Silent.Contains(frame[0])) return null;
             var payload = frame.Skip(2).Take(frame[1]).ToArray();
             switch (frame[0])
             {
@@ -172,6 +176,8 @@ namespace Plugin.BLE.Simulation
                 if (!string.IsNullOrEmpty(setting)) collar.MacAddress = setting;
                 setting = Environment.GetEnvironmentVariable("OBROTIA_COLLAR_BATTERY");
                 if (!string.IsNullOrEmpty(setting)) collar.Battery = int.Parse(setting, CultureInfo.InvariantCulture);
+                setting = Environment.GetEnvironmentVariable("OBROTIA_COLLAR_SILENT");
+                if (!string.IsNullOrEmpty(setting)) foreach (var code in setting.Split(',')) collar.Silent.Add(byte.Parse(code.Trim(), NumberStyles.HexNumber));
                 Collars.Add(collar);
             }
         }

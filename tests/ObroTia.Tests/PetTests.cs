@@ -208,7 +208,73 @@ namespace ObroTia.Tests
             phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnScanDevice");
             Assert.Contains("!! alert: 提示 | 该设备已被绑定到其他宠物", phone.Do("row lvDeviceList 0"));
             Assert.Contains("lblDeviceListTitle: \"可连接设备\"", phone.Do("choose 知道了"));
+            // Saving the pet afterwards does not bind the refused collar either.
+            phone.Run("tap btnCloseDeviceList", "tap btnSaveInfo");
             Assert.Equal("", (string)Server.Get("api/GetPet?PetID=" + petID)["DeviceIMEI"]);
+        }
+
+        /// <summary>The pet deleted on the server, as by another phone of the user.</summary>
+        static void DeletePet(string petID) =>
+            new System.Net.Http.HttpClient().DeleteAsync(Server.Url + "api/DeletePet?ID=" + (string)Server.Get("api/GetPet?PetID=" + petID)["ID"]).Wait();
+
+        [Fact]
+        public void BindCollar_TheDeviceServerOrTheServerFails_SaysSoAndShowsItUnbound()
+        {
+            string number = Server.Register(), imei = NewImei();
+            string petID = Pet(number, "旺旺");
+            using (var phone = WithCollar(imei, ("OBROTIA_DEVICE_SERVER_URL", Server.Url + "nowhere/")))
+            {
+                phone.Login(number);
+                phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnScanDevice");
+                Assert.Contains("!! alert: 提示 | 绑定失败！", phone.Do("row lvDeviceList 0"));
+                Assert.Contains("btnScanDevice: [扫描可连接设备]", phone.Do("choose 知道了"));
+                Assert.Equal("", (string)Server.Get("api/GetPet?PetID=" + petID)["DeviceIMEI"]);
+            }
+            using (var phone = WithCollar(imei))
+            {
+                phone.Login(number);
+                phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnScanDevice");
+                DeletePet(petID);
+                Assert.Contains("!! alert: 提示 | 绑定失败！", phone.Do("row lvDeviceList 0"));
+                Assert.DoesNotContain("lblBindDeviceIMEI", phone.Do("choose 知道了"));
+            }
+        }
+
+        [Fact]
+        public void BindCollar_ACollarThatDoesNotAnswer_IsNotListedOrNotBound()
+        {
+            string number = Server.Register(), imei = NewImei();
+            string petID = Pet(number, "旺旺");
+            // No IMEI: the scan ends without it. No SIM number: the binding ends with the collar's alert.
+            using (var phone = WithCollar(imei, ("OBROTIA_COLLAR_SILENT", "03")))
+            {
+                phone.Login(number);
+                phone.Run("tab 4", "tap btnPetList", "row lvPetList 0");
+                Assert.Contains("lvDeviceList: list of 0", phone.Do("tap btnScanDevice"));
+            }
+            using (var phone = WithCollar(imei, ("OBROTIA_COLLAR_SILENT", "04")))
+            {
+                phone.Login(number);
+                phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnScanDevice");
+                Assert.Contains("!! alert: 提示 | 设备在绑定时开了点小差！", phone.Do("row lvDeviceList 0"));
+            }
+            Assert.Equal("", (string)Server.Get("api/GetPet?PetID=" + petID)["DeviceIMEI"]);
+        }
+
+        [Fact]
+        public void UnbindCollar_ThenSave_StaysUnbound_AnUnbindTheServerRefuses_SaysSo()
+        {
+            string number = Server.Register(), imei = NewImei();
+            string first = Pet(number, "小黑", imei), second = Pet(number, "花花", NewImei());
+            using var phone = new PhoneSession();
+            phone.Login(number);
+            phone.Run("tab 4", "tap btnPetList", "row lvPetList 0", "tap btnUnbindDevice", "choose 知道了", "tap btnSaveInfo");
+            Assert.Equal("", (string)Server.Get("api/GetPet?PetID=" + first)["DeviceIMEI"]);
+
+            phone.Do("row lvPetList 1");
+            DeletePet(second);
+            Assert.Contains("!! alert: 提示 | 解绑失败！", phone.Do("tap btnUnbindDevice"));
+            Assert.Contains("btnUnbindDevice:", phone.Do("choose 知道了"));
         }
 
         [Fact]
@@ -235,6 +301,27 @@ namespace ObroTia.Tests
                 Assert.Contains("lblConnected: \"状态切换成功\"", phone.Do("wait 3"));
                 Assert.Equal($"[collar {name}] mode {mode}", Regex.Matches(phone.Output, @"\[collar [^\n]*").Last().Value.TrimEnd());
                 Assert.Equal(lost, (bool)Server.Get("api/GetPet?PetID=" + petID)["IsLost"]);
+            }
+        }
+
+        [Fact]
+        public void CollarMode_OutOfRange_GivesUp_ALostStateTheServerDoesNotSave_IsShown()
+        {
+            string number = Server.Register(), imei = NewImei();
+            string petID = Pet(number, "小黑", imei);
+            using (var phone = new PhoneSession())
+            {
+                phone.Login(number);
+                phone.Do("tap btnWalkStatus");
+                string screen = phone.Do("wait 8");
+                Assert.Contains("lblConnected: \"状态切换失败\"", screen);
+                Assert.DoesNotContain("(disabled)", screen);
+            }
+            using (var phone = WithCollar(imei))
+            {
+                phone.Login(number);
+                DeletePet(petID);
+                Assert.Contains("!! alert: 提示 | 宠物的丢失状态未能更新到服务器", phone.Run("tap btnTrackStatus", "wait 3"));
             }
         }
 
