@@ -182,6 +182,13 @@ namespace ObroTia.Views {
             await Navigation.PopModalAsync();
         }
 
+        protected override bool OnBackButtonPressed()
+        {
+            // The back key closes the page as the back button does, releasing its timer handlers first.
+            BtnNavBack_Clicked(this, EventArgs.Empty);
+            return true;
+        }
+
         private async void MiDel_Clicked(object sender, EventArgs e)
         {
             await DisplayAlert("不好意思", "退群功能还没苏醒", "ok");
