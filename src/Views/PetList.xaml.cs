@@ -122,6 +122,13 @@ namespace ObroTia.Views
             await Navigation.PopModalAsync();
         }
 
+        protected override bool OnBackButtonPressed()
+        {
+            // The back key closes the page as the back button does, releasing its subscriptions first.
+            BtnNavBack_Clicked(this, EventArgs.Empty);
+            return true;
+        }
+
         async void btnAddPet_Clicked(object sender, EventArgs e)
         {
             await Navigation.PushModalAsync(new AddPet());
