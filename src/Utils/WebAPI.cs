@@ -49,14 +49,12 @@ namespace ObroTia.Utils
 
         public static JObject GetUserInfoDetail(string UserID)
         {
-            var UserInfo = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + UserID);
-            return UserInfo;
+            return WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + UserID);
         }
 
         public static JObject GetUserInfoByPhoneNumber(string PhoneNumber)
         {
-            var UserInfo = WebAPI.CallGetWebAPI("GetUserInfoByPhoneNumber", "?phoneNumber=" + PhoneNumber);
-            return UserInfo;
+            return WebAPI.CallGetWebAPI("GetUserInfoByPhoneNumber", "?phoneNumber=" + PhoneNumber);
         }
 
         public static bool AgreeFriendRequest(string UserPhoneNumber)
@@ -261,7 +259,7 @@ namespace ObroTia.Utils
             httpWebRequest.ContentType = "application/json; charset=utf-8"; httpWebRequest.ContentLength = byteData.Length;
             using (Stream stream = httpWebRequest.GetRequestStream()) { stream.Write(byteData, 0, byteData.Length); }
             using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
-            { httpWebResponse.GetResponseStream(); return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
+            { return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
         }
         /// <summary>
         /// 调用本公司系统提供的Web API
@@ -324,7 +322,7 @@ namespace ObroTia.Utils
             httpWebRequest.ContentType = "application/json; charset=utf-8"; httpWebRequest.ContentLength = byteData.Length;
             using (Stream stream = httpWebRequest.GetRequestStream()) { stream.Write(byteData, 0, byteData.Length); }
             using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
-            { httpWebResponse.GetResponseStream(); return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
+            { return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
         }
         /// <summary>
         /// 调用第三方(非本公司)系统提供的Web API
@@ -340,7 +338,7 @@ namespace ObroTia.Utils
             httpWebRequest.ContentType = "application/json; charset=utf-8"; httpWebRequest.ContentLength = byteData.Length;
             using (Stream stream = httpWebRequest.GetRequestStream()) { stream.Write(byteData, 0, byteData.Length); }
             using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
-            { httpWebResponse.GetResponseStream(); return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
+            { return JsonConvert.DeserializeObject<JObject>(new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8).ReadToEnd()); }
         }
     }
 }
