@@ -103,7 +103,7 @@ namespace ObroTia.Views
         }
         protected override void OnAppearing()
         {
-            bool enableBluetooth = Preferences.Get("UserLogin", false);
+            bool userLogin = Preferences.Get("UserLogin", false);
         }
         //返回按钮单击事件
         async void ToolbarItem_Clicked(object sender, EventArgs e)
