@@ -76,9 +76,9 @@ namespace ObroTia.Views
                     AppGlobalState.G_UserHeadPicStream.Headers.ContentDisposition.FileName = strPicName + ".jpg";
                     // 图片上传功能
                     irFormContent.Add(AppGlobalState.G_UserHeadPicStream);
-                    string curStuID = Preferences.Get("UserID", "");
-                    StringContent stuIDContent = new StringContent("user/" + curStuID);
-                    irFormContent.Add(stuIDContent, "PicDir");
+                    string curUserID = Preferences.Get("UserID", "");
+                    StringContent picDirContent = new StringContent("user/" + curUserID);
+                    irFormContent.Add(picDirContent, "PicDir");
                     HttpResponseMessage response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", irFormContent);
                     if (!response.IsSuccessStatusCode)
                     {
