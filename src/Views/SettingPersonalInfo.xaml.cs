@@ -217,8 +217,8 @@ namespace ObroTia.Views
                 form.Add(file);
 
                 string strUserID = Preferences.Get("UserID", "");
-                var fileName = new StringContent("user/"+ strUserID);    //自己服务器的文件夹名称
-                form.Add(fileName, "PicDir");
+                var picDir = new StringContent("user/"+ strUserID);    //自己服务器的文件夹名称
+                form.Add(picDir, "PicDir");
                 var response = await httpClient.PostAsync(App.WebAPIURL + "UploadHeadPic/", form);
                 if (!response.IsSuccessStatusCode)
                 {
