@@ -92,7 +92,7 @@ namespace ObroTia.Views
             string phone = Preferences.Get("LoginUser_PhoneNumber", "");
             string user = Preferences.Get("LoginName", "");
 
-            JObject userInfo = new JObject
+            JObject newWalkPet = new JObject
                 {
                     { "PetID", PetModelList[pkPetName.SelectedIndex].PetID },
                     { "PhoneNumber", phone },
@@ -103,7 +103,7 @@ namespace ObroTia.Views
             JObject ret;
             try
             {
-                ret = WebAPI.CallPostWebAPI("AddWalkPet", "POST", userInfo);
+                ret = WebAPI.CallPostWebAPI("AddWalkPet", "POST", newWalkPet);
             }
             catch
             {
