@@ -115,7 +115,7 @@ namespace ObroTia.Views
             }
             string UserID = Preferences.Get("UserID", "");
             string PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
-            string LoginUserID = Preferences.Get("LoginName", "");
+            string LoginName = Preferences.Get("LoginName", "");
 
             #endregion
 
@@ -126,7 +126,7 @@ namespace ObroTia.Views
             // name cannot be told apart.
             newVaccinumObject.Add("PetName", pkPetName.SelectedItem.ToString());
             newVaccinumObject.Add("PhoneNumber", PhoneNumber);
-            newVaccinumObject.Add("LoginName", LoginUserID);
+            newVaccinumObject.Add("LoginName", LoginName);
             newVaccinumObject.Add("VaccinumDate", dpVaccinumDate.Date);
 
             JObject retObj = WebAPI.CallPostWebAPI("AddVaccinum", "POST", newVaccinumObject);
