@@ -306,14 +306,12 @@ namespace ObroTia.Views
 				AppGlobalState.LastBDPostion = new LastBDPostion(e.Position.Latitude, e.Position.Longitude);
             }
 
-			Plugin.Geolocator.Abstractions.Position yt = e.Position;
-			
 			string BDLongitude = string.Empty;
 			string BDLatitude = string.Empty;
             // The upload uses the converted coordinates, not the raw fix. The returned array holds
             // latitude at index 0 and longitude at index 1, and the wire format is
             // "longitude|latitude".
-            var BDPostion = ObroTia.Utils.GpsToBaidu.wgs2bd(yt.Latitude, yt.Longitude);
+            var BDPostion = ObroTia.Utils.GpsToBaidu.wgs2bd(e.Position.Latitude, e.Position.Longitude);
             BDLongitude = BDPostion[1].ToString();
             BDLatitude = BDPostion[0].ToString();
 
