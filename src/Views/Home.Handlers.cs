@@ -43,10 +43,10 @@ namespace ObroTia.Views
                         {
                             // The selected mode gets the dark fill and white text. The other two
                             // get AliceBlue with the dark blue text.
-                            btnHomeStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                            btnHomeStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                             btnWalkStatus.BackgroundColor = Color.AliceBlue;
                             btnTrackStatus.BackgroundColor = Color.AliceBlue;
-                            btnHomeStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                            btnHomeStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                             btnWalkStatus.TextColor = Color.FromRgb(35, 75, 105);
                             btnTrackStatus.TextColor = Color.FromRgb(35, 75, 105);
                         }
@@ -59,10 +59,10 @@ namespace ObroTia.Views
                         try
                         {
                             btnHomeStatus.BackgroundColor = Color.AliceBlue;
-                            btnWalkStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                            btnWalkStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                             btnTrackStatus.BackgroundColor = Color.AliceBlue;
                             btnHomeStatus.TextColor = Color.FromRgb(35, 75, 105);
-                            btnWalkStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                            btnWalkStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                             btnTrackStatus.TextColor = Color.FromRgb(35, 75, 105);
                         }
                         catch (Exception)
@@ -75,10 +75,10 @@ namespace ObroTia.Views
                         {
                             btnHomeStatus.BackgroundColor = Color.AliceBlue;
                             btnWalkStatus.BackgroundColor = Color.AliceBlue;
-                            btnTrackStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                            btnTrackStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                             btnHomeStatus.TextColor = Color.FromRgb(35, 75, 105);
                             btnWalkStatus.TextColor = Color.FromRgb(35, 75, 105);
-                            btnTrackStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                            btnTrackStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                         }
                         catch (Exception)
                         {
@@ -429,10 +429,10 @@ namespace ObroTia.Views
                 switch (currState)
                 {
                     case "home":
-                        btnHomeStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                        btnHomeStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                         btnWalkStatus.BackgroundColor = Color.AliceBlue;
                         btnTrackStatus.BackgroundColor = Color.AliceBlue;
-                        btnHomeStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                        btnHomeStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                         btnWalkStatus.TextColor = Color.FromRgb(35, 75, 105);
                         btnTrackStatus.TextColor = Color.FromRgb(35, 75, 105);
                         btnHomeStatus.IsEnabled = true;
@@ -453,10 +453,10 @@ namespace ObroTia.Views
                         break;
                     case "walk":
                         btnHomeStatus.BackgroundColor = Color.AliceBlue;
-                        btnWalkStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                        btnWalkStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                         btnTrackStatus.BackgroundColor = Color.AliceBlue;
                         btnHomeStatus.TextColor = Color.FromRgb(35, 75, 105);
-                        btnWalkStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                        btnWalkStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                         btnTrackStatus.TextColor = Color.FromRgb(35, 75, 105);
                         btnHomeStatus.IsEnabled = true;
                         btnWalkStatus.IsEnabled = true;
@@ -474,10 +474,10 @@ namespace ObroTia.Views
                     case "track":
                         btnHomeStatus.BackgroundColor = Color.AliceBlue;
                         btnWalkStatus.BackgroundColor = Color.AliceBlue;
-                        btnTrackStatus.BackgroundColor = (Color)ColorConverters.FromHex("#627E93");
+                        btnTrackStatus.BackgroundColor = ColorConverters.FromHex("#627E93");
                         btnHomeStatus.TextColor = Color.FromRgb(35, 75, 105);
                         btnWalkStatus.TextColor = Color.FromRgb(35, 75, 105);
-                        btnTrackStatus.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                        btnTrackStatus.TextColor = ColorConverters.FromHex("#FFFFFF");
                         btnHomeStatus.IsEnabled = true;
                         btnWalkStatus.IsEnabled = true;
                         btnTrackStatus.IsEnabled = true;
@@ -512,15 +512,15 @@ namespace ObroTia.Views
         {
             // An empty PetID is sent when no pet has been stored.
             var PetID = Preferences.Get("CurrPetID", "");
-            JObject jsonDownload = new JObject();
+            JObject jsonParam = new JObject();
 
-            jsonDownload.Add("PetID", PetID);
-            jsonDownload.Add("IsLost", IsLost);
+            jsonParam.Add("PetID", PetID);
+            jsonParam.Add("IsLost", IsLost);
 
             JObject jsonResult = new JObject();
             try
             {
-                jsonResult = WebAPI.CallPostWebAPI("TogglePetLostState", "POST", jsonDownload);
+                jsonResult = WebAPI.CallPostWebAPI("TogglePetLostState", "POST", jsonParam);
             }
             catch
             {
