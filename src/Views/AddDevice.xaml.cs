@@ -210,9 +210,9 @@ namespace ObroTia.Views
 
             JObjectForIsDeviceBinded.Add("DeviceIMEI", BleUtils.CurrIMEI);
 
-            var JObjectForIsDeviceUsed = WebAPI.CallPostWebAPI("IsDeviceBinded", "POST", JObjectForIsDeviceBinded);
+            var JObjectResponseIsDeviceBinded = WebAPI.CallPostWebAPI("IsDeviceBinded", "POST", JObjectForIsDeviceBinded);
 
-            if ((bool)JObjectForIsDeviceUsed["IsBinded"] == true)
+            if ((bool)JObjectResponseIsDeviceBinded["IsBinded"] == true)
             {
                 await DisplayAlert("提示", "经检测，该设备已被绑定到其他宠物，", "ok");
                 return;
@@ -332,9 +332,9 @@ namespace ObroTia.Views
 
             AppGlobalState.CurrPetGUID = Guid.Parse(PetID);
 
-            var JObjectForIsDeviceUsedBinded = WebAPI.CallPostWebAPI("IsDeviceUsed", "POST", JObjectForBindPetAndDevice);
+            var JObjectResponseIsDeviceUsed = WebAPI.CallPostWebAPI("IsDeviceUsed", "POST", JObjectForBindPetAndDevice);
 
-            if ((bool)JObjectForIsDeviceUsedBinded["IsUsed"] == false)
+            if ((bool)JObjectResponseIsDeviceUsed["IsUsed"] == false)
             {
                 try
                 {
