@@ -81,50 +81,50 @@ namespace ObroTia.Views
             G_Gender = "公";
             // The selected background here is #97c5e3, while the XAML starts btnMale on #96c5e3.
             // After any tap the colour shifts by one step.
-            btnMale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
-            btnMale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
-            btnFemale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnMaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
+            btnMale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
+            btnFemale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
         }
         private void BtnFemale_Clicked(object sender, EventArgs e)
         {
             G_Gender = "母";
-            btnMale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
-            btnFemale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
-            btnMaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
+            btnFemale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
+            btnMaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
         }
         private void BtnMaleCastrate_Clicked(object sender, EventArgs e)
         {
             G_Gender = "公（绝育）";
-            btnMale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnMaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
-            btnMaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
-            btnFemaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
+            btnMaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
+            btnFemaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
         }
         private void BtnFemaleCastrate_Clicked(object sender, EventArgs e)
         {
             G_Gender = "母（绝育）";
-            btnMale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemale.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnFemale.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnMaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
-            btnMaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#777876");
-            btnFemaleCastrate.BackgroundColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
-            btnFemaleCastrate.TextColor = (Color)Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
+            btnMale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemale.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnFemale.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnMaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#f0eeee");
+            btnMaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#777876");
+            btnFemaleCastrate.BackgroundColor = Xamarin.Essentials.ColorConverters.FromHex("#97c5e3");
+            btnFemaleCastrate.TextColor = Xamarin.Essentials.ColorConverters.FromHex("#FFFFFF");
         }
         #endregion
 

@@ -64,19 +64,19 @@ namespace ObroTia.Views
                     G_Gender = (string)jo["Gender"];
                     if (G_Gender == "男")
                     {
-                        btnMale.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
-                        btnMale.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                        btnMale.BackgroundColor = ColorConverters.FromHex("#97c5e3");
+                        btnMale.TextColor = ColorConverters.FromHex("#FFFFFF");
 
-                        btnFemale.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
-                        btnFemale.TextColor = (Color)ColorConverters.FromHex("#777876");
+                        btnFemale.BackgroundColor = ColorConverters.FromHex("#f0eeee");
+                        btnFemale.TextColor = ColorConverters.FromHex("#777876");
                     }
                     if (G_Gender == "女")
                     {
-                        btnMale.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
-                        btnMale.TextColor = (Color)ColorConverters.FromHex("#777876");
+                        btnMale.BackgroundColor = ColorConverters.FromHex("#f0eeee");
+                        btnMale.TextColor = ColorConverters.FromHex("#777876");
 
-                        btnFemale.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
-                        btnFemale.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                        btnFemale.BackgroundColor = ColorConverters.FromHex("#97c5e3");
+                        btnFemale.TextColor = ColorConverters.FromHex("#FFFFFF");
                     }
                 }
                 catch { }
@@ -103,21 +103,21 @@ namespace ObroTia.Views
         private void BtnMale_Clicked(object sender, EventArgs e)
         {
             G_Gender = "男";
-            btnMale.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
-            btnMale.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+            btnMale.BackgroundColor = ColorConverters.FromHex("#97c5e3");
+            btnMale.TextColor = ColorConverters.FromHex("#FFFFFF");
 
-            btnFemale.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
-            btnFemale.TextColor = (Color)ColorConverters.FromHex("#777876");
+            btnFemale.BackgroundColor = ColorConverters.FromHex("#f0eeee");
+            btnFemale.TextColor = ColorConverters.FromHex("#777876");
         }
 
         private void BtnFemale_Clicked(object sender, EventArgs e)
         {
             G_Gender = "女";
-            btnMale.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
-            btnMale.TextColor = (Color)ColorConverters.FromHex("#777876");
+            btnMale.BackgroundColor = ColorConverters.FromHex("#f0eeee");
+            btnMale.TextColor = ColorConverters.FromHex("#777876");
 
-            btnFemale.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
-            btnFemale.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
+            btnFemale.BackgroundColor = ColorConverters.FromHex("#97c5e3");
+            btnFemale.TextColor = ColorConverters.FromHex("#FFFFFF");
         }
 
         private async void BtnSaveInfo_Clicked(object sender, EventArgs e)
