@@ -279,7 +279,7 @@ namespace ObroTia.Views
             return new ViewCell { View = grid };
         }
 
-#if OTHER_APP_VERSION // another version's feed and handlers (cloud API); FriendsCircle.xaml.cs/.2/.3 have this app's
+#if OTHER_APP_VERSION // another version's feed and handlers (cloud API); FriendsCircle.xaml.cs, .DiscoveryFeedAndHandlers and .LikesAndPhotos have this app's
 
         /// <summary>
         /// Reloads the feed. With IsEnter false and a cached list already stored under
