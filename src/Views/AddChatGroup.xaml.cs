@@ -27,7 +27,7 @@ namespace ObroTia.Views
             }
             JObject Json = JObject.Parse(strRet);
 
-            string strAddedFriends = ((object)Json["AddedFriends"]).ToString();
+            string strAddedFriends = Json["AddedFriends"].ToString();
             if (strAddedFriends == null)
             {
                 strAddedFriends = string.Empty;
@@ -49,11 +49,11 @@ namespace ObroTia.Views
 
                 FriendModel Friend = new FriendModel
                 {
-                    ID = ((object)Json["ID"]).ToString(),
-                    FriendID = ((object)Json["ObroTiaUserID"]).ToString(),
-                    FriendNickName = ((object)Json["NickName"]).ToString(),
-                    FriendLoginName = ((object)Json["LoginName"]).ToString(),
-                    AvatarUrl = "http://media.example/upload/user/" + ((object)Json["ObroTiaUserID"]).ToString() + "/" + ((object)Json["AvatarUrl"]).ToString() + ".jpg"
+                    ID = Json["ID"].ToString(),
+                    FriendID = Json["ObroTiaUserID"].ToString(),
+                    FriendNickName = Json["NickName"].ToString(),
+                    FriendLoginName = Json["LoginName"].ToString(),
+                    AvatarUrl = "http://media.example/upload/user/" + Json["ObroTiaUserID"].ToString() + "/" + Json["AvatarUrl"].ToString() + ".jpg"
                 };
 
                 FriendModelList.Add(Friend);
@@ -101,7 +101,7 @@ namespace ObroTia.Views
             }
 
             JObject Json = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + UserID, "GET");
-            string strAddedFriends = ("|" + ((object)Json["AddedFriends"]).ToString()).Replace("|" + strLoginName + "|", "|").Substring(1);
+            string strAddedFriends = ("|" + Json["AddedFriends"].ToString()).Replace("|" + strLoginName + "|", "|").Substring(1);
 
             JObject Updater = new JObject();
             Updater.Add("PhoneNumber", G_PhoneNumber);
@@ -174,12 +174,12 @@ namespace ObroTia.Views
             string httpUri = "https://console.tim.qq.com/v4/group_open_http_svc/create_group" + "?sdkappid=" + sdkAppID + "&identifier=admin&usersig=" + sig + "&random=" + random.ToString() + "&contenttype=" + strContentType;
 
             Json = WebAPI.CallPostThirdPartWebAPI(httpUri, "POST", GroupInfo);
-            if (((object)Json["ActionStatus"]).ToString() == "OK")
+            if (Json["ActionStatus"].ToString() == "OK")
             {
                 //创建群已经成功，接下来就把聊天群数据写入服务器
                 //需要写入的数据是：谁是群主（OwnerUserID, OwnerAccount）TIM 返回来的 GroupID, GroupName, FaceUrl
 
-                string strGroupId = ((object)Json["GroupId"]).ToString();
+                string strGroupId = Json["GroupId"].ToString();
 
                 JObject ChatGroup = new JObject();
 
@@ -196,7 +196,7 @@ namespace ObroTia.Views
 
                 for (int i = 0; i < MemberList.Count; i++)
                 {
-                    string strMemberLoginName = ((object)MemberList[i]["Member_Account"]).ToString();
+                    string strMemberLoginName = MemberList[i]["Member_Account"].ToString();
 
                     JObject UserInfo = WebAPI.CallGetWebAPI("GetUserByLoginName", "?LoginName=" + strMemberLoginName, "GET");
                     //在刚刚创建好的群加入到成员本地的账号资料里去，用于下载载入群列表
@@ -205,7 +205,7 @@ namespace ObroTia.Views
                     strAddedGroups = strAddedGroups + strGroupId + "|";
 
                     JObject Updater = new JObject();
-                    Updater.Add("PhoneNumber", ((object)UserInfo["PhoneNumber"]).ToString()); //这个参数要和服务器交互，身份验证用
+                    Updater.Add("PhoneNumber", UserInfo["PhoneNumber"].ToString()); //这个参数要和服务器交互，身份验证用
                     Updater.Add("AddedGroups", strAddedGroups);
 
                     Json = WebAPI.CallPostWebAPI("UpdateUserGroupList", "POST", Updater); //Json 此时哦你给应该是 IsSuccess = true | false

@@ -27,7 +27,7 @@ namespace ObroTia.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class Chat : ContentPage
 	{
-		string G_PhoneNumber = (string)string.Empty;
+		string G_PhoneNumber = string.Empty;
 
 		public Chat()
 		{
@@ -71,22 +71,22 @@ namespace ObroTia.Views
 			JObject jsonTempObj1 = WebAPI.CallGetWebAPI("GetSelToID", qParamTxt, "GET");
 			//  写入名称 
 
-			var SelTypeStr = ((JObject)jsonTempObj1)["SelType"].ToString();
+			var SelTypeStr = jsonTempObj1["SelType"].ToString();
 			if (SelTypeStr == "C2C")
 			{
-				var SelToID = ((JObject)jsonTempObj1)["SelToID"].ToString();
+				var SelToID = jsonTempObj1["SelToID"].ToString();
 				JObject GetUserNickNameObj = WebAPI.CallGetWebAPI("GetUserNickName", "?SelToID=" + SelToID, "GET");
 
-				lblTitle.Text = "正在与" + ((JObject)GetUserNickNameObj)["NickName"].ToString() + "聊天";
+				lblTitle.Text = "正在与" + GetUserNickNameObj["NickName"].ToString() + "聊天";
 			}
 			else
 			{
-				var SelToID = ((JObject)jsonTempObj1)["SelToID"].ToString();
+				var SelToID = jsonTempObj1["SelToID"].ToString();
 
 				JObject jsontemp = new JObject();
 				jsontemp.Add("TIMGroupID", SelToID);
 				JObject JsonPostObj = WebAPI.CallPostWebAPI("ObtainChatGroupInfo", "POST", jsontemp);
-				lblTitle.Text = ((JObject)JsonPostObj)["GroupName"].ToString(); 
+				lblTitle.Text = JsonPostObj["GroupName"].ToString(); 
 			}
 
 		}

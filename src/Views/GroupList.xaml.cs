@@ -49,7 +49,7 @@ namespace ObroTia.Views {
 
 			Device.BeginInvokeOnMainThread(async () =>
             {
-                string KeySelToID = ((JValue)tUserInfo["SelToID"]).ToString();
+                string KeySelToID = tUserInfo["SelToID"].ToString();
                 if (KeySelToID != "")
                 {
                     if(AppGlobalState.ChatPageOpenNum < 1)
@@ -135,7 +135,7 @@ namespace ObroTia.Views {
 				return;
 			}
 
-            string AddedGroups = ((JValue)(JObject.Parse(str_ResponeText))["AddedGroups"]).ToString();
+            string AddedGroups = JObject.Parse(str_ResponeText)["AddedGroups"].ToString();
 			if (AddedGroups == null)
             {
                 AddedGroups = string.Empty;
@@ -196,11 +196,11 @@ namespace ObroTia.Views {
 
         private void BtnGroupICreated_Clicked(object sender, EventArgs e)
         {
-            btnGroupICreated.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
-			btnGroupICreated.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
+            btnGroupICreated.TextColor = ColorConverters.FromHex("#FFFFFF");
+			btnGroupICreated.BackgroundColor = ColorConverters.FromHex("#97c5e3");
 
-			btnGroupIJoined.TextColor = (Color)ColorConverters.FromHex("#777876");
-			btnGroupIJoined.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
+			btnGroupIJoined.TextColor = ColorConverters.FromHex("#777876");
+			btnGroupIJoined.BackgroundColor = ColorConverters.FromHex("#f0eeee");
 
             lytGroupICreated.IsVisible = true;
             lytGroupIJoined.IsVisible = false;
@@ -208,11 +208,11 @@ namespace ObroTia.Views {
 
         private void BtnGroupIJoined_Clicked(object sender, EventArgs e)
         {
-			btnGroupICreated.TextColor = (Color)ColorConverters.FromHex("#777876"); 
-			btnGroupICreated.BackgroundColor = (Color)ColorConverters.FromHex("#f0eeee");
+			btnGroupICreated.TextColor = ColorConverters.FromHex("#777876"); 
+			btnGroupICreated.BackgroundColor = ColorConverters.FromHex("#f0eeee");
 
-			btnGroupIJoined.TextColor = (Color)ColorConverters.FromHex("#FFFFFF");
-			btnGroupIJoined.BackgroundColor = (Color)ColorConverters.FromHex("#97c5e3");
+			btnGroupIJoined.TextColor = ColorConverters.FromHex("#FFFFFF");
+			btnGroupIJoined.BackgroundColor = ColorConverters.FromHex("#97c5e3");
 
             lytGroupICreated.IsVisible = false;
             lytGroupIJoined.IsVisible = true;
@@ -285,7 +285,7 @@ namespace ObroTia.Views {
 
 				JObject tUpdateParam = new JObject
 				{
-					{"PhoneNumber", ((JValue)tUserInfo["PhoneNumber"]).ToString()},
+					{"PhoneNumber", tUserInfo["PhoneNumber"].ToString()},
 					{"AddedGroups", AddedGroups}
 				};
 
