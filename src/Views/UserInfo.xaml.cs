@@ -45,8 +45,7 @@ namespace ObroTia.Views
         public void LoadUserInfo()
         {
             G_MyPhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
-            string MyID = Preferences.Get("UserID", "");
-            G_MyID = MyID;
+            G_MyID = Preferences.Get("UserID", "");
 
             string CurrViewUserID = Preferences.Get("CurrViewUserID", "");
             G_CurrViewUserID = CurrViewUserID;
@@ -67,9 +66,7 @@ namespace ObroTia.Views
             {
                 // The avatar path is built from the viewed user's ID and the stored file name plus
                 // ".jpg".
-                string AvatarUrl2 = "http://pet.example/upload/user/" + CurrViewUserID + "/" + AvatarUrl + ".jpg";
-
-                cimgUserHead.Source = AvatarUrl2;
+                cimgUserHead.Source = "http://pet.example/upload/user/" + CurrViewUserID + "/" + AvatarUrl + ".jpg";
             }
             else
             {
@@ -186,9 +183,9 @@ namespace ObroTia.Views
                 return;
 
             JObject jPost = new JObject();
-            jPost.Add("PhoneNumber", (JToken)(G_MyPhoneNumber));
-            jPost.Add("SelToID", (JToken)(G_SelToID));
-            jPost.Add("SelType", (JToken)("C2C"));
+            jPost.Add("PhoneNumber", G_MyPhoneNumber);
+            jPost.Add("SelToID", G_SelToID);
+            jPost.Add("SelType", "C2C");
             // The server is told the chat target (LoginName, C2C) before the chat page opens, so
             // the chat page can read it.
             WebAPI.CallPostWebAPI("UpdateSelToID", "POST", jPost);
