@@ -175,7 +175,7 @@ namespace ObroTia.Views
                 JObject joGetUser = WebAPI.CallGetWebAPI("GetUserByPhoneNumber",
                                                          "?PhoneNumber=" + sLoginName);
 
-                string MyAccountID = (string)joGetUser?["ObroTiaUserID"];
+                string OtherUserID = (string)joGetUser?["ObroTiaUserID"];
                 string AvatarFileName = (string)joGetUser?["AvatarUrl"];
                 string NickName = (string)joGetUser?["NickName"];
 
@@ -184,7 +184,7 @@ namespace ObroTia.Views
                 {
                     // The avatar path is built from the user ID and the stored file name with
                     // ".jpg" added; with no file name a bundled placeholder image is used instead.
-                    sAvatarUrl = "http://pet.example/upload/user/" + MyAccountID + "/" + AvatarFileName + ".jpg";
+                    sAvatarUrl = "http://pet.example/upload/user/" + OtherUserID + "/" + AvatarFileName + ".jpg";
                 }
                 else
                 {
@@ -440,11 +440,11 @@ namespace ObroTia.Views
             // 对话框选中的用户ID可能是当前登录用户或不是
             if (G_PhoneNumber == oMsgModel.ToAccount)
             {
-                joUpdateSelToID.Add("SelToID", (string)oMsgModel.FromAccount);
+                joUpdateSelToID.Add("SelToID", oMsgModel.FromAccount);
             } 
             else
             {
-                joUpdateSelToID.Add("SelToID", (string)oMsgModel.ToAccount);
+                joUpdateSelToID.Add("SelToID", oMsgModel.ToAccount);
             }
 
             if (oMsgModel.MsgMatter == "ChatC2C")
