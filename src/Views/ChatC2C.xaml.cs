@@ -37,7 +37,7 @@ namespace ObroTia.Views
 
         private string G_PhoneNumber = string.Empty;
 
-        public static System.Timers.Timer pTimerMap = new System.Timers.Timer(500);
+        public static System.Timers.Timer pTimerChat = new System.Timers.Timer(500);
 
         public ObservableCollection<Models.MsgModel> MsgModelList { get; set; }
 
@@ -144,12 +144,12 @@ namespace ObroTia.Views
 
             // The handler is added on every appearance and removed in NaviBack; removing it first
             // keeps repeated appearances from attaching it more than once.
-            pTimerMap.Elapsed -= DetectingChat;
-            pTimerMap.Elapsed += DetectingChat;
-            pTimerMap.AutoReset = true;
+            pTimerChat.Elapsed -= DetectingChat;
+            pTimerChat.Elapsed += DetectingChat;
+            pTimerChat.AutoReset = true;
             // Every 500 ms a poll for newer messages is queued on the main thread; the request
             // itself is synchronous, so each tick blocks the UI for the length of the call.
-            pTimerMap.Enabled = true;
+            pTimerChat.Enabled = true;
         }
 
 
@@ -173,16 +173,16 @@ namespace ObroTia.Views
             jObjetParam.Add("Count", 10);
             jObjetParam.Add("TimeDirection", "before");
 
-            string userJsonString = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
-            JArray g_CustomersList = (JArray)JsonConvert.DeserializeObject(userJsonString);
+            string strMsgListJson = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
+            JArray jaMsgList = (JArray)JsonConvert.DeserializeObject(strMsgListJson);
 
-            if (g_CustomersList.Count > 0)
+            if (jaMsgList.Count > 0)
             {
                 // The service returns newest first, so element 0 is the newest time and the last
                 // element is the oldest; both cursors are reset from this page.
-                G_LastNewMsgTime = DateTime.Parse(g_CustomersList[0]["AddedTime"].ToString());
+                G_LastNewMsgTime = DateTime.Parse(jaMsgList[0]["AddedTime"].ToString());
                 //获得时间最早的那一个
-                G_LastOldMsgTime = DateTime.Parse(g_CustomersList[g_CustomersList.Count - 1]["AddedTime"].ToString());
+                G_LastOldMsgTime = DateTime.Parse(jaMsgList[jaMsgList.Count - 1]["AddedTime"].ToString());
             }
 
 
@@ -190,12 +190,12 @@ namespace ObroTia.Views
             // screen while the call is in flight.
             MsgModelList.Clear();
 
-            for (int i = 0; i < g_CustomersList.Count; i++)
+            for (int i = 0; i < jaMsgList.Count; i++)
             {
                 //返回结果是时间和顺序和正常的恰好相反，需要反着来
-                int index = g_CustomersList.Count - i - 1;
+                int index = jaMsgList.Count - i - 1;
 
-                DateTime ddtime = DateTime.Parse((string)g_CustomersList[index]["AddedTime"]);
+                DateTime ddtime = DateTime.Parse((string)jaMsgList[index]["AddedTime"]);
 
                 string stringTime = ddtime.ToShortDateString() + " " + ddtime.TimeOfDay.ToString();
 
@@ -210,7 +210,7 @@ namespace ObroTia.Views
 
                 // A message counts as mine only when its sender equals my login name; anything
                 // else, including an empty or changed name, is drawn on the other user's side.
-                if (G_MyLoginName == g_CustomersList[index]["FromAccount"].ToString())
+                if (G_MyLoginName == jaMsgList[index]["FromAccount"].ToString())
                 {
                     IsFromAccount = true;
                     IsToAccount = false;
@@ -241,16 +241,16 @@ namespace ObroTia.Views
 
                 Models.MsgModel item = new Models.MsgModel
                 {
-                    ID = g_CustomersList[index]["ID"].ToString(),
-                    MsgID = g_CustomersList[index]["MomentsID"].ToString(),
-                    PhoneNumber = g_CustomersList[index]["PhoneNumber"].ToString(),
+                    ID = jaMsgList[index]["ID"].ToString(),
+                    MsgID = jaMsgList[index]["MomentsID"].ToString(),
+                    PhoneNumber = jaMsgList[index]["PhoneNumber"].ToString(),
                     OtherPhoneNumber = Global.AppGlobalState.ChatOtherPhoneNum,
-                    MsgContent = g_CustomersList[index]["MsgContent"].ToString(),
-                    MsgType = g_CustomersList[index]["MsgType"].ToString(),
-                    MsgMatter = g_CustomersList[index]["MsgMatter"].ToString(),
-                    FromAccount = g_CustomersList[index]["FromAccount"].ToString(),
-                    ToAccount = g_CustomersList[index]["ToAccount"].ToString(),
-                    MomentsID = g_CustomersList[index]["MomentsID"].ToString(),
+                    MsgContent = jaMsgList[index]["MsgContent"].ToString(),
+                    MsgType = jaMsgList[index]["MsgType"].ToString(),
+                    MsgMatter = jaMsgList[index]["MsgMatter"].ToString(),
+                    FromAccount = jaMsgList[index]["FromAccount"].ToString(),
+                    ToAccount = jaMsgList[index]["ToAccount"].ToString(),
+                    MomentsID = jaMsgList[index]["MomentsID"].ToString(),
                     AvatarUrl = AvatarUrl,
                     AddedTime = ddtime,
                     AddedTimeString = stringTime,
@@ -299,18 +299,18 @@ namespace ObroTia.Views
             // second can come back again and be appended twice.
             jObjetParam.Add("TimeDirection", "after");
 
-            string userJsonString = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
-            JArray g_CustomersList = (JArray)JsonConvert.DeserializeObject(userJsonString);
+            string strMsgListJson = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
+            JArray jaMsgList = (JArray)JsonConvert.DeserializeObject(strMsgListJson);
 
             // Items are appended, so the reversed newest-first page keeps the list
             // oldest-to-newest at the bottom.
-            for (int i = 0; i < g_CustomersList.Count; i++)
+            for (int i = 0; i < jaMsgList.Count; i++)
             {
                 //反着来
-                int index = g_CustomersList.Count - i - 1;
+                int index = jaMsgList.Count - i - 1;
 
 
-                DateTime ddtime = DateTime.Parse((string)g_CustomersList[index]["AddedTime"]); ;
+                DateTime ddtime = DateTime.Parse((string)jaMsgList[index]["AddedTime"]); ;
 
                 string stringTime = ddtime.ToShortDateString() + " " + ddtime.TimeOfDay.ToString();
 
@@ -323,7 +323,7 @@ namespace ObroTia.Views
                 bool IsToAccount = false;
                 string AvatarUrl = string.Empty;
 
-                if (G_MyLoginName == g_CustomersList[index]["FromAccount"].ToString())
+                if (G_MyLoginName == jaMsgList[index]["FromAccount"].ToString())
                 {
                     IsFromAccount = true;
                     IsToAccount = false;
@@ -355,16 +355,16 @@ namespace ObroTia.Views
 
                 Models.MsgModel item = new Models.MsgModel
                 {
-                    ID = g_CustomersList[index]["ID"].ToString(),
-                    MsgID = g_CustomersList[index]["MomentsID"].ToString(),
-                    PhoneNumber = g_CustomersList[index]["PhoneNumber"].ToString(),
+                    ID = jaMsgList[index]["ID"].ToString(),
+                    MsgID = jaMsgList[index]["MomentsID"].ToString(),
+                    PhoneNumber = jaMsgList[index]["PhoneNumber"].ToString(),
                     OtherPhoneNumber = Global.AppGlobalState.ChatOtherPhoneNum,
-                    MsgContent = g_CustomersList[index]["MsgContent"].ToString(),
-                    MsgType = g_CustomersList[index]["MsgType"].ToString(),
-                    MsgMatter = g_CustomersList[index]["MsgMatter"].ToString(),
-                    FromAccount = g_CustomersList[index]["FromAccount"].ToString(),
-                    ToAccount = g_CustomersList[index]["ToAccount"].ToString(),
-                    MomentsID = g_CustomersList[index]["MomentsID"].ToString(),
+                    MsgContent = jaMsgList[index]["MsgContent"].ToString(),
+                    MsgType = jaMsgList[index]["MsgType"].ToString(),
+                    MsgMatter = jaMsgList[index]["MsgMatter"].ToString(),
+                    FromAccount = jaMsgList[index]["FromAccount"].ToString(),
+                    ToAccount = jaMsgList[index]["ToAccount"].ToString(),
+                    MomentsID = jaMsgList[index]["MomentsID"].ToString(),
                     AvatarUrl = AvatarUrl,
                     AddedTime = ddtime,
                     AddedTimeString = stringTime,
@@ -380,11 +380,11 @@ namespace ObroTia.Views
             }
 
             //记录刚才获得的聊天消息中最新的那个时间
-            if (g_CustomersList.Count > 0)
+            if (jaMsgList.Count > 0)
             {
                 // Element 0 is the newest item; an empty response leaves the cursor unchanged so
                 // the next poll repeats the same query.
-                G_LastNewMsgTime = DateTime.Parse(g_CustomersList[0]["AddedTime"].ToString());
+                G_LastNewMsgTime = DateTime.Parse(jaMsgList[0]["AddedTime"].ToString());
             }
 
             lvChatC2CList.IsRefreshing = false;
@@ -406,13 +406,13 @@ namespace ObroTia.Views
             jObjetParam.Add("Count", 10);
             jObjetParam.Add("TimeDirection", "before");
 
-            string userJsonString = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
-            JArray g_CustomersList = (JArray)JsonConvert.DeserializeObject(userJsonString);
+            string strMsgListJson = Utils.WebAPI.CallPostWebAPI_String("FindChatMsgList", "POST", jObjetParam);
+            JArray jaMsgList = (JArray)JsonConvert.DeserializeObject(strMsgListJson);
 
-            if (g_CustomersList.Count > 0)
+            if (jaMsgList.Count > 0)
             {
                 //获得最早时间
-                DateTime dd = DateTime.Parse(g_CustomersList[g_CustomersList.Count - 1]["AddedTime"].ToString());
+                DateTime dd = DateTime.Parse(jaMsgList[jaMsgList.Count - 1]["AddedTime"].ToString());
                 // Paging stops once a page brings nothing older than what is already shown, so
                 // repeated pulls at the start of the history add nothing.
                 if (dd < G_LastOldMsgTime)
@@ -433,9 +433,9 @@ namespace ObroTia.Views
 
             // Items are taken newest first and each is inserted at index 0, so the oldest of the
             // page ends up on top.
-            for (int i = 0; i < g_CustomersList.Count; i++)
+            for (int i = 0; i < jaMsgList.Count; i++)
             {
-                DateTime ddtime = DateTime.Parse((string)g_CustomersList[i]["AddedTime"]);
+                DateTime ddtime = DateTime.Parse((string)jaMsgList[i]["AddedTime"]);
 
                 string stringTime = ddtime.ToShortDateString() + " " + ddtime.TimeOfDay.ToString();
 
@@ -448,7 +448,7 @@ namespace ObroTia.Views
                 bool IsToAccount = false;
                 string AvatarUrl = string.Empty;
 
-                if (G_MyLoginName == g_CustomersList[i]["FromAccount"].ToString())
+                if (G_MyLoginName == jaMsgList[i]["FromAccount"].ToString())
                 {
                     IsFromAccount = true;
                     IsToAccount = false;
@@ -481,16 +481,16 @@ namespace ObroTia.Views
 
                 Models.MsgModel item = new Models.MsgModel
                 {
-                    ID = g_CustomersList[i]["ID"].ToString(),
-                    MsgID = g_CustomersList[i]["MomentsID"].ToString(),
-                    PhoneNumber = g_CustomersList[i]["PhoneNumber"].ToString(),
+                    ID = jaMsgList[i]["ID"].ToString(),
+                    MsgID = jaMsgList[i]["MomentsID"].ToString(),
+                    PhoneNumber = jaMsgList[i]["PhoneNumber"].ToString(),
                     OtherPhoneNumber = Global.AppGlobalState.ChatOtherPhoneNum,
-                    MsgContent = g_CustomersList[i]["MsgContent"].ToString(),
-                    MsgType = g_CustomersList[i]["MsgType"].ToString(),
-                    MsgMatter = g_CustomersList[i]["MsgMatter"].ToString(),
-                    FromAccount = g_CustomersList[i]["FromAccount"].ToString(),
-                    ToAccount = g_CustomersList[i]["ToAccount"].ToString(),
-                    MomentsID = g_CustomersList[i]["MomentsID"].ToString(),
+                    MsgContent = jaMsgList[i]["MsgContent"].ToString(),
+                    MsgType = jaMsgList[i]["MsgType"].ToString(),
+                    MsgMatter = jaMsgList[i]["MsgMatter"].ToString(),
+                    FromAccount = jaMsgList[i]["FromAccount"].ToString(),
+                    ToAccount = jaMsgList[i]["ToAccount"].ToString(),
+                    MomentsID = jaMsgList[i]["MomentsID"].ToString(),
                     AvatarUrl = AvatarUrl,
                     AddedTime = ddtime,
                     AddedTimeString = stringTime,
@@ -516,10 +516,10 @@ namespace ObroTia.Views
             MsgModelList.Clear();
 
             Global.AppGlobalState.ChatPageOpenNum = 0;
-            pTimerMap.Enabled = false;
+            pTimerChat.Enabled = false;
             // Both timers are shared statics, so their handlers must be detached here or this page
             // stays referenced and keeps loading after it is closed.
-            pTimerMap.Elapsed -= DetectingChat;
+            pTimerChat.Elapsed -= DetectingChat;
 
             Global.AppGlobalState.pTimerForLoadC2CMsgListDelay.Enabled = false;
             Global.AppGlobalState.pTimerForLoadC2CMsgListDelay.Elapsed -= DetectingLoadC2CMsgListDelay;
