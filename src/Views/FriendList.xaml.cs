@@ -58,14 +58,14 @@ namespace ObroTia.Views
             {
                 // One request per friend, made one after another, so load time grows with the
                 // number of friends.
-                var strUserJson = WebAPI.CallGetWebAPI("GetUserByLoginName", "?LoginName=" + FriendNameList[i], "GET");
+                var jsonTokenUser = WebAPI.CallGetWebAPI("GetUserByLoginName", "?LoginName=" + FriendNameList[i], "GET");
                 var FriendModel = new FriendModel
                 {
-                    ID = strUserJson["ID"].ToString(),
-                    FriendID = strUserJson["ObroTiaUserID"].ToString(),
-                    FriendNickName = strUserJson["NickName"].ToString(),
-                    FriendLoginName = strUserJson["LoginName"].ToString(),
-                    AvatarUrl = "http://images.example/upload/user/" + strUserJson["ObroTiaUserID"].ToString() + "/" + strUserJson["AvatarUrl"].ToString() + ".jpg"
+                    ID = jsonTokenUser["ID"].ToString(),
+                    FriendID = jsonTokenUser["ObroTiaUserID"].ToString(),
+                    FriendNickName = jsonTokenUser["NickName"].ToString(),
+                    FriendLoginName = jsonTokenUser["LoginName"].ToString(),
+                    AvatarUrl = "http://images.example/upload/user/" + jsonTokenUser["ObroTiaUserID"].ToString() + "/" + jsonTokenUser["AvatarUrl"].ToString() + ".jpg"
 
                 };
                 FriendModelList.Add(FriendModel);
@@ -115,10 +115,10 @@ namespace ObroTia.Views
             // name that ends another name leaves that name intact.
             var strFriendsVals = ("|" + jsonTokenUserDetail["AddedFriends"].ToString()).Replace("|" + strFriendLoginName + "|", "|").Substring(1);
 
-            JObject jsonTokenAddFriend = new JObject();
-            jsonTokenAddFriend.Add("PhoneNumber", G_PhoneNumber);
-            jsonTokenAddFriend.Add("AddedFriends", strFriendsVals);
-            var jsonRes = WebAPI.CallPostWebAPI("UpdateUserFriendList", "POST", jsonTokenAddFriend);
+            JObject jsonTokenFriendList = new JObject();
+            jsonTokenFriendList.Add("PhoneNumber", G_PhoneNumber);
+            jsonTokenFriendList.Add("AddedFriends", strFriendsVals);
+            var jsonRes = WebAPI.CallPostWebAPI("UpdateUserFriendList", "POST", jsonTokenFriendList);
             if ((bool)jsonRes["IsSuccess"])
             {
                 LoadFriendList();
@@ -127,8 +127,8 @@ namespace ObroTia.Views
 
         private async void BtnDel_Clicked(object sender, EventArgs e)
         {
-            var btnAddFriend = (Button)sender;
-            var FriendID = btnAddFriend.CommandParameter as string;
+            var btnDel = (Button)sender;
+            var FriendID = btnDel.CommandParameter as string;
             // The button's CommandParameter is bound to FriendID, so the friend's details are
             // fetched by user ID to get the login name that AddedFriends stores.
             var jsonTokenFriendDetail = WebAPI.CallGetWebAPI("GetUserInfoDetail", "?UserID=" + FriendID, "GET");           
@@ -151,10 +151,10 @@ namespace ObroTia.Views
                 // just before the update rather than taken from the page.
                 var strFriendsVals = ("|" + jsonTokenUserDetail["AddedFriends"].ToString()).Replace("|" + strFriendLoginName + "|", "|").Substring(1);
 
-                JObject jsonTokenAddFriend = new JObject();
-                jsonTokenAddFriend.Add("PhoneNumber", G_PhoneNumber);
-                jsonTokenAddFriend.Add("AddedFriends", strFriendsVals);
-                var jsonRes = WebAPI.CallPostWebAPI("UpdateUserFriendList", "POST", jsonTokenAddFriend);
+                JObject jsonTokenFriendList = new JObject();
+                jsonTokenFriendList.Add("PhoneNumber", G_PhoneNumber);
+                jsonTokenFriendList.Add("AddedFriends", strFriendsVals);
+                var jsonRes = WebAPI.CallPostWebAPI("UpdateUserFriendList", "POST", jsonTokenFriendList);
                 // The list is reloaded only when the server reports success, so after a failed
                 // update the page still shows the old list.
                 if ((bool)jsonRes["IsSuccess"])
