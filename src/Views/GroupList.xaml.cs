@@ -45,11 +45,11 @@ namespace ObroTia.Views {
 			string PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 
             string str_Param = "?phoneNumber=" + PhoneNumber;
-            JObject tUserInfo = WebAPI.CallGetWebAPI("GetSelToID", str_Param, "GET");
+            JObject tSelTo = WebAPI.CallGetWebAPI("GetSelToID", str_Param, "GET");
 
 			Device.BeginInvokeOnMainThread(async () =>
             {
-                string KeySelToID = tUserInfo["SelToID"].ToString();
+                string KeySelToID = tSelTo["SelToID"].ToString();
                 if (KeySelToID != "")
                 {
                     if(AppGlobalState.ChatPageOpenNum < 1)
@@ -141,10 +141,10 @@ namespace ObroTia.Views {
                 AddedGroups = string.Empty;
             }           
 
-            List<string> ConvertedList = AddedGroups.Split('|').ToList();
-            ConvertedList.Remove(ConvertedList.Last());
+            List<string> GroupIDList = AddedGroups.Split('|').ToList();
+            GroupIDList.Remove(GroupIDList.Last());
 
-            if (ConvertedList.Count == 0)
+            if (GroupIDList.Count == 0)
             {
                 NoGroupsIJoined.IsVisible = true;
                 return;
@@ -153,10 +153,10 @@ namespace ObroTia.Views {
             GroupModelList = new ObservableCollection<GroupModel>();
 
 
-			for (int i = 0; i < ConvertedList.Count; i++)
+			for (int i = 0; i < GroupIDList.Count; i++)
             {
                 JObject SeqParams = new JObject();
-                SeqParams.Add("TIMGroupID", ConvertedList[i]);
+                SeqParams.Add("TIMGroupID", GroupIDList[i]);
 
                 JObject tJObj = WebAPI.CallPostWebAPI("ObtainChatGroupInfo", "POST", SeqParams);
 
@@ -274,8 +274,8 @@ namespace ObroTia.Views {
 			int Random = new Random().Next();
 			string SDKAppID = "YOUR_SDKAPPID";
 
-			JObject tAddRlt = WebAPI.CallPostThirdPartWebAPI($"https://console.tim.qq.com/v4/group_open_http_svc/delete_group_member?sdkappid={SDKAppID}&identifier=admin&usersig={UserSig}&random={Random.ToString()}&contenttype=json", "POST", MemberToDel);
-			if (tAddRlt["ActionStatus"].ToString() == "OK")
+			JObject tDeleteRlt = WebAPI.CallPostThirdPartWebAPI($"https://console.tim.qq.com/v4/group_open_http_svc/delete_group_member?sdkappid={SDKAppID}&identifier=admin&usersig={UserSig}&random={Random.ToString()}&contenttype=json", "POST", MemberToDel);
+			if (tDeleteRlt["ActionStatus"].ToString() == "OK")
 			{
 				string tLoginName = Preferences.Get("LoginName", "");
 				JObject tUserInfo = WebAPI.CallGetWebAPI("GetUserByLoginName", "?LoginName=" + tLoginName, "GET");
