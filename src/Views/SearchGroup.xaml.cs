@@ -18,13 +18,13 @@ namespace ObroTia.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SearchGroup : ContentPage
     {
-        public ObservableCollection<GroupModel> FriendModelList { get; set; }
-        public void LoadUserList(string SearchGroupName)
+        public ObservableCollection<GroupModel> GroupModelList { get; set; }
+        public void LoadGroupList(string SearchGroupName)
         {
             if (string.IsNullOrEmpty(SearchGroupName))
             {
-                FriendModelList = new ObservableCollection<GroupModel>();
-                this.lvUserList.ItemsSource = FriendModelList;
+                GroupModelList = new ObservableCollection<GroupModel>();
+                this.lvUserList.ItemsSource = GroupModelList;
                 return;
             }
             string BackMsg = WebAPI.CallGetWebAPI_String("GetChatGroupListBySearchGroupName", "?GroupName=" + SearchGroupName, "GET");
@@ -39,10 +39,10 @@ namespace ObroTia.Views
             }
             else //見つかった場合
             {
-                FriendModelList = new ObservableCollection<GroupModel>();
+                GroupModelList = new ObservableCollection<GroupModel>();
                 for (int i = 0; i < ResponseJArray.Count; i++)
                 {
-                    GroupModel userModel = new GroupModel()
+                    GroupModel groupModel = new GroupModel()
                     {
                         ID = ResponseJArray[i]["ID"].ToString(),
                         ChatGroupID = ResponseJArray[i]["ChatGroupID"].ToString(),
@@ -50,10 +50,10 @@ namespace ObroTia.Views
                         GroupName = ResponseJArray[i]["GroupName"].ToString(),
                         FaceUrl = ResponseJArray[i]["FaceUrl"].ToString()
                     };
-                    FriendModelList.Add(userModel);
+                    GroupModelList.Add(groupModel);
                 }
 
-                this.lvUserList.ItemsSource = FriendModelList;
+                this.lvUserList.ItemsSource = GroupModelList;
             }
 
         }
@@ -91,8 +91,8 @@ namespace ObroTia.Views
         //
         private void SbUserLoginName_TextChanged(System.Object sender, TextChangedEventArgs e)
         {
-            string txtUserLoginName = this.sbUserLoginName.Text.Trim();
-            LoadUserList(txtUserLoginName);
+            string txtGroupName = this.sbUserLoginName.Text.Trim();
+            LoadGroupList(txtGroupName);
         }
 
         //***********************************************************
