@@ -31,7 +31,7 @@ namespace ObroTia.Views
         /// Fetches requests for the saved login name and builds one row per entry. With no login
         /// name it returns early, leaving the empty label shown.
         /// </summary>
-        public void LoadRemarkList()
+        public void LoadFriendRequestList()
         {
             this.IsBusy = true;
             NoMsg.IsVisible = true;
@@ -189,7 +189,7 @@ namespace ObroTia.Views
 
             G_PhoneNumber = Preferences.Get("LoginUser_PhoneNumber", "");
 
-            LoadRemarkList();
+            LoadFriendRequestList();
         }
 
         async void btnAddPet_Clicked(object sender, EventArgs e)
@@ -230,7 +230,7 @@ namespace ObroTia.Views
 
         void LvRemarkList_Refreshing(System.Object sender, System.EventArgs e)
         {
-            LoadRemarkList();
+            LoadFriendRequestList();
         }
 
         async void NaviBack()
