@@ -68,20 +68,20 @@ namespace ObroTia.Views
 			this.webViewMsgList.Source = MsgListUrl;
 
 			string qParamTxt = "?PhoneNumber=" + G_PhoneNumber;
-			JObject jsonTempObj1 = WebAPI.CallGetWebAPI("GetSelToID", qParamTxt, "GET");
+			JObject jsonSelToID = WebAPI.CallGetWebAPI("GetSelToID", qParamTxt, "GET");
 			//  写入名称 
 
-			var SelTypeStr = jsonTempObj1["SelType"].ToString();
+			var SelTypeStr = jsonSelToID["SelType"].ToString();
 			if (SelTypeStr == "C2C")
 			{
-				var SelToID = jsonTempObj1["SelToID"].ToString();
+				var SelToID = jsonSelToID["SelToID"].ToString();
 				JObject GetUserNickNameObj = WebAPI.CallGetWebAPI("GetUserNickName", "?SelToID=" + SelToID, "GET");
 
 				lblTitle.Text = "正在与" + GetUserNickNameObj["NickName"].ToString() + "聊天";
 			}
 			else
 			{
-				var SelToID = jsonTempObj1["SelToID"].ToString();
+				var SelToID = jsonSelToID["SelToID"].ToString();
 
 				JObject jsontemp = new JObject();
 				jsontemp.Add("TIMGroupID", SelToID);
@@ -151,10 +151,10 @@ namespace ObroTia.Views
 			string FromAccount = Preferences.Get("LoginName", "");
 
 			string phoneNumber1 = "?phoneNumber=" + LoginUserPhoneNum;
-			JObject jsonTempObj1 = WebAPI.CallGetWebAPI("GetSelToID", phoneNumber1, "GET");
+			JObject jsonSelToID = WebAPI.CallGetWebAPI("GetSelToID", phoneNumber1, "GET");
 
-			string SelToID = (string)jsonTempObj1["SelToID"];
-			string SelType = (string)jsonTempObj1["SelType"];
+			string SelToID = (string)jsonSelToID["SelToID"];
+			string SelType = (string)jsonSelToID["SelType"];
 
 			string usersig = "YOUR_USER_SIG";
 			int randomvalue = new Random().Next();
