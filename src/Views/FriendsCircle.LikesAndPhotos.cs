@@ -83,8 +83,8 @@ namespace ObroTia.Views
         private void imgMomentTapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             Image imgSelected = (Image)sender;
-            var CurrMomentMediaList1 = ((TapGestureRecognizer)imgSelected.GestureRecognizers[0]).CommandParameter;
-            var LourceURI = imgSelected.Source.ToString();
+            var TappedPicUrl = ((TapGestureRecognizer)imgSelected.GestureRecognizers[0]).CommandParameter;
+            var SourceURI = imgSelected.Source.ToString();
             // This assumes the image sits exactly two levels below the carousel. With any other
             // layout, the cast gives null.
             CarouselView.FormsPlugin.Abstractions.CarouselViewControl carousePicView = imgSelected.Parent.Parent as CarouselView.FormsPlugin.Abstractions.CarouselViewControl;
@@ -112,8 +112,8 @@ namespace ObroTia.Views
         private void imgDiscoveryMomentTapGestureRecognizer_Tapped(object sender, EventArgs e)
         {
             Image imgSelected = (Image)sender;
-            var CurrMomentMediaList1 = ((TapGestureRecognizer)imgSelected.GestureRecognizers[0]).CommandParameter;
-            var LourceURI = imgSelected.Source.ToString();
+            var TappedPicUrl = ((TapGestureRecognizer)imgSelected.GestureRecognizers[0]).CommandParameter;
+            var SourceURI = imgSelected.Source.ToString();
             // This assumes the same two-level layout as the friends-moment gallery above.
             CarouselView.FormsPlugin.Abstractions.CarouselViewControl carousePicView = imgSelected.Parent.Parent as CarouselView.FormsPlugin.Abstractions.CarouselViewControl;
             ObservableCollection<PicModel> PicModels = (carousePicView.ItemsSource as ObservableCollection<PicModel>);
