@@ -686,15 +686,15 @@ namespace ObroTia.Views
 
         void ClickGestureRecognizer_Clicked(object sender, EventArgs e)
         {
-            var dump = (Button)sender;
+            var btn = (Button)sender;
         }
 
         async void Button_Clicked(object sender, EventArgs e)
         {
-            Button dump = (Button)sender;
+            Button btn = (Button)sender;
 
 
-            Preferences.Set("CurrViewUserID", dump.CommandParameter.ToString());
+            Preferences.Set("CurrViewUserID", btn.CommandParameter.ToString());
             await Navigation.PushModalAsync(new UserInfo());
         }
 
@@ -707,17 +707,17 @@ namespace ObroTia.Views
 
         async void BtnRemark_Clicked(object sender, EventArgs e)
         {
-            Button dump = (Button)sender;
-            string strMomentsID = dump.CommandParameter.ToString();
+            Button btn = (Button)sender;
+            string strMomentsID = btn.CommandParameter.ToString();
 
-            string DumpAction = await DisplayActionSheet("做点什么呢？", "取消", null, "点个赞", "发表评论");
+            string strAction = await DisplayActionSheet("做点什么呢？", "取消", null, "点个赞", "发表评论");
 
-            if (DumpAction == "点个赞")
+            if (strAction == "点个赞")
             {
                 LikeIt(strMomentsID);
             }
 
-            if (DumpAction == "发表评论")
+            if (strAction == "发表评论")
             {
                 AppGlobalState.CurrMomentsID = strMomentsID;
                 await Navigation.PushModalAsync(new RemarkList());
