@@ -79,9 +79,9 @@ namespace ObroTia.Views
                 // page waits on each call in turn.
                 JObject jUser = WebAPI.CallGetWebAPI("GetUserByPhoneNumber", "?PhoneNumber=" + searchUserPhoneNumber, "GET");
 
-                string MyObroTiaUserID = (string)jUser["ObroTiaUserID"];
-                string MyAvatarUrl = (string)jUser["AvatarUrl"];
-                string MyNickName = (string)jUser["NickName"];
+                string OtherUserID = (string)jUser["ObroTiaUserID"];
+                string OtherAvatarUrl = (string)jUser["AvatarUrl"];
+                string OtherNickName = (string)jUser["NickName"];
 
                 string temp_AddedTime = (string)jaTemp[i]["AddedTime"];
                 // Parsed with the current culture, and the day checks below compare against local
@@ -131,10 +131,10 @@ namespace ObroTia.Views
                     FromAccount = jaTemp[i]["FromAccount"].ToString(),
                     ToAccount = jaTemp[i]["ToAccount"].ToString(),
                     MomentsID = jaTemp[i]["MomentsID"].ToString(),
-                    AvatarUrl = $"http://pet.example/upload/user/{MyObroTiaUserID}/{MyAvatarUrl}.jpg",
+                    AvatarUrl = $"http://pet.example/upload/user/{OtherUserID}/{OtherAvatarUrl}.jpg",
                     AddedTime = mAddedTime,
                     AddedTimeString = temp_AddedTime,
-                    NickName = MyNickName,
+                    NickName = OtherNickName,
                     UnReadCount = UnReadCount,
                     HaveNewMsg = HaveNewMsg
 
