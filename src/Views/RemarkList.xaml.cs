@@ -33,18 +33,18 @@ namespace ObroTia.Views
         public void LoadMomentPicList()
         {
             var currMomentsID = AppGlobalState.CurrMomentsID;
-            var strMoment = WebAPI.CallGetWebAPI("GetMoment", "?MomentsID=" + currMomentsID, "GET");
+            var jMoment = WebAPI.CallGetWebAPI("GetMoment", "?MomentsID=" + currMomentsID, "GET");
 
             // A null reply means the moment is gone. The carousel and the comment input are
             // hidden, and the deleted notice is shown.
-            if (strMoment == null)
+            if (jMoment == null)
             {
                 this.NoMoment.IsVisible = true;
                 this.cvPics.IsVisible = false;
                 this.gdRemark.IsVisible = false;               
                 return;//发生了jarray转化错误
             }
-            var str_MomentsPics = ((JObject)strMoment)["MomentsPics"].ToString();
+            var str_MomentsPics = jMoment["MomentsPics"].ToString();
             var pics = str_MomentsPics.Split('|');
 
             this.ImagesList = new ObservableCollection<PicModel>();
@@ -75,11 +75,11 @@ namespace ObroTia.Views
                 return;//没有登录，无权限查看
             }
             var currMomentsID = AppGlobalState.CurrMomentsID;
-            var strMoment = WebAPI.CallGetWebAPI("GetMoment", "?MomentsID=" + currMomentsID, "GET");//获取动态详情，以便的到动态所属帐号
+            var jMoment = WebAPI.CallGetWebAPI("GetMoment", "?MomentsID=" + currMomentsID, "GET");//获取动态详情，以便的到动态所属帐号
 
             // This is the same moment check as the photo loader. It runs again here because this
             // method is also called on its own after a comment is added.
-            if (strMoment == null)
+            if (jMoment == null)
             {
                 this.NoMoment.IsVisible = true;
                 this.cvPics.IsVisible = false;
@@ -88,7 +88,7 @@ namespace ObroTia.Views
             }
             // The owner's LoginName is kept so btnAddRemark_Clicked can send it as ToAccount. It
             // stays empty until this method has run past the login check.
-            strMomentOwnerLoginName = ((JObject)strMoment)["LoginName"].ToString();// 记录该动态是哪个帐号提交的
+            strMomentOwnerLoginName = jMoment["LoginName"].ToString();// 记录该动态是哪个帐号提交的
 
             String str_remarkslist = WebAPI.CallGetWebAPI_String("GetRemarkListByMomentsID", "?MomentsID=" + currMomentsID, "GET");
 
@@ -135,12 +135,12 @@ namespace ObroTia.Views
                         addtime = "前天 " + fromDate.TimeOfDay.ToString();
                     }
 
-                    string uricover = string.Empty;
+                    string AvatarUrlString = string.Empty;
                     // Users without an avatar get the bundled placeholder image.
                     if (!string.IsNullOrEmpty(AvatarUrl))
-                        uricover = "http://img.example/upload/user/" + ObroTiaUserID + "/" + AvatarUrl + ".jpg";
+                        AvatarUrlString = "http://img.example/upload/user/" + ObroTiaUserID + "/" + AvatarUrl + ".jpg";
                     else
-                        uricover = "blank_user.png";
+                        AvatarUrlString = "blank_user.png";
 
                     RemarkModel remark = new RemarkModel()
                     {
@@ -148,7 +148,7 @@ namespace ObroTia.Views
                         NickName = NickName,
                         MsgID = jr[i]["MsgID"].ToString(),
                         MsgContent = jr[i]["MsgContent"].ToString(),
-                        AvatarUrl = uricover,
+                        AvatarUrl = AvatarUrlString,
                         AddedTime = addtime,
                         FromAccount = ObroTiaUserID,
                         ToAccount = strMomentOwnerLoginName,//被评论者，即此动态的原始发布者：LoginName 
