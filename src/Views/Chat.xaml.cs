@@ -27,7 +27,7 @@ namespace ObroTia.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class Chat : ContentPage
 	{
-		string G_PhoneNumber = (string)string.Empty;
+		string G_PhoneNumber = string.Empty;
 
 		public Chat()
 		{
@@ -68,25 +68,25 @@ namespace ObroTia.Views
 			this.webViewMsgList.Source = MsgListUrl;
 
 			string qParamTxt = "?PhoneNumber=" + G_PhoneNumber;
-			JObject jsonTempObj1 = WebAPI.CallGetWebAPI("GetSelToID", qParamTxt, "GET");
+			JObject jsonSelToID = WebAPI.CallGetWebAPI("GetSelToID", qParamTxt, "GET");
 			//  写入名称 
 
-			var SelTypeStr = ((JObject)jsonTempObj1)["SelType"].ToString();
+			var SelTypeStr = jsonSelToID["SelType"].ToString();
 			if (SelTypeStr == "C2C")
 			{
-				var SelToID = ((JObject)jsonTempObj1)["SelToID"].ToString();
+				var SelToID = jsonSelToID["SelToID"].ToString();
 				JObject GetUserNickNameObj = WebAPI.CallGetWebAPI("GetUserNickName", "?SelToID=" + SelToID, "GET");
 
-				lblTitle.Text = "正在与" + ((JObject)GetUserNickNameObj)["NickName"].ToString() + "聊天";
+				lblTitle.Text = "正在与" + GetUserNickNameObj["NickName"].ToString() + "聊天";
 			}
 			else
 			{
-				var SelToID = ((JObject)jsonTempObj1)["SelToID"].ToString();
+				var SelToID = jsonSelToID["SelToID"].ToString();
 
 				JObject jsontemp = new JObject();
 				jsontemp.Add("TIMGroupID", SelToID);
 				JObject JsonPostObj = WebAPI.CallPostWebAPI("ObtainChatGroupInfo", "POST", jsontemp);
-				lblTitle.Text = ((JObject)JsonPostObj)["GroupName"].ToString(); 
+				lblTitle.Text = JsonPostObj["GroupName"].ToString(); 
 			}
 
 		}
@@ -151,10 +151,10 @@ namespace ObroTia.Views
 			string FromAccount = Preferences.Get("LoginName", "");
 
 			string phoneNumber1 = "?phoneNumber=" + LoginUserPhoneNum;
-			JObject jsonTempObj1 = WebAPI.CallGetWebAPI("GetSelToID", phoneNumber1, "GET");
+			JObject jsonSelToID = WebAPI.CallGetWebAPI("GetSelToID", phoneNumber1, "GET");
 
-			string SelToID = (string)jsonTempObj1["SelToID"];
-			string SelType = (string)jsonTempObj1["SelType"];
+			string SelToID = (string)jsonSelToID["SelToID"];
+			string SelType = (string)jsonSelToID["SelType"];
 
 			string usersig = "YOUR_USER_SIG";
 			int randomvalue = new Random().Next();
