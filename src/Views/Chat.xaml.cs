@@ -225,18 +225,18 @@ namespace ObroTia.Views
 			this.editMsgToSend.Text = string.Empty;
 
 
-			JObject jsontemp1 = new JObject();
-			jsontemp1.Add("PhoneNumber", LoginUserPhoneNum);
-			jsontemp1.Add("MsgContent", loMsgContent);
-			jsontemp1.Add("MsgType", "TIMTextElem");
-			jsontemp1.Add("MsgMatter", "ChatC2C");
-			jsontemp1.Add("FromAccount", FromAccount); //发送者账号
-			jsontemp1.Add("ToAccount", SelToID);
-			jsontemp1.Add("MomentsID", Guid.Empty);
+			JObject jsonNewMsg = new JObject();
+			jsonNewMsg.Add("PhoneNumber", LoginUserPhoneNum);
+			jsonNewMsg.Add("MsgContent", loMsgContent);
+			jsonNewMsg.Add("MsgType", "TIMTextElem");
+			jsonNewMsg.Add("MsgMatter", "ChatC2C");
+			jsonNewMsg.Add("FromAccount", FromAccount); //发送者账号
+			jsonNewMsg.Add("ToAccount", SelToID);
+			jsonNewMsg.Add("MomentsID", Guid.Empty);
 
 			if (SelType == "C2C")
 			{
-				WebAPI.CallPostWebAPI("AddMsg", "POST", jsontemp1);
+				WebAPI.CallPostWebAPI("AddMsg", "POST", jsonNewMsg);
 			}
 
 		}
